@@ -1,0 +1,25 @@
+using rallavio.data.model;
+using rallavio.helper.util;
+using SQLite;
+using System.Linq.Expressions;
+
+namespace rallavio.data.service
+{
+    /// <summary>
+    /// Data access for the ScheduleSpeakerModel table.
+    /// </summary>
+    public class ScheduleSpeakerService : EvneZaDatabase
+    {
+        public ScheduleSpeakerService() : base()
+        {
+        }
+
+        /// <summary>
+        /// Removes every stored ScheduleSpeakerModel row.
+        /// </summary>
+        public async System.Threading.Tasks.Task EmptyTable()
+        {
+            await database.DeleteAllAsync<ScheduleSpeakerModel>(dbLock).ConfigureAwait(false); ;
+        }
+    }
+}
