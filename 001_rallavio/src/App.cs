@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Mopups.Pages;
 using Mopups.Services;
 using rallavio.data;
-using rallavio.data.background;
 using rallavio.data.model;
 using rallavio.data.service;
 using rallavio.Data.Background;

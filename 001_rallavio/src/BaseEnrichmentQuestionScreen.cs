@@ -2,7 +2,6 @@ using Microsoft.Maui.Graphics;
 using rallavio.Services;
 using rallavio.Util;
 using rallavio.Views.Components;
-using rallavio.Views.Entry;
 namespace rallavio;
 
 /// <summary>

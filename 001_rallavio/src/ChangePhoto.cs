@@ -6,7 +6,6 @@ using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
 using rallavio.Converters;
 using rallavio.IClasses;
-using rallavio.Platforms;
 using rallavio.Util;
 using System.Net;
 using System.Runtime.ExceptionServices;

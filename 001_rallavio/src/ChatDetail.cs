@@ -67,6 +67,18 @@ namespace rallavio
         /// handler. Without that removal the event would keep the page alive and keep triggering
         /// reloads.
         /// </summary>
+        /// <summary>
+        /// Opens the chat with the other side of a stored chat, as the chat list does.
+        /// </summary>
+        public ChatDetail(Chat chat, Event _event) : this(new EventParticipant
+        {
+            Image_url = chat.avatarUrl ?? chat.imageUrl,
+            user_id = chat.partnerId != AppSessionUtil.getEvnezaService().CurrentUser.Id ? (int)chat.partnerId : chat.creatorId,
+            First_name = chat.name,
+            Last_name = chat.surname,
+            events_connected_ids = chat.events_connected
+        }, _event) { }
+
         public ChatDetail(EventParticipant eventParticipant, Event _event, bool isFromChatList = false)
         {
             HideSoftInputOnTapped = true;

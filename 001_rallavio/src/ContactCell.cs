@@ -7,11 +7,7 @@ using FFImageLoading.Transformations;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 
-using rallavio.Resources.Localization;
 using rallavio.Util;
-using rallavio.Util.Gallery;
-using rallavio.Util.Model;
-using rallavio.Util.Model.Response;
 using static Microsoft.Maui.ApplicationModel.Permissions;
 
 namespace rallavio

@@ -42,7 +42,7 @@ namespace rallavio
             _init();
         }
 
-        public CreateInviteScreen(EventParticipant eventParticipant, Event _event, AskedQuestion askedQuestion)
+        public CreateInviteScreen(EventParticipant eventParticipant, Event _event, AskedQuestion askedQuestion = null)
         {
             List<EventParticipant> selectedParticipants = new List<EventParticipant>();
             selectedParticipants.Add(eventParticipant);

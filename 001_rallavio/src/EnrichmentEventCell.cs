@@ -26,7 +26,7 @@ public class EnrichmentEventCell : ZALRARELCell
 
         var nameLabel = new Label();
         nameLabel.FontSize = AppUtil.FontSizeName;
-        nameLabel.SetBinding(Label.TextProperty, nameof(Enrichment.Name));
+        nameLabel.SetBinding(Label.TextProperty, "Name");
         nameLabel.TextColor = AppUtil.COLOR_TEXT;
         nameLabel.MinimumHeightRequest = 15;
         nameLabel.HorizontalOptions = LayoutOptions.FillAndExpand;

@@ -104,7 +104,7 @@ namespace rallavio
 
                         try
                         {
-                            await App.NavigateToPush(notification.Content, null, forcePush: true, replaceCurrentView: removeThis);
+                            await App.NavigateToPush(notification.Content, null, replaceCurrent: removeThis, forceFetch: true);
                         }
                         catch (System.Net.WebException portalException)
                         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using rallavio.data.viewModels.M2M;
 
 namespace rallavio
 {

@@ -31,7 +31,6 @@ using Newtonsoft.Json;
 using SkiaSharp;
 using SkiaSharp.Views.Maui.Controls;
 using Exception = System.Exception;
-using Font = Microsoft.Maui.Font;
 using IOPath = System.IO.Path;
 using Element = Microsoft.Maui.Controls.Element;
 using rallavio.Extensions;
@@ -607,8 +606,8 @@ public class EventHome : ZALRARELContentPage
         var newsButton = ViewUtil.IconButton(
             zalrarelEvent.GetLocalizedString("label.Notifications"),
             "eventnews.png", zalrarelEvent.SecondaryColor, borderColor,
-            indicatorBindingPath: "UnreadNotificationCount",
-            showIndicatorBindingPath: "HasNews");
+            bindingField: "UnreadNotificationCount",
+            activeBindingField: "HasNews");
 
         var newsButtonTap = new TapGestureRecognizer
         {
@@ -931,7 +930,7 @@ public class EventHome : ZALRARELContentPage
                         newSubEvents.Add(se);
                     }
                 }
-                subEvents = newSubEvents.SortAscendingByDate();
+                subEvents = newSubEvents.OrderBy(x => x.start_utc).ToList();
             }
             // True when any sub-events exist before ended ones are filtered out. If all of them
             // have ended, only the agenda link is shown.
@@ -1098,7 +1097,7 @@ public class EventHome : ZALRARELContentPage
             {
                 Command = new DebounceCommand(async () =>
                 {
-                    await App.PushAsync(new EnrichmentScreen(zalrarelEvent, (int)enrichButtonLayout.BindingContext, isInitialState: true), true);
+                    await App.PushAsync(new EnrichmentScreen(zalrarelEvent, (int)enrichButtonLayout.BindingContext, redirectToFirstUnanswered: true), true);
                 })
             };
             enrichButtonLayout.GestureRecognizers.Add(enrichButtonLayoutTap);
@@ -2176,7 +2175,7 @@ public class EventHome : ZALRARELContentPage
         {
             // Asks for the top-N participants, bypassing the fast cache, and includes hidden
             // participants only when the event allows it.
-            var eventParticipants = await AppSessionUtil.getEvnezaService().GetEventParticipantsAsync(zalrarelEvent.id, filter: AppUtil.ParticipantsFilter.top_N, fastCache: false, canViewHiddenParticipants: zalrarelEvent.CanViewHiddenParticipants);
+            var eventParticipants = await AppSessionUtil.getEvnezaService().GetEventParticipantsAsync(zalrarelEvent.id, AppUtil.ParticipantsFilter.top_N, null, true, include_hidden: zalrarelEvent.CanViewHiddenParticipants);
 
             participantsPreview.IsVisible = true;
             var loadList = eventParticipants?.Result == null ? new List<EventParticipant>() : new List<EventParticipant>(eventParticipants.Result);

@@ -36,7 +36,7 @@ public class EventInfo : ZALRARELContentPage
         navigationLayout = new NavigationUtil().Navigate(true, zalrarelEvent.PrimaryColor, zalrarelEvent.GetLocalizedString(zalrarelEvent.IsEvent ? "label.event.info" : "label.community.info"));
 
         // The spinner is the scroll view's only content until getPageContent replaces it.
-        indicator.ShowIndicator();
+        ViewUtil.ShowIndicator(indicator);
 
         scrollView = new ScrollView()
         {
@@ -258,7 +258,7 @@ public class EventInfo : ZALRARELContentPage
         });
         ratingsButton.GestureRecognizers.Add(gestureRatings);
 
-        SponsorSliderLayout sponsorSliderLayout = ViewUtil.GetSponsorSliderLayout(zalrarelEvent.sponsors!, zalrarelEvent, viewTag: "event-info");
+        SponsorSliderLayout sponsorSliderLayout = ViewUtil.GetSponsorSliderLayout(zalrarelEvent.sponsors!, zalrarelEvent, context: "event-info");
         sponsorSliderLayout.VerticalOptions = LayoutOptions.End;
 
         sponsorSliderLayout.BackgroundColor = Configuration.CONTENT_BACKGROUND_COLOR;

@@ -8,7 +8,6 @@ using rallavio.Views.Components;
 using CommunityToolkit.Maui.Views;
 using rallavio.Views;
 using System.Net;
-using rallavio.Views.WebWrapper;
 using System.Runtime.ExceptionServices;
 using static rallavio.Views.Components.MapControl;
 using Microsoft.Maui.Graphics;

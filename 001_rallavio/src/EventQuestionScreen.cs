@@ -655,14 +655,14 @@ public class EventQuestionScreen : ZALRARELContentPage
                 RefreshList();
             });
 
-            searchTxt.HideSoftInputAsync();
+            searchTxt.HideSoftInputAsync(CancellationToken.None);
         };
 
         searchTxt.SearchCompleted += (object sender, EventArgs e) =>
         {
             RefreshList();
 
-            searchTxt.HideSoftInputAsync();
+            searchTxt.HideSoftInputAsync(CancellationToken.None);
         };
 
         // The clear icon size differs per platform: 20, 20 and 38.
@@ -724,10 +724,10 @@ public class EventQuestionScreen : ZALRARELContentPage
           scrollBar.HeightRequest = EventTab.MainNavigationBarSize;
           searchTxt.Text = String.Empty;
           searchTxt.Unfocus();
-          searchTxt.HideSoftInputAsync();
+          searchTxt.HideSoftInputAsync(CancellationToken.None);
         }, () => {
           searchTxt.Unfocus();
-          searchTxt.HideSoftInputAsync();
+          searchTxt.HideSoftInputAsync(CancellationToken.None);
           tabSearchIcon.IsVisible = true;
           searchTxtLayout.IsVisible = false;
           scrollBar.HeightRequest = EventTab.MainNavigationBarSize;

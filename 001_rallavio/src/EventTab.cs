@@ -11,11 +11,12 @@ namespace rallavio
         public static readonly int MainNavigationBarImageSize = PlatformHelper.OnPlatform(25, 25, 35);
         public static readonly int ActiveArrowWidth = PlatformHelper.OnPlatform(10, 10, 14);
         public static readonly int ActiveIndicatorHeight = PlatformHelper.OnPlatform(4, 4, 5);
+        public static readonly bool Is_Smaller_Navbars = false;
 
-        public static EventTabButton GetTabLayout(string image, bool isEvneZaTab, bool isActive, string bindingField = null, Color navBarColor = null)
+        public static EventTabButton GetTabLayout(string image, bool isVisible, bool activeIcon, string badgePropertyName = null, Color barColor = null)
         {
             Image evneZaImage;
-            if (isEvneZaTab)
+            if (isVisible)
             {
                 evneZaImage = new Image
                 {
@@ -34,10 +35,10 @@ namespace rallavio
 
             evneZaImage.Source = ImageSource.FromFile(image);
 
-            return GetTabLayout(evneZaImage, isEvneZaTab, isActive, bindingField, navBarColor);
+            return GetTabLayout(evneZaImage, isVisible, activeIcon, badgePropertyName, barColor);
         }
 
-        public static EventTabButton GetTabLayout(View navEvneZaScreenImage, bool isEvneZaTab, bool isActive, string bindingField = null, Color navBarColor = null)
+        public static EventTabButton GetTabLayout(View navEvneZaScreenImage, bool isVisible = false, bool activeIcon = false, string badgePropertyName = null, Color barColor = null)
         {
             var absoluteLayout = new AbsoluteLayout
             {
@@ -63,7 +64,7 @@ namespace rallavio
                 HorizontalOptions = LayoutOptions.End
             };
 
-            if (isActive)
+            if (activeIcon)
             {
                 eventTabButton.BackgroundColor = Color.FromRgba(0, 0, 0, 0.2);
             }
@@ -72,7 +73,7 @@ namespace rallavio
                 indicatorLayout.IsVisible = false;
             }
 
-            var bubbleLabel = new RoundLabel("", AppUtil.GetBubbleColor(navBarColor))
+            var bubbleLabel = new RoundLabel("", AppUtil.GetBubbleColor(barColor))
             {
                 VerticalOptions = LayoutOptions.CenterAndExpand,
                 HorizontalOptions = LayoutOptions.CenterAndExpand
@@ -91,9 +92,9 @@ namespace rallavio
             var screenImagePaddingTopAndLeft = Math.Floor((MainNavigationBarSize - MainNavigationBarImageSize) / 2.0);
             var xOffSet = RoundLabel.Dimensions * 0.8;
 
-            if (!string.IsNullOrEmpty(bindingField))
+            if (!string.IsNullOrEmpty(badgePropertyName))
             {
-                bubbleLabel.SetBinding(Label.TextProperty, bindingField);
+                bubbleLabel.SetBinding(Label.TextProperty, badgePropertyName);
             }
 
             var eventTabClickableBox = new BoxView
@@ -105,7 +106,7 @@ namespace rallavio
 
             eventTabButton.Add(eventTabClickableBox);
 
-            if (isEvneZaTab)
+            if (isVisible)
             {
                 absoluteLayout.Add(bubbleLabel, new Point(xOffSet, 0));
                 eventTabButton.Add(absoluteLayout, new Point(0, 0));

@@ -18,7 +18,6 @@ using Newtonsoft.Json;
 using Plugin.StoreReview;
 using System.Linq;
 using rallavio.IClasses;
-using rallavio.Pages;
 using rallavio.Models;
 using Microsoft.Maui.Controls;
 using System.Security.Cryptography;
@@ -1087,7 +1086,7 @@ namespace rallavio
         }
 
         public async Task<EventParticipantResult> GetEventParticipantsAsyncMultipleSelection(int EventId, AppUtil.ParticipantsFilter filterType,
-             Dictionary<string, List<CategoryOption>> selectedFilters, string searchText, bool ignoreDB, bool includePartialMatches = false, bool include_hidden = false)
+             Dictionary<string, List<CategoryOption>> selectedFilters, string searchText = null, bool ignoreDB = false, bool includePartialMatches = false, bool include_hidden = false)
         {
             List<EventParticipantResultModel> DbEventParticipants =
                 await EventParticipantResultService.Instance.GetEventParticipants(EventId).ConfigureAwait(false);
@@ -2164,7 +2163,7 @@ namespace rallavio
             return true;
         }
 
-        public async Task<AskedQuestionAnswers> GetAnswerAsync(int questionId, bool ignoreDB)
+        public async Task<AskedQuestionAnswers> GetAnswerAsync(int questionId, bool ignoreDB = false)
         {
             AskedQuestionAnswers response = null;
 

@@ -5,7 +5,6 @@ using CommunityToolkit.Maui.Views;
 using FFImageLoading;
 using FFImageLoading.Maui;
 using ZXing.Net.Maui;
-using rallavio.Items;
 using rallavio.Views;
 
 namespace rallavio

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.Text.RegularExpressions;
 using rallavio.Util;
+using rallavio.Views;
 using Sentry;
 using rallavio.Views.Components;
 using Microsoft.Maui;

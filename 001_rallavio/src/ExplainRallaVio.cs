@@ -119,13 +119,8 @@ namespace rallavio
             debugButtonOnSplash.GestureRecognizers.Add(debugClick);
 
             navigationLayout = new NavigationUtil().Navigate(
-                imageL: true,
-                textC: null,
-                imageR: null,
-                stackImageR: debugButtonOnSplash,
-                imageBkgR: null,
-                imageBkgL: null,
-                cityC: null);
+                isBackShow: true,
+                rightButton: debugButtonOnSplash);
             localization = locale;
 
             eventBubbleLayout = new StackLayout();
@@ -286,13 +281,14 @@ namespace rallavio
 
             // The indicator is linked to the carousel here, but it still has to be added to the
             // page itself. That is why it appears in Children below.
-            imageSlider.IndicatorView = new IndicatorView
+            var indicatorView = new IndicatorView
             {
                 HorizontalOptions = LayoutOptions.Center,
                 IndicatorColor = Colors.LightGray,
                 SelectedIndicatorColor = Colors.DarkGray,
                 Margin = new Thickness(10)
             };
+            imageSlider.IndicatorView = indicatorView;
 
             eventsRenderingLayout.WidthRequest = sliderWidth;
             eventsRenderingLayout.HorizontalOptions = LayoutOptions.Center;
@@ -340,7 +336,7 @@ namespace rallavio
                 Children = {
                     navigationLayout,
                     imageSlider,
-                    imageSlider.IndicatorView,
+                    indicatorView,
                     bottomButtonsGrid,
                     aboutZalrarelButton,
                     new BoxView { HeightRequest = 1 }

@@ -85,10 +85,10 @@ public class FilterCategoryOptionItemLayout : Grid
 
         // The bar is added first so the checkbox and name draw on top of it, which makes it act as
         // the row's background fill.
-        Add(progressBar, 0, 0);
-        Add(checkBoxImage, 0, 0);
-        Add(labelOptionName, 1, 0);
-        Add(countOfOptionLabel, 2, 0);
+        this.Add(progressBar, 0, 0);
+        this.Add(checkBoxImage, 0, 0);
+        this.Add(labelOptionName, 1, 0);
+        this.Add(countOfOptionLabel, 2, 0);
 
         // Spanning two columns makes the bar cover the checkbox column and the name column, but
         // not the count.
@@ -109,7 +109,7 @@ public class FilterCategoryOptionItemLayout : Grid
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center
             };
-            Add(iconTextLabel, 3, 0);
+            this.Add(iconTextLabel, 3, 0);
         }
         isSelected = false;
     }

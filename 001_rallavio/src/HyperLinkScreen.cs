@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui;
-using rallavio.Interface;
 using rallavio.Util;
 using Microsoft.Maui.Storage;
 using rallavio.Views.Components; // Importeer de ShareButton component
@@ -160,7 +159,7 @@ public class HyperLinkScreen : ZALRARELContentPage
 
         // Use the NavigationUtil to create the navigation bar
         navigationLayout =
-            new NavigationUtil().Navigate(true, primaryColor, rightIcon: rightIcon, isIcon: "fas-chevron-left");
+            new NavigationUtil().Navigate(true, primaryColor, rightButton: rightIcon);
 
         // attach the load finished event
         browser.LoadFinished += w_LoadFinished;

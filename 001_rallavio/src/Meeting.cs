@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Sentry;
-using Android.Media;
-using Android.App;
 using rallavio.Util;
 using System.Text.Json.Serialization;
 using System.Runtime.CompilerServices;
@@ -112,6 +110,11 @@ namespace rallavio
         /// Cancelled gives -1. Otherwise any invitee in state 1 gives 1 at once; failing that, any
         /// invitee in state 0 gives 0; with no invitees or only other states the result stays -1.
         /// </summary>
+        public static class MeetingState
+        {
+            public const int New = 0;
+        }
+
         public int state
         {
             get

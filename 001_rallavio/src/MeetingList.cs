@@ -9,6 +9,7 @@ using rallavio.Views;
 using System;
 using System.Threading.Tasks;
 using static rallavio.ViewModels.MeetingsViewModel;
+using ViewState = rallavio.ViewModels.MeetingsViewModel.ViewState;
 
 namespace rallavio
 {

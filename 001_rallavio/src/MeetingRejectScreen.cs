@@ -137,7 +137,7 @@ namespace rallavio
                 Content = innerContent
             };
             // The reason list is visible only until a code is picked (code 0).
-            buttonContent.SetBinding(Layout.IsVisibleProperty, "Reject_code", converter:
+            buttonContent.SetBinding(VisualElement.IsVisibleProperty, "Reject_code", converter:
                                     new TypeValueConverter<int, bool>(code => code == 0));
 
             var freeTextHeader = new Label
@@ -167,7 +167,7 @@ namespace rallavio
 
             // Code 4 never shows the editor here, so the suggestion text set below only applies if
             // this rule changes.
-            entryView.SetBinding(Layout.IsVisibleProperty, "Reject_code", converter:
+            entryView.SetBinding(VisualElement.IsVisibleProperty, "Reject_code", converter:
                                     new TypeValueConverter<int, bool>(code => code > 0 && code != 4));
 
             // Focus and prefill happen when the editor becomes visible, since it is already built

@@ -6,7 +6,6 @@ using rallavio.Views;
 using rallavio.Helpers;
 using System.Diagnostics;
 using System.Linq;
-using Event = rallavio.Views.Event;
 
 namespace rallavio
 {
@@ -18,7 +17,7 @@ namespace rallavio
 		/// </summary>
 		public static readonly int Padding = EventTab.Is_Smaller_Navbars ? 5 : 0;
 
-		public StackLayout Navigate(bool isBackShow, Color barColor = null, string title = null, View rightButton = null, string infoButtonLink = null, Func<bool> onBackButtonPressed = null, Label titleLabel = null)
+		public StackLayout Navigate(bool isBackShow = true, Color barColor = null, string title = null, View rightButton = null, string infoButtonLink = null, Func<bool> onBackButtonPressed = null, Label titleLabel = null)
 		{
 			barColor = barColor ?? Configuration.PRIMARY_APP_COLOR;
 			// Colours with luminosity under 0.1 are raised by 0.1, capped at 1, so the back

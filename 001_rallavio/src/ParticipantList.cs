@@ -156,7 +156,7 @@ namespace rallavio
 
                 // Shared by both filter multibindings. It is true only in the NORMAL or ACTIVE
                 // state.
-                var triggerFilter = new TypeValueConverter<ParticipantsViewModel.ViewState, bool>(obj => obj == ParticipantsViewModel.ViewState.NORMAL || obj == ParticipantsViewModel.ViewState.ACTIVE);
+                var triggerFilter = new TypeValueConverter<ParticipantsViewModel.ViewState, bool>(obj => obj == ParticipantsViewModel.ViewState.ALL || obj == ParticipantsViewModel.ViewState.ACTIVE);
 
                 // Both MultiBindings use AllTrueValueConverter, so each needs HasFilter and a
                 // NORMAL/ACTIVE state to be true at the same time.
@@ -416,7 +416,7 @@ namespace rallavio
 
                 // Every other exception is logged with the class name as its location and marked
                 // as a crash, and the code carries on.
-                App.ErrorTracker.LogException(ex, crashed: true, customData);
+                App.ErrorTracker.LogException(ex, true, customData);
             }
 
             // This is raised even when the service call threw, so listeners cannot assume the

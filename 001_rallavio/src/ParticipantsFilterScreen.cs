@@ -14,7 +14,6 @@ using rallavio.ViewModels;
 using rallavio.Views;
 using System.Text.RegularExpressions;
 using OxyPlot;
-using rallavio.Models.Responses;
 
 namespace rallavio
 {

@@ -13,6 +13,7 @@ using rallavio.Extensions;
 using rallavio.Util;
 using rallavio.Converters;
 using static rallavio.ViewModels.ParticipantsViewModel;
+using ViewState = rallavio.ViewModels.ParticipantsViewModel.ViewState;
 using System.ComponentModel;
 
 namespace rallavio;

@@ -1,7 +1,6 @@
 using FFImageLoading.Maui;
 using Microsoft.Maui.Layouts;
 using rallavio.Converters;
-using rallavio.Exceptions;
 using rallavio.IClasses;
 using rallavio.Util;
 using System.Net;

@@ -23,7 +23,6 @@ using System.ComponentModel;
 using Microsoft.Maui.Storage;
 using rallavio.Converters;
 using FFImageLoading.Maui;
-using rallavio.Views.NewScheduleList.Layouts;
 using Microsoft.Maui.Platform;
 
 namespace rallavio

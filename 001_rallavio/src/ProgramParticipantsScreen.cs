@@ -7,10 +7,8 @@ using System.Collections.Generic;
 using rallavio.Extensions;
 using rallavio.Converters;
 using rallavio.Views.Components;
-using rallavio.Event;
 using rallavio.Views;
 using Sentry.Internal.Extensions;
-using rallavio.Session;
 
 
 namespace rallavio
@@ -136,7 +134,7 @@ namespace rallavio
                 filterValue = null;
             }
 
-            return await networkController.GetEventParticipantsAsync(this.zalrarelEvent.id, listFilterType, filterValue, excludeAgendaMember: false, showAgendaMemberOnly: null, zalrarelEvent.CanViewHiddenParticipants);
+            return await networkController.GetEventParticipantsAsync(this.zalrarelEvent.id, listFilterType, filterValue, false, null, zalrarelEvent.CanViewHiddenParticipants);
         }
 
 		/// <summary>
@@ -308,7 +306,7 @@ namespace rallavio
 						// The selection is cleared first so the same attendee can be tapped again
 						// after returning.
 						ParticipantListView.SelectedItem = null;
-                        await App.PushAsync (new ProfileScreen(eventParticipant, zalrarelEvent, viewMode:false), true);
+                        await App.PushAsync (new ProfileScreen(eventParticipant, zalrarelEvent, partialData:false), true);
 					}
 				}
 			};

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using SQLite;
-using rallavio.Records;
 using Newtonsoft.Json;
 using rallavio.Models;
 using rallavio.Util;

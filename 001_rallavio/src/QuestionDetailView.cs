@@ -54,7 +54,7 @@ public class QuestionDetailView : ContentView
             {
                 EventParticipant askerParticipant = new EventParticipant(askedQuestion.asker);
                 //Go to profile screen of the user
-                await App.Navigation.PushAsync(new ProfileScreen(askerParticipant, zalrarelEvent, isFavoritePage: true));
+                await App.Navigation.PushAsync(new ProfileScreen(askerParticipant, zalrarelEvent, partialData: true));
             }
 
         });
@@ -279,7 +279,7 @@ public class QuestionDetailView : ContentView
                     // media_url is preferred and full_url is the fallback. Download is allowed for
                     // Unknown types only when the event enables photo download, and for video only
                     // when it enables video download.
-                    await App.PushAsync(new FullImageView(attachment.media_url ?? attachment.full_url, zalrarelEvent.PrimaryColor, mimeType, false, attachment.status, isDownloadEnable:(mimeType==MimeType.Unknown && zalrarelEvent.questions_enable_photo_download) ||
+                    await App.PushAsync(new FullImageView(attachment.media_url ?? attachment.full_url, zalrarelEvent.PrimaryColor, mimeType, false, attachment.status, showDownload:(mimeType==MimeType.Unknown && zalrarelEvent.questions_enable_photo_download) ||
                         (mimeType == MimeType.Video && zalrarelEvent.questions_enable_video_download)));
                 };
                 containerView.GestureRecognizers.Add(tapGestureRecognizer);

@@ -56,7 +56,7 @@ namespace rallavio
                 if (answerData.anonymous == false && answerData.answerer != null)
                 {
                     EventParticipant participant = new EventParticipant(answerData.answerer);
-                    await App.Navigation.PushAsync(new ProfileScreen(participant, zalrarelEvent, isQuestionProfileScreen: true));
+                    await App.Navigation.PushAsync(new ProfileScreen(participant, zalrarelEvent, partialData: true));
                 }
             });
             _answererProfilePic.GestureRecognizers.Add(tapGestureRecognizer);

@@ -155,7 +155,7 @@ namespace rallavio
             zalrarelEvent = _event;
             ViewUtil.ShowIndicator(indicator);
 
-            navigationLayout = new NavigationUtil().Navigate(primaryColor: primaryColor);
+            navigationLayout = new NavigationUtil().Navigate(barColor: primaryColor);
 
             var headLayout = ViewUtil.getDoubleLabelHeader(
                 zalrarelEvent.GetLocalizedString(totals ? "label.total-ratings" : "label.ratings"),

@@ -12,7 +12,6 @@ using System.Linq;
 using System.Net;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
-using EventType = rallavio.Models.EventType;
 
 namespace rallavio
 {

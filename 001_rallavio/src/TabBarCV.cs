@@ -25,12 +25,12 @@ namespace rallavio
 			set { SetValue(SelectedItemProperty, value); }
 		}
 		public FlexLayout Buttons = new FlexLayout() { Direction = FlexDirection.Row, HorizontalOptions = LayoutOptions.Fill };
-		public TabBarCV(Color primColor, IValueConverter converter, double tabWidth = 100, double minimumTabWidth = 100)
+		public TabBarCV(Color tabCellColor, IValueConverter tabTextConverter, double width = 100, double eachTabWidth = 100, double height = -1)
 		{
 			Orientation = ScrollOrientation.Horizontal;
 			DataTemplate t = new DataTemplate(() =>
 			{
-				TabBarButton tabBarButton = new TabBarButton(primColor, converter, tabWidth, minimumTabWidth) { Margin = new Thickness(0, 0, 1, 0) };
+				TabBarButton tabBarButton = new TabBarButton(tabCellColor, tabTextConverter, width, eachTabWidth, height) { Margin = new Thickness(0, 0, 1, 0) };
 				tabBarButton.Command = new Command((e) =>
 				{
 					TabBarViewModel<T> vm = tabBarButton.BindingContext as TabBarViewModel<T>;

@@ -11,7 +11,7 @@ using System.Net.NetworkInformation;
 using rallavio.Util;
 using rallavio.Services;
 using rallavio.data.service;
-using Xamarin.Forms;
+using Microsoft.Maui.Controls;
 namespace EvneZa.Droid
 {
     [Service(Enabled = true)]

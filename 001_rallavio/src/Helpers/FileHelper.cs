@@ -1,5 +1,4 @@
 using rallavio.camera.services;
-using rallavio.Platforms;
 using rallavio.Services;
 using rallavio.Views;
 using System;
@@ -73,7 +72,7 @@ namespace rallavio.Helpers
                 bool isVideo = path?.IndexOf(".mp4") > -1 ||
                  path?.IndexOf(".avi") > -1;
 
-                FullImageView fullImage = new FullImageView(url, primary, isVideo ? MimeType.Video : MimeType.Image);
+                FullImageView fullImage = new FullImageView(url, primary, isVideo ? MimeType.Video : MimeType.Photo);
                 await App.Navigation.PushAsync(fullImage);
                 return;
             }

@@ -198,7 +198,7 @@ namespace rallavio.Models
                         return AppUtil.IsValidEmail(Value[0]);
                     }
 
-                    if (this.type == ControlType.number)
+                    if (this.type == ControlType.numeric)
                     {
                         return AppUtil.IsValidNumeric(Value[0]);
                     }

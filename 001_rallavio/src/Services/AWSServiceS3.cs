@@ -7,10 +7,10 @@ using System.Threading.Tasks;
 
 using rallavio.camera.services;
 using rallavio.Helpers;
-using rallavio.Platforms;
 using rallavio.Util;
 
 using Android.Content;
+using EvneZa.Droid;
 
 namespace rallavio.Services
 {

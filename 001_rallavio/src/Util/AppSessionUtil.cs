@@ -13,7 +13,7 @@ public class AppSessionUtil
     {
         if (service == null)
         {
-            service = new EvnezaService("https://api.service.example");
+            service = new EvnezaService(Environment.GetEnvironmentVariable("EVNEZA_API_ROOT") ?? "https://api.service.example");
         }
         return service;
     }

@@ -9,9 +9,9 @@ using rallavio.Helpers;
 using rallavio.Models;
 using rallavio.Views;
 namespace rallavio.Util;
-public class ViewUtil
+public static class ViewUtil
 {
-    public static Color parseColor(string str)
+    public static Color parseColor(this string str)
     {
         // Null is treated as empty, which falls through every branch to gray.
         if (str == null)
@@ -113,14 +113,20 @@ public class ViewUtil
     /// </summary>
     public static ButtonLayout getOneImageButtonLayout(string labelName, bool isTextBold,
         bool isLabelRightAlign, string rightImagePath,
-        Color backgroundColor, Color textColor, Color sapratiorLineColor, int padleft, bool isGradient)
+        Color backgroundColor, Color textColor, Color sapratiorLineColor, int padleft = 0, bool isGradient = false,
+        bool rounded = false, int paddingBottom = -1, bool shorter = false)
     {
         //
         // NOTE: Redesign
         //
 
-        return getOneImageButtonLayoutRedesign(labelName, isTextBold, isLabelRightAlign,
+        var buttonLayout = getOneImageButtonLayoutRedesign(labelName, isTextBold, isLabelRightAlign,
           backgroundColor, textColor, sapratiorLineColor, padleft, rightImagePath == "next.png");
+        var padding = buttonLayout.Padding;
+        buttonLayout.Padding = new Thickness(padding.Left, shorter ? padding.Top / 2 : padding.Top, padding.Right, paddingBottom >= 0 ? paddingBottom : padding.Bottom);
+        if (rounded)
+            buttonLayout.SizeChanged += (s, e) => buttonLayout.Clip = new RoundRectangleGeometry(new CornerRadius(5), new Rect(0, 0, buttonLayout.Width, buttonLayout.Height));
+        return buttonLayout;
     }
 
 
@@ -223,10 +229,25 @@ public class ViewUtil
 
     public static ButtonLayout getOneImageButtonLayoutRedesign(string labelName, bool isTextBold,
         bool isLabelRightAlign, Color backgroundColor, Color textColor,
-        Color sapratiorLineColor, int padleft, bool showArrow = true)
+        Color sapratiorLineColor, int padleft = 0, bool showArrow = true)
     {
         return getOneImageButtonLayoutCustomRedesign(labelName, isTextBold,
             isLabelRightAlign, backgroundColor, textColor, sapratiorLineColor, padleft, showArrow);
+    }
+
+    /// <summary>
+    /// Variant without arrow (called with named arguments): filled red when red, as wide as the
+    /// parent when expand, and framed in buttonBorder when showButtonOutline. imagePadding goes
+    /// where padleft goes; it is a double only to tell the two signatures apart.
+    /// </summary>
+    public static ButtonLayout getOneImageButtonLayoutRedesign(string labelName, bool expand, bool red, Color backgroundColor,
+        Color color, Color buttonBorder, double imagePadding, bool showButtonOutline)
+    {
+        var buttonLayout = getOneImageButtonLayoutCustomRedesign(labelName, true, false, red ? Colors.Red : backgroundColor, color, buttonBorder, (int)imagePadding, false);
+        buttonLayout.HorizontalOptions = expand ? LayoutOptions.FillAndExpand : LayoutOptions.Center;
+        if (showButtonOutline)
+            buttonLayout.AddWithSpan(new Border { Stroke = buttonBorder, InputTransparent = true }, 0, 0, 1, 2);
+        return buttonLayout;
     }
 
     public static ButtonLayout getOneImageButtonLayoutCustomRedesign(string labelName, bool isTextBold,
@@ -298,7 +319,7 @@ public class ViewUtil
 
     public static StackLayout getOneImageButtonLayoutNormal(string labelName, bool isTextBold,
       bool isLabelRightAlign, Color backgroundColor, Color textColor,
-      Color separatorLineColor, int padleft, bool showArrow = true)
+      Color separatorLineColor, int padleft = 0, bool showArrow = true)
     {
         StackLayout func()
         {
@@ -677,7 +698,7 @@ public class ViewUtil
         return TextButton;
     }
     public static View getTwoImageButtonLayout(string leftImagePath, bool isTextBold, string labelText,
-      Color textColor, string rightImagePath, int labelPadding, Color borderColor)
+      Color textColor, string rightImagePath, int labelPadding = 0, Color borderColor = null)
     {
         Label mainLabel = new Label
         {
@@ -1542,6 +1563,21 @@ public class ViewUtil
     /// <summary>
     /// Marshals to the main thread, so this may be called from any thread.
     /// </summary>
+    /// <summary>
+    /// Runs a tap's action; a failure is logged and the tap ends quietly.
+    /// </summary>
+    public static async Task ExecuteAndIgnoreExceptions(Func<Task> action)
+    {
+        try
+        {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            App.ErrorTracker.LogException(ex, "ViewUtil::ExecuteAndIgnoreExceptions");
+        }
+    }
+
     public static void ShowIndicator(ActivityIndicator indicator)
     {
         Microsoft.Maui.Controls.Device.BeginInvokeOnMainThread(() =>
@@ -1662,7 +1698,7 @@ public class ViewUtil
 
 
 
-    public static List<View> FormatHTMLString(string html, Event zalrarelEvent)
+    public static List<View> FormatHTMLString(this string html, Event zalrarelEvent)
     {
         // Null or blank HTML yields an empty list rather than an HTML view.
         if (string.IsNullOrWhiteSpace(html))

@@ -130,7 +130,7 @@ namespace rallavio.ViewModels
         {
             // The tab order shown follows this list, not the enum order.
             Value = ViewState.REQUESTS,
-            Command = new Command(delegate
+            Command = new Command(() =>
             {
                 this.ChangeState(ViewState.REQUESTS);
             })
@@ -138,7 +138,7 @@ namespace rallavio.ViewModels
         new TabBarViewModel<ViewState>
         {
             Value = ViewState.CONFIRMED,
-            Command = new Command(delegate
+            Command = new Command(() =>
             {
                 this.ChangeState(ViewState.CONFIRMED);
             })
@@ -146,7 +146,7 @@ namespace rallavio.ViewModels
         new TabBarViewModel<ViewState>
         {
             Value = ViewState.SENT,
-            Command = new Command(delegate
+            Command = new Command(() =>
             {
                 this.ChangeState(ViewState.SENT);
             })
@@ -154,7 +154,7 @@ namespace rallavio.ViewModels
         new TabBarViewModel<ViewState>
         {
             Value = ViewState.ALL,
-            Command = new Command(delegate
+            Command = new Command(() =>
             {
                 this.ChangeState(ViewState.ALL);
             })

@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Maui.Controls;
 using rallavio.Util;
+using rallavio.Views.Components;
 
 namespace rallavio.ViewModels
 {

@@ -5,19 +5,13 @@ using System.Threading.Tasks;
 using System.Collections.ObjectModel;
 using Newtonsoft.Json;
 using rallavio.Util;
-using rallavio.Controls.Modal;
-using rallavio.Views.EventDetailSession;
-using rallavio.data.feed;
 using System.Resources;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Controls.Shapes;
 using rallavio.Views;
 using System.Linq;
 using Microsoft.Maui.Storage;
-using rallavio.Controls;
 using FFImageLoading.Maui;
-using rallavio.Controls.Bottomsheet;
-using rallavio.models;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using System.Threading;
@@ -268,7 +262,7 @@ namespace rallavio.ViewModels
             {
                 if (!haveTabs.Contains(value))
                 {
-                    TabBarViewModel<DateTime> tbModel = new TabBarViewModel<DateTime>()
+                    TabBarViewModel<DateTime> tbModel = null; tbModel = new TabBarViewModel<DateTime>()
                     {
                         Value = value,
                         Command = new Command(async () => {

@@ -19,7 +19,6 @@ using System.Runtime.ExceptionServices;
 using System.Text.RegularExpressions;
 using HtmlAgilityPack;
 using SkiaSharp;
-using rallavio.Platforms;
 
 namespace rallavio.Views
 {

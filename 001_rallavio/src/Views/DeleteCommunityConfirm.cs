@@ -3,7 +3,6 @@ using System.Runtime.ExceptionServices;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using rallavio.Cells;
 using rallavio.data.service;
 using rallavio.Util;
 using SkiaSharp.Views.Maui.Controls;

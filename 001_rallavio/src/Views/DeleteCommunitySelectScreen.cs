@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using rallavio.Cells;
 using rallavio.data.service;
 using rallavio.Util;
 using SkiaSharp;

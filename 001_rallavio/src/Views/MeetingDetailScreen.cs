@@ -35,7 +35,7 @@ public class MeetingDetailScreen : ZALRARELContentPage
 
         // The header title reads "meeting" only when the meeting is CONFIRMED. Every other state,
         // including pending, rejected and cancelled, shows the request title.
-        var navigation = new NavigationUtil().Navigate(show: true, color: zalrarelEvent.PrimaryColor, title: zalrarelEvent.GetLocalizedString(_meeting.state == ParticipantMeetingState.CONFIRMED ? "label.meeting" : "label.meeting-request"));
+        var navigation = new NavigationUtil().Navigate(true, zalrarelEvent.PrimaryColor, title: zalrarelEvent.GetLocalizedString(_meeting.state == ParticipantMeetingState.CONFIRMED ? "label.meeting" : "label.meeting-request"));
 
         var scroll = new ScrollView
         {

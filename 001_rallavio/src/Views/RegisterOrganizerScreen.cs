@@ -373,7 +373,7 @@ public class RegisterOrganizerScreen : ZALRARELContentPage
         await App.PushAsync(new ThankYouPage(new Event
         {
             id = 0,
-            settings = new EventSetting { primary_color = Configuration.PRIMARY_APP_COLOR.GetHexString() }
+            settings = new EventSetting { primary_color = Configuration.PRIMARY_APP_COLOR.ToHex() }
         }, MessageUtil.getValue("flyer.createOrgThankYou")), true);
     }
 }

@@ -423,8 +423,8 @@ namespace rallavio.Views
             var participantResult = await service.GetEventParticipantsAsync(zalrarelEvent.id,
                 AppUtil.ParticipantsFilter.query,
                 string.Empty,
-                includeContent: false,
-                withEnrichment: zalrarelEvent.CanViewHiddenParticipants
+                false,
+                include_hidden: zalrarelEvent.CanViewHiddenParticipants
             );
             // The response's filter flags decide whether the suggested and filter steps appear.
             hasFavorites = participantResult.has_recommended_filter;

@@ -78,7 +78,7 @@ public class UpgradeOrganizerScreen : ZALRARELContentPage {
                 HeightRequest = spacer
             };
 
-            organizer_avatar.Transformations.Add(new FFImageLoading.Transformations.CircleTransformation(15, Configuration.PRIMARY_APP_COLOR.GetHexString()));
+            organizer_avatar.Transformations.Add(new FFImageLoading.Transformations.CircleTransformation(15, Configuration.PRIMARY_APP_COLOR.ToHex()));
 
             var organizer_event = new Label {
                 Text = IconsFontIcon.User.AsString(),
@@ -145,7 +145,7 @@ public class UpgradeOrganizerScreen : ZALRARELContentPage {
                     // A status of -1 selects the "already organizer" message; any other non-zero
                     // status selects the thank-you message. The Event with id 0 is built only to
                     // carry the primary colour to the thank-you page.
-                    await App.PushAsync(new ThankYouPage(new Event { id = 0, settings = new EventSetting { primary_color = Configuration.PRIMARY_APP_COLOR.GetHexString() } }, status == -1 ? MessageUtil.getValue("flyer.areadyOrganizer") : MessageUtil.getValue("flyer.upgradeThankYou"), MessageUtil.getValue("flyer.upgradeThankYouTitle")));
+                    await App.PushAsync(new ThankYouPage(new Event { id = 0, settings = new EventSetting { primary_color = Configuration.PRIMARY_APP_COLOR.ToHex() } }, status == -1 ? MessageUtil.getValue("flyer.areadyOrganizer") : MessageUtil.getValue("flyer.upgradeThankYou"), MessageUtil.getValue("flyer.upgradeThankYouTitle")));
                 })
             });
         }
@@ -160,7 +160,7 @@ public class UpgradeOrganizerScreen : ZALRARELContentPage {
             HeightRequest = spacer
         };
 
-        personal_avatar.Transformations.Add(new FFImageLoading.Transformations.CircleTransformation(15, Configuration.PRIMARY_APP_COLOR.GetHexString()));
+        personal_avatar.Transformations.Add(new FFImageLoading.Transformations.CircleTransformation(15, Configuration.PRIMARY_APP_COLOR.ToHex()));
 
         var personal_event = new Label {
             Text = IconsFontIcon.Plus.AsString(),

@@ -8,13 +8,13 @@ using Java.IO;
 using rallavio.IClasses;
 using Environment = Android.OS.Environment;
 
-namespace EvneZa.Droid.Util
+namespace rallavio
 {
-    public class MediaServiceAndroid : IMediaService
+    public class MediaService : IMediaService
     {
-        private static Context Context => Xamarin.Forms.Forms.Context;
+        private static Context Context => Platform.CurrentActivity;
 
-        public MediaServiceAndroid()
+        public MediaService()
         {
         }
 

@@ -33,7 +33,7 @@ namespace rallavio.data.service
         /// <param name="partnerId"></param>
         /// <param name="userid"></param>
         /// <returns></returns>
-        public async Task<List<Chat>> GetChat(int? EventId, int? partnerId,int? userid)
+        public async Task<List<Chat>> GetChat(int? EventId, int? partnerId,int? userid = null)
         {
             // Branch order matters. EventId is only used together with partnerId. A partnerId
             // alone ignores the event, and an EventId without partnerId falls through to userid,

@@ -97,7 +97,7 @@ namespace rallavio.data.service
         /// Parameter 0 is the new state and the ids follow in list order, one placeholder each. [4,
         /// 8, 15] gives "IN (?, ?, ?)".
         /// </summary>
-        public async Task UpdateSelectState(List<int> programIds, bool newSelectState)
+        public async Task UpdateSelectState(List<int> programIds, bool newSelectState = false)
         {
             var newStateAsInt = (newSelectState) ? 1 : 0;
             var query = "UPDATE EventScheduleModel SET is_selected = ? WHERE id IN (";

@@ -1,5 +1,4 @@
 using rallavio.data.model;
-using rallavio.helper.util;
 using SQLite;
 using System.Linq.Expressions;
 using rallavio.Services;

@@ -1,4 +1,3 @@
-using rallavio.data.model.dto;
 using SQLite;
 
 namespace rallavio.data.service;

@@ -37,7 +37,7 @@ namespace rallavio.Views.Components
                     }),
                     Constraint.Constant(44));
 
-            var layout = new AbsoluteLayout
+            var layout = new Microsoft.Maui.Controls.AbsoluteLayout
             {
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center

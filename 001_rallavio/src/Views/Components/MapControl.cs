@@ -575,7 +575,7 @@ namespace rallavio.Views.Components
             // Clearing WidthRequest lets the label measure on a single line before deciding
             // whether to wrap it.
             mapPointImage.Ballon.WidthRequest = -1;
-            var labelPos = mapPointImage.Ballon.Measure(double.PositiveInfinity, double.PositiveInfinity).Request;
+            var labelPos = mapPointImage.Ballon.Measure(double.PositiveInfinity, double.PositiveInfinity);
 
             var avgWidthHeigth = (labelPos.Width + labelPos.Height) / 2;
 
@@ -590,14 +590,14 @@ namespace rallavio.Views.Components
                 }
 
                 mapPointImage.Ballon.WidthRequest = avgWidthHeigth;
-                labelPos = mapPointImage.Ballon.Measure(double.PositiveInfinity, double.PositiveInfinity).Request;
+                labelPos = mapPointImage.Ballon.Measure(double.PositiveInfinity, double.PositiveInfinity);
             }
 
 
             if (labelPos.Height > _container.Height * 0.7)
             {
                 mapPointImage.Ballon.HeightRequest = _container.Height * 0.7;
-                labelPos = mapPointImage.Ballon.Measure(double.PositiveInfinity, double.PositiveInfinity).Request;
+                labelPos = mapPointImage.Ballon.Measure(double.PositiveInfinity, double.PositiveInfinity);
             }
 
             var horizontalBallonSpace = Math.Max(mapPointImage.Width, labelPos.Width) / 2;
@@ -674,7 +674,7 @@ namespace rallavio.Views.Components
             // the last layout rather than the width just measured.
             image.Ballon.FontSize = 11 / _container.Scale;
             var width = image.Ballon.Measure(150, Double.PositiveInfinity);
-            image.Ballon.WidthRequest = width.Request.Width;
+            image.Ballon.WidthRequest = width.Width;
 
             var x = image.MapPoint.Point.X * _container.Width;
             var y = image.TranslationY;

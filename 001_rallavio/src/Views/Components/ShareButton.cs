@@ -31,8 +31,8 @@ public class ShareButton: AbsoluteLayout
 
         // Proportional bounds of (0, 0, 1, 1) stretch the icon over the whole 36×36 layout,
         // centring the 32-point glyph.
-        SetLayoutFlags(icon, AbsoluteLayoutFlags.All);
-        SetLayoutBounds(icon, new Rect(0, 0, 1, 1));
+        this.SetLayoutFlags(icon, AbsoluteLayoutFlags.All);
+        this.SetLayoutBounds(icon, new Rect(0, 0, 1, 1));
 
         this.Children.Add(icon);
 

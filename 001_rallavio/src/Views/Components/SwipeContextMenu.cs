@@ -193,7 +193,7 @@ public class SwipeContextMenu : Grid, IDisposable
         var baseRequest = base.OnMeasure(widthConstraint, heightConstraint);
 
         var measureMenuRequest = _upperContent.Measure(widthConstraint, heightConstraint);
-        var newHeight = Math.Max(measureMenuRequest.Request.Height, baseRequest.Request.Height);
+        var newHeight = Math.Max(measureMenuRequest.Height, baseRequest.Request.Height);
 
         return new SizeRequest(new Size(baseRequest.Request.Width, newHeight), new Size(baseRequest.Minimum.Width, newHeight));
     }

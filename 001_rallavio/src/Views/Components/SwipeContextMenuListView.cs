@@ -121,7 +121,7 @@ typeof(SwipeContextMenuListView), 50, BindingMode.TwoWay, propertyChanged: OnOpe
         }
     }
 
-    public void OpenContextMenu(Element itemOnLowerContent, bool isOpen)
+    public void OpenContextMenu(Element itemOnLowerContent, bool isOpen = false)
     {
         if (itemOnLowerContent == null)
             return;

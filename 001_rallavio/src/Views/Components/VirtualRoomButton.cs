@@ -39,7 +39,7 @@ public class VirtualRoomButton : Grid
         // true.
         background.SetBinding(BoxView.BackgroundColorProperty, "enableSessionContentButton",
             converter: new BoolToValueConverter<Color>(Colors.LightGray, zalrarelEvent.PrimaryColor));
-        Add(background, 0, 0);
+        this.Add(background, 0, 0);
 
         var stackLayout = new AbsoluteLayout
         {
@@ -72,7 +72,7 @@ public class VirtualRoomButton : Grid
 
         stackLayout.Add(label, new Microsoft.Maui.Graphics.Point(35, 5));
 
-        Add(stackLayout, 0, 0);
+        this.Add(stackLayout, 0, 0);
 
         var tapGR = new TapGestureRecognizer();
         // The tap only navigates when the bound Meeting has enableSessionContentButton set; any

@@ -31,7 +31,7 @@ namespace rallavio.Views.Components
                  BackgroundColor = Colors.White,
                  CornerRadius = 4
              };
-             Add(background, 0, 0);
+             this.Add(background, 0, 0);
 
             var layout = new AbsoluteLayout
              {
@@ -77,7 +77,7 @@ namespace rallavio.Views.Components
              // is null, so a count of zero still shows.
              bubble.SetBinding(Label.TextProperty, nameof(EventSchedule.InWaitingRoomCount));
              bubble.SetBinding(VisualElement.IsVisibleProperty, nameof(EventSchedule.InWaitingRoomCount), converter: new NotNullConverter());
-             Add(layout, 0, 0);
+             this.Add(layout, 0, 0);
 
              var tapGesture = new TapGestureRecognizer();
              tapGesture.Command = new DebounceCommand(async () =>

@@ -1,5 +1,4 @@
 using rallavio.data.model;
-using rallavio.data.repository;
 using rallavio.Models;
 using rallavio.Util;
 using rallavio.ViewModels;
@@ -139,7 +138,7 @@ public class QuestionView : ContentView
                 {
                     // Only a selection event stores a value, so a date picker the user never
                     // touches keeps any earlier value, or null.
-                    _formQuestion.Value = new List<string> { datePicker.Date.ToString("dd-MM-yyyy") };
+                    _formQuestion.Value = new List<string> { datePicker.Date?.ToString("dd-MM-yyyy") };
                 };
                 // Handle date selection logic
                 this._entry = new StackLayout { Children = {

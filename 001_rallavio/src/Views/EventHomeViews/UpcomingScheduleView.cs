@@ -1,6 +1,5 @@
 using FFImageLoading.Maui;
 using rallavio.Converters;
-using rallavio.controller;
 using rallavio.Models;
 using rallavio.Util;
 using Microsoft.Maui.Controls;
@@ -45,7 +44,7 @@ namespace rallavio.Views.EventHomeViews
 
             // Hides the whole row while the BindingContext is null, so an empty schedule shows
             // nothing rather than blank labels.
-            SetBinding(IsVisibleProperty, ".", converter: new TypeValueConverter<EventSchedule, bool>(X => X != null));
+            this.SetBinding(IsVisibleProperty, ".", converter: new TypeValueConverter<EventSchedule, bool>(X => X != null));
 
             var time = new Label
             {

@@ -1,7 +1,6 @@
 using CommunityToolkit.Maui.Core;
 using Microsoft.Maui.Controls.Shapes;
 using rallavio;
-using rallavio.Controller;
 using rallavio.Models;
 using rallavio.Services;
 using rallavio.Util;

@@ -5,7 +5,6 @@ using System.Windows.Input;
 
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using rallavio.Views.NewScheduleView;
 using System.Collections.Generic;
 
 namespace rallavio.Views.NewScheduleList

@@ -9,13 +9,8 @@ using System.Windows.Input;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Acr.UserDialogs;
-using rallavio.Interfaces;
 
-using rallavio.Menu;
 using rallavio.Util;
-using rallavio.LibraryApi;
-using rallavio.Views.NewScheduleView;
-using rallavio.Factory;
 
 namespace rallavio.Views.NewScheduleList
 {
@@ -90,6 +85,8 @@ namespace rallavio.Views.NewScheduleList
                 OnPropertyChanged(nameof(IsVisible));
             }
         }
+
+        public bool IsVisible => InFilter;
 
         public string StartTime { get; set; }
 

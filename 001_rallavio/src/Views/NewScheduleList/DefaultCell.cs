@@ -136,7 +136,7 @@ public class DefaultCell : ContentView
         nextIcon.SetBinding(IsVisibleProperty, "FirstBlock.NextIconVisibility");
         
         // The whole cell hides when its block falls outside the active filter.
-        SetBinding(IsVisibleProperty, "FirstBlock.InFilter");
+        this.SetBinding(IsVisibleProperty, "FirstBlock.InFilter");
         
         // Spans all six columns in the second row, forming the separator under each cell.
         BoxView lineView = new()

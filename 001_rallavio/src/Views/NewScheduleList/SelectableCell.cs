@@ -24,7 +24,7 @@ public class SelectableCell : VerticalStackLayout, IDisposable
         this.scheduleList = scheduleList;
 
         // Rows with nothing matching the active filter are hidden entirely rather than dimmed.
-        SetBinding(IsVisibleProperty, "InFilter");
+        this.SetBinding(IsVisibleProperty, "InFilter");
 
         var cell = new Grid {
             Padding = new Thickness(2,2,2,0),
@@ -39,7 +39,7 @@ public class SelectableCell : VerticalStackLayout, IDisposable
         cell.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Auto) });
         // This binds the padding of the owning list, not of this cell, so the list's spacing
         // follows the expanded state of whatever context it has.
-        scheduleList.SetBinding(Layout.PaddingProperty, "Expanded",
+        scheduleList.SetBinding(Microsoft.Maui.Controls.Layout.PaddingProperty, "Expanded",
             converter: new CustomConverter<bool, Thickness>(x => new Thickness(2, x? 5 : 2, 2, x ? 5 : 0)));
 
         cell.SetBinding(VisualElement.BackgroundColorProperty, "BackgroundColor");

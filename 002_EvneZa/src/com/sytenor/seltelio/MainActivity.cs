@@ -53,7 +53,6 @@ using com.sytenor.seltelio;
 using System.Text;
 using System.Text.Json;
 using Newtonsoft.Json;
-using rallavio.IClasses.FirebaseV2.Notification;
 using AndroidApplication = Android.App.Application;
 
 namespace com.sytenor.seltelio

@@ -11,6 +11,7 @@ using Resource = _Microsoft.Android.Resource.Designer.Resource;
 
 namespace rallavio.Droid.Util
 {
+    using Notification = Android.App.Notification;
     /// <summary>
     /// Shows upload progress as an ongoing notification with a Cancel action; every post and cancel
     /// uses notification id 1000, so only one upload notification exists at a time.

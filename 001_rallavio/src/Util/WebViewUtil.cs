@@ -1,0 +1,3 @@
+namespace rallavio.Util;
+
+public class WebViewUtil : WebView {}
