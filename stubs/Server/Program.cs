@@ -46,7 +46,7 @@ void On(string method, string pattern, Func<Req, object> handler, bool anonymous
     });
 
 // Views: stored rows as the app's models read them, seen by one user.
-JObject Pub(JObject u) => u == null ? null : Store.Without(u, "Password", "Password_reset", "Device_tokens", "Is_organizer");
+JObject Pub(JObject u) => u == null ? null : Store.Without(u, "Password", "Password_reset", "Device_tokens", "Is_organizer", "LinkedIn_id");
 JObject User(int id) => Pub(s.Find("users", id, "Id"));
 JObject SessionView(JObject u, string key, bool isNew = false)
 {
@@ -90,11 +90,12 @@ JObject EventView(JObject e, int uid, bool withSubevents = true)
     var open = enrichments.Where(x => !s.All("enrichment_answers").Any(a => (int)a["user_id"] == uid && (int)a["enrichment_id"] == (int)x["id"])).ToList();
     v["open_enrichments_count"] = open.Count;
     v["open_required_enrichments_count"] = open.Count(x => (bool?)x["required"] == true);
-    foreach (JObject c in (JArray)v["Enrichment_Categories"] ?? new JArray())
-        c["open_count"] = open.Count(x => (int)x["category"] == (int)c["Category"]);
+    foreach (var c in ((JObject)v["Enrichment_Categories"] ?? new JObject()).Properties())
+        c.Value["open_count"] = open.Count(x => (int)x["category"] == int.Parse(c.Name));
     v["hasLiveVoting"] = s.Where("livevotings", "event_id", id).Any();
-    v["News"] = new JArray(s.Where("news", "event_id", id));
-    v["Notifications"] = new JArray(s.Where("notifications", "event_id", id).Where(n => (int)n["user_id"] == uid).Select(Notification));
+    v["sponsors"] = new JArray(s.Where("exhibitors", "Event_id", id).Where(x => (bool?)x["Is_sponsor"] == true).Select(x => Exhibitor(x, uid)));
+    v["buttons"] = new JArray(s.Where("exhibitors", "Event_id", id).Where(x => (bool?)x["Is_home_button"] == true).Select(x => Exhibitor(x, uid)));
+    v["Permissions"] = IsOrganizer(s.Find("users", uid, "Id"), id) ? new JArray("view_hidden_participants", "view_participant_schedule") : new JArray();
     if (withSubevents)
         v["Subevents"] = new JArray(s.Where("events", "parent_id", id).Select(x => EventView(x, uid, false)));
     return v;
@@ -302,7 +303,7 @@ On("POST", "/user/register", r =>
         throw new Fail(400, "first name, last name and e-mail are required");
     var existing = s.All("users").FirstOrDefault(u => string.Equals((string)u["Email"], email, StringComparison.OrdinalIgnoreCase));
     if (existing != null)
-        throw new Fail(409, "email already in use", new { email, has_linkedin = existing["LinkedIn"]?.Type == JTokenType.String });
+        throw new Fail(409, "email already in use", new { email, has_linkedin = (bool?)existing["LinkedIn"] == true });
     var user = s.Add("users", new { Email = email, First_name = r.S("first_name"), Last_name = r.S("last_name"), Password = r.S("password"),
         Activated = r.S("password") != null, Pref_show_on_list = true, Pref_available_for_chat = true, Pref_receive_email_notifications = true, Language_code = "en" }, "Id");
     Mail(email, "Welcome", "Your account was created.");
@@ -343,12 +344,13 @@ On("POST", "/user/social-login", r =>
     var grant = s.All("oauth_codes").FirstOrDefault(c => (string)c["code"] == r.S("oauth2_code") && (string)c["provider"] == r.S("provider"))
         ?? throw new Fail(401, "invalid or used authorization code");
     grant.Remove();
-    var user = s.All("users").FirstOrDefault(u => (string)u["LinkedIn"] == (string)grant["profile_id"] ||
+    var user = s.All("users").FirstOrDefault(u => (string)u["LinkedIn_id"] == (string)grant["profile_id"] ||
         string.Equals((string)u["Email"], (string)grant["email"], StringComparison.OrdinalIgnoreCase));
     bool isNew = user == null;
     user ??= s.Add("users", new { Email = (string)grant["email"], First_name = r.S("first_name") ?? (string)grant["first_name"],
         Last_name = r.S("last_name") ?? (string)grant["last_name"], Activated = true, Pref_show_on_list = true, Pref_available_for_chat = true, Language_code = "en" }, "Id");
-    user["LinkedIn"] = grant["profile_id"];
+    user["LinkedIn"] = true;
+    user["LinkedIn_id"] = grant["profile_id"];
     user["Linkedin_profile_url"] = "https://linkedin.invalid/in/" + grant["profile_id"];
     return NewSession(user, isNew);
 }, true);
@@ -816,7 +818,7 @@ On("POST", "/events/{id}/meetings", r =>
     {
         event_id = (int)e["id"], initiator_id = r.Uid, name = r.S("name"), details = r.S("note"), start_utc = slot["start_utc"], end_utc = slot["end_utc"],
         location_id = (int?)r.Body["location_id"] > 0 ? r.Body["location_id"] : null, question_id = r.Body["question_id"], blocked, cancelled = false, can_cancel = true,
-        invited = invited.Select(u => new { user_id = u, state = 0, reason = 0, reason_text = (string)null })
+        invited = invited.Select(u => new { user_id = u, state = 0, reason = (int?)null, reason_text = (string)null })
     });
     s.Touch((int)e["id"], "Meetings_Updated");
     invited.ForEach(u => Notify(u, (int)e["id"], MEETING_INVITE, $"{r.Me["First_name"]} invites you to a meeting", new { meetingId = meeting["id"] }));
@@ -841,7 +843,7 @@ On("POST", "/meetings/{id}/confirmation", r =>
     if (action != "accept" && action != "reject")
         throw new Fail(400, "action must be accept or reject");
     mine["state"] = action == "accept" ? 1 : -1;
-    mine["reason"] = action == "accept" ? 0 : (int?)r.Body["reject_code"] ?? 0;
+    mine["reason"] = action == "accept" ? null : (int?)r.Body["reject_code"] > 0 ? r.Body["reject_code"] : 3;
     mine["reason_text"] = action == "accept" ? null : r.S("reason");
     s.Touch((int)m["event_id"], "Meetings_Updated");
     Notify((int)m["initiator_id"], (int)m["event_id"], MEETING_CONFIRM_OR_REJECT, $"{r.Me["First_name"]} {(action == "accept" ? "accepted" : "declined")} your meeting", new { meetingId = m["id"] });
@@ -854,7 +856,7 @@ On("POST", "/meetings/{id}/reinvite", r =>
         throw new Fail(403, "only the organiser of a meeting can invite again");
     var invitee = (JObject)m["invited"].FirstOrDefault(i => (int)i["user_id"] == ((int?)r.Body["user_id"] ?? 0)) ?? throw new Fail(404, "invitee not found");
     invitee["state"] = 0;
-    invitee["reason"] = 0;
+    invitee["reason"] = null;
     invitee["reason_text"] = null;
     s.Touch((int)m["event_id"], "Meetings_Updated");
     Notify((int)invitee["user_id"], (int)m["event_id"], MEETING_INVITE, $"{r.Me["First_name"]} invites you again", new { meetingId = m["id"] });

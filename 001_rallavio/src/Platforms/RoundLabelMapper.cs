@@ -37,7 +37,7 @@ namespace rallavio.Platforms
 					// The stroke uses the fill colour, so the 5-pixel edge widens the shape rather
 					// than outlining it.
 					gradientDrawable.SetStroke(5, androidColor);
-					labelHandler.PlatformView.Background = gradientDrawable;
+					((Android.Views.View)labelHandler.PlatformView).Background = gradientDrawable;
 				}
 			}
 		}

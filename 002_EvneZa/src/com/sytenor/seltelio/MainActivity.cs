@@ -175,6 +175,7 @@ namespace com.sytenor.seltelio
             DependencyService.Register<IKeyboardNotificationService, KeyboardNotificationService>();
             DependencyService.Register<INotificationJobSchedular, JobSchedularService_Droid>();
             DependencyService.Register<IProgressNotification, ProgressNotification>();
+            DependencyService.Register<IWebSocketClient, WebSocketClientService>();
 
             // The time format is set before the app is created so pages use the device's 12 or 24
             // hour setting.
