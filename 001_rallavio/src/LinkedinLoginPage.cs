@@ -111,7 +111,7 @@ public class LinkedinLoginPage : ZALRARELContentPage
 
                 // Only the success redirect is handled; every other address loads in the web view
                 // as usual.
-                if (url.StartsWith("https://api.app-host.example/oauth_success"))
+                if (url.StartsWith(Configuration.LINKEDIN_CALLBACK))
                 {
                     // The web view is hidden so the redirect page is not shown while the code is
                     // exchanged.

@@ -16,9 +16,18 @@ public class EvneZaDatabase
     static SQLiteAsyncConnection _readOnlyDatabase;
     static readonly SemaphoreSlim _dbLock = new SemaphoreSlim(1, 1);
 
-    protected SQLiteAsyncConnection database => _database ??= new SQLiteAsyncConnection(DatabasePath);
-    protected SQLiteAsyncConnection readOnlyDatabase => _readOnlyDatabase ??= new SQLiteAsyncConnection(DatabasePath, SQLiteOpenFlags.ReadOnly | SQLiteOpenFlags.SharedCache);
+    protected SQLiteAsyncConnection database => _database ??= Open(SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex);
+    protected SQLiteAsyncConnection readOnlyDatabase => _readOnlyDatabase ??= Open(SQLiteOpenFlags.ReadOnly | SQLiteOpenFlags.SharedCache);
     protected SemaphoreSlim dbLock => _dbLock;
+
+    static SQLiteAsyncConnection Open(SQLiteOpenFlags flags)
+    {
+        var connection = new SQLiteAsyncConnection(DatabasePath, flags);
+        // Like Android's own SQLite, take "double-quoted" text as a string where no column has
+        // that name, as the services' queries expect (SQLITE_DBCONFIG_DQS_DML).
+        SQLitePCL.raw.sqlite3_db_config(connection.GetConnection().Handle, 1013, 1, out _);
+        return connection;
+    }
 
     /// <summary>
     /// Every table the services read and write. Emptying keeps only the signed-in user.

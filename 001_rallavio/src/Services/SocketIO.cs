@@ -37,7 +37,7 @@ namespace rallavio.Services
             StringEscapeHandling = StringEscapeHandling.EscapeNonAscii,
         };
         public LiveVotingSocketIO(LiveVoting liveVoting) 
-            : base(string.Format("{0}/socket.io/?EIO=4&transport=websocket", "wss://socketio.eventvoting.example"), "/livevoting")
+            : base(string.Format("{0}/socket.io/?EIO=4&transport=websocket", Environment.GetEnvironmentVariable("EVNEZA_SOCKET_ROOT") ?? "wss://socketio.eventvoting.example"), "/livevoting")
         {
             _liveVoting = liveVoting;
         }

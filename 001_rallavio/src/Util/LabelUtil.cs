@@ -28,7 +28,7 @@ public static class HeaderUtil
     }
 
     public static StackLayout setHeaderImageFromUri(string url) =>
-        HeaderLayout(new CachedImage { Source = ImageSource.FromUri(new Uri(url)), CacheDuration = TimeSpan.FromDays(30) });
+        HeaderLayout(new CachedImage { Source = url, CacheDuration = TimeSpan.FromDays(30) });
 
     public static StackLayout setHeaderImage(string file) => HeaderLayout(new Image { Source = ImageSource.FromFile(file) });
 }
