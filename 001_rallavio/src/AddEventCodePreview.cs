@@ -160,7 +160,7 @@ namespace rallavio
                 Spacing = 10,
                 Padding = new Thickness(0),
                 VerticalOptions = LayoutOptions.Fill,
-                Children = { logoLayout, continueButton, l1, indicator, nextButton }
+                Children = { logoLayout, continueButton, l1, errorFrame, indicator, nextButton }
             };
             scrollView.Content = parentLayout;
 

@@ -333,7 +333,7 @@ namespace rallavio
                 {
                     return;
                 }
-                var fileStream = await photo.OpenReadAsync();
+                var fileStream = File.OpenRead(photo.FullPath);
                 // The image is resized to fit within IMAGE_RESIZE_MAX in each dimension, and the
                 // resulting bytes are wrapped in a MemoryStream for the upload.
                 isUploaded = await UploadImage.UploadImageOnServer(new MemoryStream(mediaService.ResizeImage(fileStream, AppUtil.IMAGE_RESIZE_MAX, AppUtil.IMAGE_RESIZE_MAX)));
@@ -371,7 +371,7 @@ namespace rallavio
                     // A null result means the camera was dismissed without taking a photo.
                     return;
                 }
-                var fileStream = await photo.OpenReadAsync();
+                var fileStream = File.OpenRead(photo.FullPath);
                 isUploaded = await UploadImage.UploadImageOnServer(new MemoryStream(mediaService.ResizeImage(fileStream, AppUtil.IMAGE_RESIZE_MAX, AppUtil.IMAGE_RESIZE_MAX)));
                 fileStream.Dispose();
             }

@@ -121,7 +121,7 @@ namespace rallavio
         }
 
         [JsonIgnore] public List<EventSchedule> ScheduleItems { get; set; }
-        [JsonIgnore] public ResponseCollection<Chat> Chats { get; set; }
+        [JsonIgnore] public ResponseCollection<Chat> Chats { get; set; } = new ResponseCollection<Chat>();
         [JsonIgnore] public IList<AskedQuestion> Questions { get; set; }
 
         List<Meeting> _meetings;

@@ -394,7 +394,7 @@ namespace rallavio
         // Files
         public async Task<Tuple<string, string>> Permission2UploadFile(int eventid, string key, string filePath)
         {
-            var grant = await Call<JObject>(HttpMethod.Post, $"events/{eventid}/files", new { key, file_name = Path.GetFileName(filePath) });
+            var grant = await Call<JObject>(HttpMethod.Post, $"events/{eventid}/files", new { key, file_name = Path.GetFileName(filePath), type = Helpers.FileHelper.GetMimeFromFile(filePath) });
             return Tuple.Create((string)grant["content_type"], (string)grant["url"]);
         }
 

@@ -349,6 +349,7 @@ namespace rallavio
                 }))
             };
             lbl.GestureRecognizers.Add(to);
+            footer.Children.Add(lbl);
 
             Console.Out.Write("MyEvnezaScreen before set content");
             Content = new ParentStackLayout {

@@ -126,7 +126,7 @@ namespace rallavio
         {
             var networkController = AppSessionUtil.getEvnezaService();
 
-            var listFilterType = AppUtil.ParticipantsFilter.program_selection;
+            var listFilterType = AppUtil.ParticipantsFilter.program;
 			var filterValue = schedule.id.ToString() ?? "";
             if (schedule.is_selectable == false)
             {

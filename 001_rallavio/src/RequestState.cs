@@ -14,7 +14,8 @@ public class RequestState : BindableBase
 
     public bool IsBusy { get => _isBusy; set => SetProperty(ref _isBusy, value); }
     public bool IsRetrying { get => _isRetrying; set => SetProperty(ref _isRetrying, value); }
-    public bool AttemptsReached { get => _attemptsReached; set => SetProperty(ref _attemptsReached, value); }
+    public bool AttemptsReached { get => _attemptsReached; set { SetProperty(ref _attemptsReached, value); OnPropertyChanged(nameof(HasInformation)); } }
+    public bool HasInformation => AttemptsReached;
     public bool HasNetworkError { get => _hasNetworkError; set => SetProperty(ref _hasNetworkError, value); }
     public bool HasServerError { get => _hasServerError; set => SetProperty(ref _hasServerError, value); }
     public bool HasUnknownError { get => _hasUnknownError; set => SetProperty(ref _hasUnknownError, value); }

@@ -24,7 +24,8 @@ public class Speaker
     public int free_speeddate_capacity => speeddate_capacity - occupied_speeddate_capacity;
     public int number_of_speeddate_slots { get; set; }
 
-    public static List<Speaker> FilterList(List<Speaker> speakers) => speakers.FindAll(s => s.listed);
+    public static List<Speaker> FilterList(List<Speaker> speakers) =>
+        speakers.Where(s => s.listed).GroupBy(s => s.id).Select(g => g.First()).OrderBy(s => s.order).ThenBy(s => s.name).ToList();
 
     public bool MatchesToken(string lowercaseToken) =>
         name?.ToLower().Contains(lowercaseToken) == true

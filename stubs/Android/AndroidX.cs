@@ -14,14 +14,14 @@ namespace AndroidX.Core.App
     {
         public class Builder : Java.Lang.Object
         {
-            string title, text;
+            string title, text, channel;
             int max, progress;
             Bundle extras;
             PendingIntent contentIntent;
 
             public Builder(Context context) { }
 
-            public Builder(Context context, string channelId) { }
+            public Builder(Context context, string channelId) => channel = channelId;
 
             public Builder SetContentTitle(string title) { this.title = title; return this; }
             public Builder SetContentText(string text) { this.text = text; return this; }
@@ -36,7 +36,7 @@ namespace AndroidX.Core.App
             public Builder SetDefaults(int defaults) => this;
             public Builder AddAction(int icon, string title, PendingIntent intent) => this;
 
-            public Notification Build() => Notification.Make(extras, title, text, max, progress, contentIntent);
+            public Notification Build() => Notification.Make(channel, extras, title, text, max, progress, contentIntent);
         }
     }
 }

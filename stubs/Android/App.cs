@@ -185,10 +185,11 @@ namespace Android.App
     {
         public Bundle Extras { get; internal set; } = new();
         public PendingIntent ContentIntent { get; internal set; }
+        public string ChannelId { get; internal set; }
 
-        internal static Notification Make(Bundle extras, string title, string text, int max, int progress, PendingIntent contentIntent)
+        internal static Notification Make(string channel, Bundle extras, string title, string text, int max, int progress, PendingIntent contentIntent)
         {
-            var n = new Notification { ContentIntent = contentIntent };
+            var n = new Notification { ContentIntent = contentIntent, ChannelId = channel };
             foreach (var e in extras?.Map ?? new())
                 n.Extras.Map[e.Key] = e.Value;
             n.Extras.Map["android.title"] = title;
@@ -210,10 +211,10 @@ namespace Android.App
 
         public class Builder : Java.Lang.Object
         {
-            string title, text;
+            string title, text, channel;
             int max, progress;
 
-            public Builder(Context context, string channelId) { }
+            public Builder(Context context, string channelId) => channel = channelId;
 
             public Builder SetContentTitle(string title) { this.title = title; return this; }
             public Builder SetContentText(string text) { this.text = text; return this; }
@@ -224,7 +225,7 @@ namespace Android.App
             public Builder AddAction(Action action) => this;
             public Builder SetProgress(int max, int progress, bool indeterminate) { this.max = max; this.progress = progress; return this; }
 
-            public Notification Build() => Make(null, title, text, max, progress, null);
+            public Notification Build() => Make(channel, null, title, text, max, progress, null);
         }
     }
 
@@ -233,13 +234,25 @@ namespace Android.App
         internal static NotificationManager Instance { get; } = new();
 
         readonly Dictionary<int, Notification> active = new();
+        readonly HashSet<string> channels = new();
 
         public static NotificationManager FromContext(Context context) => Instance;
 
-        public void CreateNotificationChannel(NotificationChannel channel) { }
+        public void CreateNotificationChannel(NotificationChannel channel)
+        {
+            lock (channels)
+                channels.Add(channel.Id);
+        }
 
+        // As from Android 8: a notification for a channel the app has not created is not posted.
         public void Notify(int id, Notification notification)
         {
+            lock (channels)
+                if (notification.ChannelId != null && !channels.Contains(notification.ChannelId))
+                {
+                    Console.WriteLine($"[notification {id} not posted] no channel {notification.ChannelId}");
+                    return;
+                }
             lock (active)
                 active[id] = notification;
             var e = notification.Extras;

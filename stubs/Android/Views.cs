@@ -13,18 +13,22 @@ namespace Android.Views
 
         public void ClearFocus() { }
 
-        // Without an on-screen keyboard the visible frame is the whole display.
+        // The soft keyboard's height in pixels while it is up; the visible frame is the display above it.
+        internal static int Keyboard;
+
         public void GetWindowVisibleDisplayFrame(Rect outRect)
         {
             var m = Android.Content.Res.Resources.System.DisplayMetrics;
             outRect.Right = m.WidthPixels;
-            outRect.Bottom = m.HeightPixels;
+            outRect.Bottom = m.HeightPixels - Keyboard;
         }
     }
 
     public class ViewTreeObserver : Java.Lang.Object
     {
         public event EventHandler GlobalLayout;
+
+        public void DispatchOnGlobalLayout() => GlobalLayout?.Invoke(this, EventArgs.Empty);
     }
 
     public interface IMenu
@@ -62,11 +66,25 @@ namespace Android.Views.InputMethods
 {
     public enum HideSoftInputFlags { None = 0 }
 
+    public enum ShowFlags { Implicit = 1, Forced = 2 }
+
+    // The soft keyboard (840 px high) comes up and goes down with a layout pass of the activity's content, as on Android.
     public class InputMethodManager : Java.Lang.Object
     {
         internal static InputMethodManager Instance { get; } = new();
 
-        public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags) => true;
+        public bool ShowSoftInput(View view, ShowFlags flags) => Keyboard(840);
+
+        public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags) => Keyboard(0);
+
+        static bool Keyboard(int height)
+        {
+            if (View.Keyboard == height)
+                return false;
+            View.Keyboard = height;
+            Android.App.Activity.Current?.FindViewById(Android.Resource.Id.Content).ViewTreeObserver.DispatchOnGlobalLayout();
+            return true;
+        }
     }
 }
 

@@ -57,8 +57,10 @@ JObject SessionView(JObject u, string key, bool isNew = false)
 }
 JObject NewSession(JObject u, bool isNew = false)
 {
-    var key = Guid.NewGuid().ToString("N");
-    s.Add("sessions", JObject.FromObject(new { key, user_id = (int)u["Id"] }));
+    var old = s.Where("sessions", "user_id", (int)u["Id"]).FirstOrDefault();
+    var key = (string)old?["key"] ?? Guid.NewGuid().ToString("N");
+    if (old == null)
+        s.Add("sessions", JObject.FromObject(new { key, user_id = (int)u["Id"] }));
     return SessionView(u, key, isNew);
 }
 JObject Member(int uid, int eventId) => s.All("members").FirstOrDefault(m => (int?)m["user_id"] == uid && (int)m["event_id"] == eventId);
@@ -82,6 +84,7 @@ JObject EventView(JObject e, int uid, bool withSubevents = true)
     v["joined"] = joined;
     v["unregistered"] = m != null && !joined;
     v["can_join"] = !joined && (!closed || (bool?)e["Allow_Join_From_Parent"] == true && IsJoined(uid, (int?)e["parent_id"] ?? 0));
+    v["IsFull"] = (int?)e["max_participants"] > 0 && s.Where("members", "event_id", id).Count(x => (bool?)x["is_joined"] == true) >= (int)e["max_participants"];
     v["listing_status"] = m?["listing_status"] ?? 0;
     v["question_categories"] = new JArray(s.Where("question_categories", "event_id", id).Select(c => Category(c, uid)));
     v["forms"] = new JArray(s.Where("forms", "event_id", id).Select(f => Store.Without(f, "event_id", "code", "lang")));
@@ -96,6 +99,7 @@ JObject EventView(JObject e, int uid, bool withSubevents = true)
     v["sponsors"] = new JArray(s.Where("exhibitors", "Event_id", id).Where(x => (bool?)x["Is_sponsor"] == true).Select(x => Exhibitor(x, uid)));
     v["buttons"] = new JArray(s.Where("exhibitors", "Event_id", id).Where(x => (bool?)x["Is_home_button"] == true).Select(x => Exhibitor(x, uid)));
     v["Permissions"] = IsOrganizer(s.Find("users", uid, "Id"), id) ? new JArray("view_hidden_participants", "view_participant_schedule") : new JArray();
+    v["ActionLogs"] = new JArray(s.Where("action_logs", "event_id", id).Where(a => (int)a["user_id"] == uid).Select(a => new JObject { ["Action"] = a["action"], ["Date_Updated"] = a["date"], ["Event_Id"] = id }));
     if (withSubevents)
         v["Subevents"] = new JArray(s.Where("events", "parent_id", id).Select(x => EventView(x, uid, false)));
     return v;
@@ -120,15 +124,22 @@ JObject ProgramView(JObject p, int uid)
     v["rate_average"] = rates.Count > 0 ? rates.Average(x => (int)x["rating"]) : 0;
     v["rate_mine"] = (int?)rates.FirstOrDefault(x => (int)x["user_id"] == uid)?["rating"] ?? 0;
     v["speakers"] = new JArray(((JArray)p["speaker_ids"] ?? new JArray()).Select(x => s.Find("speakers", (int)x)));
+    v["assignees"] ??= new JArray();
+    v["order"] ??= 0;
+    v["categories"] ??= new JArray();
     return v;
 }
 bool Overlap(JToken a, JToken b) => Store.T(a["start_utc"]) < Store.T(b["end_utc"]) && Store.T(b["start_utc"]) < Store.T(a["end_utc"]);
 JObject Schedule(int eventId, int uid)
 {
     var e = s.Get("events", eventId);
+    var categories = (JArray)(e["program_categories"] ?? new JArray()).DeepClone();
+    foreach (var c in categories)
+        foreach (var o in c["options"])
+            o["count"] = s.Where("program", "event_id", eventId).Count(p => p["categories"]?.Any(x => (string)x["name"] == (string)c["name"] && (string)x["value"] == (string)o["value"]) == true);
     return JObject.FromObject(new
     {
-        Fetch_Time = Store.Now, Categories = e["program_categories"] ?? new JArray(), recommended_filter = new JArray(),
+        Fetch_Time = Store.Now, Categories = categories, recommended_filter = new JArray(),
         Result = s.Where("program", "event_id", eventId).Select(p => ProgramView(p, uid))
     });
 }
@@ -139,14 +150,24 @@ bool IsContact(int uid, int other) => uid != other && (
 bool Involves(JObject m, int uid) => (int)m["initiator_id"] == uid || m["invited"].Any(i => (int)i["user_id"] == uid);
 JObject ParticipantView(JObject m, int uid)
 {
-    int other = (int?)m["user_id"] ?? 0, eventId = (int)m["event_id"];
-    var v = User(other) ?? new JObject();
+    int other = (int?)m["user_id"] ?? 0, eventId = (int)m["event_id"], pid = (int)m["participant_id"];
+    var v = User(other) ?? Store.Without(m, "user_id", "event_id", "is_joined", "Email", "categories");
     v["Id"] = other;
     v["user_id"] = other;
-    v["participant_id"] = m["participant_id"];
-    v["categories"] = m["categories"] ?? new JObject();
+    v["participant_id"] = other > 0 ? 0 : pid;
+    foreach (var k in new[] { "Company", "Position" })
+        v[k] = (string)v[k] ?? "";
+    v["Image_full_url"] ??= v["Image_url"];
+    var named = CategoryNames(m);
+    v["categories"] = named;
+    v["extra_profile_data"] = new JArray(named.Properties().Select(c => new JObject { ["name"] = c.Name, ["type"] = "text", ["value"] = new JArray(c.Value) }));
     v["hidden"] = (bool?)m["hidden"] == true;
-    v["Is_favorite"] = s.Where("participant_favorites", "participant_id", (int)m["participant_id"]).Any(f => (int)f["user_id"] == uid);
+    var mine = Favorite(uid, other, pid);
+    var yours = other > 0 ? Favorite(other, uid, -1) : null;
+    v["Is_favorite"] = mine != null;
+    v["Favorite_you"] = yours != null;
+    v["Date_favorite_updated"] = new[] { mine?["date"], yours?["date"] }.Max(d => (string)d);
+    v["allow_email"] = (bool?)s.Find("users", other, "Id")?["Pref_receive_email_notifications"] == true;
     v["is_contact"] = IsContact(uid, other);
     v["can_poke"] = other != uid;
     v["program_selection"] = new JArray(s.Where("selections", "user_id", other).Select(x => (int)x["program_id"]).Where(p => (int?)s.Find("program", p)?["event_id"] == eventId));
@@ -154,7 +175,16 @@ JObject ParticipantView(JObject m, int uid)
     v["Status"] = s.Where("sessions", "user_id", other).Any() ? "online" : "offline";
     return v;
 }
-bool Listed(JObject m, bool includeHidden) => (int?)m["user_id"] > 0 && (bool?)m["is_joined"] == true &&
+JObject CategoryNames(JObject m)
+{
+    var cats = s.Find("events", (int)m["event_id"])?["participant_categories"];
+    var named = new JObject();
+    foreach (var c in ((JObject)m["categories"] ?? new JObject()).Properties())
+        named[c.Name] = (string)cats?.FirstOrDefault(x => (string)x["name"] == c.Name)?["options"].FirstOrDefault(o => (string)o["value"] == (string)c.Value)?["name"] ?? c.Value;
+    return named;
+}
+JObject Favorite(int from, int to, int pid) => s.Where("participant_favorites", "user_id", from).FirstOrDefault(f => to > 0 ? (int?)f["favorite_user_id"] == to : (int)f["participant_id"] == pid);
+bool Listed(JObject m, bool includeHidden) => ((int?)m["user_id"] > 0 && (bool?)m["is_joined"] == true || (int?)m["user_id"] == 0) &&
     (includeHidden || (bool?)m["hidden"] != true && (bool?)s.Find("users", (int)m["user_id"], "Id")?["Pref_show_on_list"] != false);
 JObject Participants(IEnumerable<JObject> list, JToken categories, int rootId)
 {
@@ -162,7 +192,7 @@ JObject Participants(IEnumerable<JObject> list, JToken categories, int rootId)
     var cats = (JArray)categories?.DeepClone() ?? new JArray();
     foreach (JObject c in cats)
         foreach (JObject o in (JArray)c["options"])
-                o["count"] = result.Count(p => (string)p["categories"]?[(string)c["name"]] == (string)o["value"]);
+                o["count"] = result.Count(p => (string)p["categories"]?[(string)c["name"]] == (string)o["name"]);
     return JObject.FromObject(new
     {
         Fetch_Time = Store.Now, Result = result, count = result.Count, total_count = result.Count, offset = 0, total_offset = result.Count,
@@ -197,7 +227,8 @@ JObject MeetingView(JObject m)
     v["initiator"] = User((int)m["initiator_id"]);
     foreach (JObject i in (JArray)v["invited"])
         i["user"] = User((int)i["user_id"]);
-    v["location"] = m["location_id"]?.Type == JTokenType.Integer ? s.Find("meetingpoints", (int)m["location_id"]) : null;
+    v["location"] = (m["location_id"]?.Type == JTokenType.Integer ? s.Find("meetingpoints", (int)m["location_id"]) : null) ?? new JObject();
+    v["virtualroom_url"] = v["location"]["virtualroom_url"];
     v["start"] = v["start_local"] = m["start_utc"];
     v["end"] = v["end_local"] = m["end_utc"];
     return v;
@@ -229,7 +260,7 @@ JObject QuestionView(JObject q, Req r)
 {
     var v = (JObject)q.DeepClone();
     bool hidden = (bool?)q["anonymous"] == true && (int)q["asker_id"] != r.Uid;
-    v["asker"] = hidden ? null : User((int)q["asker_id"]);
+    v["asker"] = hidden ? new JObject() : User((int)q["asker_id"]);
     v["asker_id"] = hidden ? null : q["asker_id"];
     v["category"] = s.Find("question_categories", (int)q["category_id"])?["label"];
     v["attachments"] = Attachments(q["attachments"], r.Root);
@@ -260,9 +291,11 @@ JObject OwnAnswer(Req r)
 JObject EnrichmentView(JObject x, int uid)
 {
     var v = Store.Without(x, "event_id", "category", "required");
+    v["question"]["Category"] = x["category"];
+    v["question"]["required"] = x["required"];
     var all = s.Where("enrichment_answers", "enrichment_id", (int)x["id"]).ToList();
     var mine = all.FirstOrDefault(a => (int)a["user_id"] == uid);
-    v["answer"] = mine?["answer"];
+    v["answer"] = mine?["answer"] ?? new JArray();
     if (mine != null && (int)x["category"] == 2)
     {
         var options = (JArray)x["question"]["options"];
@@ -292,7 +325,7 @@ void Notify(int uid, int eventId, int type, string message, object data)
 object Mail(string to, string subject, string body)
 {
     s.Add("mails", new { to, subject, body, date = Store.Now });
-    return new { sent = "ok" };
+    return new { sent = "yes" };
 }
 
 // Accounts and sessions
@@ -344,7 +377,7 @@ On("POST", "/user/social-login", r =>
     var grant = s.All("oauth_codes").FirstOrDefault(c => (string)c["code"] == r.S("oauth2_code") && (string)c["provider"] == r.S("provider"))
         ?? throw new Fail(401, "invalid or used authorization code");
     grant.Remove();
-    var user = s.All("users").FirstOrDefault(u => (string)u["LinkedIn_id"] == (string)grant["profile_id"] ||
+    var user = r.Me ?? s.All("users").FirstOrDefault(u => (string)u["LinkedIn_id"] == (string)grant["profile_id"] ||
         string.Equals((string)u["Email"], (string)grant["email"], StringComparison.OrdinalIgnoreCase));
     bool isNew = user == null;
     user ??= s.Add("users", new { Email = (string)grant["email"], First_name = r.S("first_name") ?? (string)grant["first_name"],
@@ -456,7 +489,7 @@ On("GET", "/events/preview", r =>
     if ((bool?)code["is_single_use"] == true && (bool?)code["used"] == true)
         v["error"] = "code already used";
     else if (IsJoined(r.Uid, (int)e["id"]))
-        v["error"] = "event already exists";
+        v["added"] = true;
     return v;
 });
 On("GET", "/events/{id}", r =>
@@ -487,8 +520,11 @@ On("POST", "/events/add", r =>
     int eventId = (int)e["id"];
     if (IsJoined(r.Uid, eventId))
         return new { Event_id = eventId, added = false, error = "event already exists" };
+    if ((bool)EventView(e, r.Uid, false)["IsFull"])
+        return new { Event_id = eventId, added = false, error = "maximum participants reached" };
     var m = Member(r.Uid, eventId) ?? s.Add("members", JObject.FromObject(new { user_id = r.Uid, event_id = eventId, participant_id = s.NextId("members", "participant_id"), listing_status = 0, date_created = Store.Now, categories = new JObject() }));
     m["is_joined"] = true;
+    ((JObject)(s.Db["updates"] ??= new JObject()))["events"] = Store.Now;
     int parent = (int?)e["parent_id"] ?? 0;
     if (parent > 0 && Member(r.Uid, parent) == null)
         s.Add("members", JObject.FromObject(new { user_id = r.Uid, event_id = parent, participant_id = s.NextId("members", "participant_id"), is_joined = true, listing_status = 0, date_created = Store.Now, categories = new JObject() }));
@@ -510,6 +546,7 @@ On("POST", "/events/{id}/leave", r =>
 {
     var m = Member(r.Uid, r.R("id")) ?? throw new Fail(404, "not a participant of this event");
     m["is_joined"] = false;
+    ((JObject)(s.Db["updates"] ??= new JObject()))["events"] = Store.Now;
     s.Remove("selections", x => (int)x["user_id"] == r.Uid && (int?)s.Find("program", (int)x["program_id"])?["event_id"] == r.R("id"));
     s.Touch(r.R("id"), "Participants_Updated");
     return new { Event_id = r.R("id"), is_joined = false };
@@ -528,6 +565,7 @@ On("POST", "/events/{id}/tracking", r =>
     s.Add("tracking", row);
     return true;
 });
+On("GET", "/events/{id}/tracking", r => IsOrganizer(r.Me, r.R("id")) ? s.Where("tracking", "event_id", r.R("id")) : throw new Fail(403, "only organisers see the tracking"));
 On("GET", "/events/{id}/news", r => new { fetch_time = Store.Now, Result = s.Where("news", "event_id", Joined(r, r.R("id")).Value<int>("id")) });
 On("POST", "/notifications/{id}/read", r =>
 {
@@ -625,7 +663,10 @@ On("GET", "/events/{id}/participants", r =>
     var q = (r.Q("q") ?? "").ToLowerInvariant();
     var list = s.Where("members", "event_id", (int)e["id"]).Where(m => Listed(m, r.Q("include_hidden") == "True")).Select(m => ParticipantView(m, r.Uid))
         .Where(p => q == "" || $"{p["First_name"]} {p["Last_name"]} {p["Company"]}".ToLowerInvariant().Contains(q));
-    return Participants(list, e["participant_categories"], (int?)e["parent_id"] > 0 ? (int)e["parent_id"] : (int)e["id"]);
+    var result = Participants(list, e["participant_categories"], (int?)e["parent_id"] > 0 ? (int)e["parent_id"] : (int)e["id"]);
+    var own = Member(r.Uid, (int)e["id"]);
+    result["recommended_filter"] = new JArray((own == null ? new JObject() : CategoryNames(own)).Properties().Select(c => new JObject { ["name"] = c.Name, ["options"] = new JArray(c.Value) }));
+    return result;
 });
 On("GET", "/events/{id}/participants/{uid}", r =>
 {
@@ -647,6 +688,7 @@ On("GET", "/connections", r =>
         {
             var v = ParticipantView(g.First(), r.Uid);
             v["events_connected_ids"] = new JArray(g.Select(m => (int)m["event_id"]));
+            v["events_connected"] = new JArray(g.Select(m => EventView(s.Get("events", (int)m["event_id"]), r.Uid, false)));
             return v;
         });
     return Participants(list, null, 0);
@@ -670,25 +712,28 @@ On("POST", "/events/{id}/participants/{pid}/alias", r =>
 });
 On("POST", "/participants/favorite", r =>
 {
-    s.Get("members", (int?)r.Body["participant_id"] ?? 0, "participant_id");
-    s.Remove("participant_favorites", f => (int)f["user_id"] == r.Uid && (int)f["participant_id"] == (int)r.Body["participant_id"]);
-    s.Add("participant_favorites", JObject.FromObject(new { user_id = r.Uid, participant_id = (int)r.Body["participant_id"], favorite_user_id = (int?)r.Body["user_id"] }));
+    int pid = (int?)r.Body["participant_id"] ?? 0, to = (int?)r.Body["user_id"] ?? 0;
+    if (to > 0 ? s.Find("users", to, "Id") == null : s.Find("members", pid, "participant_id") == null)
+        throw new Fail(404, "participant not found");
+    s.Remove("participant_favorites", f => f == Favorite(r.Uid, to, pid));
+    s.Add("participant_favorites", JObject.FromObject(new { user_id = r.Uid, participant_id = pid, favorite_user_id = to, date = Store.Now }));
     return true;
 });
 On("DELETE", "/participants/favorite", r =>
 {
-    s.Remove("participant_favorites", f => (int)f["user_id"] == r.Uid && (string)f["participant_id"] == r.Q("participant_id"));
+    int.TryParse(r.Q("participant_id"), out var pid);
+    int.TryParse(r.Q("user_id"), out var to);
+    s.Remove("participant_favorites", f => f == Favorite(r.Uid, to, pid));
     return true;
 });
 On("POST", "/events/{id}/pokes", r =>
 {
     Joined(r, r.R("id"));
-    int to = (int?)r.Body["receiver_id"] ?? 0;
-    if (!IsJoined(to, r.R("id")) || to == r.Uid)
+    var m = s.Find("members", (int?)r.Body["receiver_id"] ?? 0, "participant_id");
+    if (m == null || (int)m["event_id"] != r.R("id") || (int?)m["user_id"] > 0)
         throw new Fail(404, "participant not found");
-    s.Add("pokes", new { event_id = r.R("id"), from = r.Uid, to, message = r.S("message"), date = Store.Now });
-    Notify(to, r.R("id"), EVENT_MESSAGE, $"{r.Me["First_name"]} poked you: {r.S("message")}", new { pokeFrom = r.Uid });
-    return new { sent = "ok" };
+    s.Add("pokes", new { event_id = r.R("id"), from = r.Uid, to = m["participant_id"], message = r.S("message"), date = Store.Now });
+    return Mail((string)m["Email"], $"{r.Me["First_name"]} {r.Me["Last_name"]} invites you to the app", r.S("message"));
 });
 On("POST", "/users/{id}/message", r =>
 {
@@ -784,6 +829,8 @@ On("GET", "/events/{id}/meetings/slots", r =>
             slot["Self_available"] = busy || Busy(r.Uid, slot, true) ? 0 : 1;
             slot["Others_busy"] = othersBusy;
             slot["Others_available"] = users.Count - othersBusy;
+            slot["note_required"] = (bool?)hours["note_required"] ?? false;
+            slot["note_description"] = hours["note_description"];
             slots.Add(slot);
         }
     return new { Fetch_Time = Store.Now, Result = slots };
@@ -1043,6 +1090,7 @@ On("POST", "/forms/{id}/answers", r =>
     s.Add("form_answers", new { form_id = (int)form["id"], event_id = r.Body["event_id"], user_id = r.Uid, submit_date = Store.Now, answers });
     return true;
 });
+On("GET", "/forms/{id}/answers", r => s.Where("form_answers", "form_id", r.R("id")).Where(a => (int)a["user_id"] == r.Uid));
 
 // Exhibitors and sponsors
 On("GET", "/events/{id}/exhibitors", r =>
@@ -1052,11 +1100,15 @@ On("GET", "/events/{id}/exhibitors", r =>
     int.TryParse(r.Q("parent_id"), out var parent);
     long.TryParse(r.Q("last_updated"), out var since);
     var all = s.Where("exhibitors", "Event_id", (int)e["id"]).ToList();
-    var known = (r.Q("known") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse);
+    var known = (r.Q("known") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
+    var tags = (JArray)e["exhibitor_tags"]?.DeepClone() ?? new JArray();
+    foreach (JObject c in tags)
+        foreach (JObject o in (JArray)c["options"])
+            o["count"] = all.Count(x => ((int?)x["parent_id"] ?? 0) == parent && x["tags"]?.Any(g => (string)g["name"] == (string)c["name"] && g["options"].Any(v => (string)v == (string)o["value"])) == true);
     return new
     {
-        Fetch_Time = Store.Now, tags = e["exhibitor_tags"] ?? new JArray(), deleted = known.Where(id => !all.Any(x => (int)x["Id"] == id)),
-        Result = all.Where(x => ((int?)x["parent_id"] ?? 0) == parent && (since == 0 || (long?)x["updated"] > since) &&
+        Fetch_Time = Store.Now, tags, deleted = known.Where(id => !all.Any(x => (int)x["Id"] == id)),
+        Result = all.Where(x => ((int?)x["parent_id"] ?? 0) == parent && (since == 0 || (long?)x["updated"] > since || !known.Contains((int)x["Id"])) &&
             $"{x["Name"]} {x["Category"]} {x["Description"]}".ToLowerInvariant().Contains(q)).Select(x => Exhibitor(x, r.Uid))
     };
 });
@@ -1088,7 +1140,7 @@ On("POST", "/events/{id}/files", r =>
     var key = r.S("key");
     if (string.IsNullOrWhiteSpace(key) || s.All("files").Any(f => (string)f["key"] == key))
         return new { content_type = (string)null, url = (string)null };
-    var type = types.GetValueOrDefault(Path.GetExtension(r.S("file_name") ?? "").ToLowerInvariant());
+    var type = types.GetValueOrDefault(Path.GetExtension(r.S("file_name") ?? "").ToLowerInvariant()) ?? types.GetValueOrDefault("." + r.S("type"));
     s.Add("files", new { key, event_id = r.R("id"), user_id = r.Uid, content_type = type, status = "pending" });
     return new { content_type = type, url = r.Root + "/upload/" + Uri.EscapeDataString(key) };
 });

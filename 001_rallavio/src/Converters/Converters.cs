@@ -11,7 +11,7 @@ public class TypeValueConverter<TIn, TOut> : IValueConverter
     }
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        return value is TIn v ? _func(v) : default(TOut);
+        return value is TIn v || value == null && default(TIn) == null ? _func((TIn)value) : default(TOut);
     }
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {

@@ -132,6 +132,7 @@ public static class AppUtil
     public static Color GetBubbleColor(Color navBarColor)
     {
         var bubble = Configuration.BUBBLE_COLOR;
+        if (navBarColor == null) return bubble;
         var distance = Math.Abs(navBarColor.Red - bubble.Red) + Math.Abs(navBarColor.Green - bubble.Green) + Math.Abs(navBarColor.Blue - bubble.Blue);
         return distance < 0.3 ? Colors.Red : bubble;
     }

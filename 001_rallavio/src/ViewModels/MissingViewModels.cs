@@ -45,6 +45,7 @@ public abstract class MeetingSlotsViewModel : BindableBase
         set
         {
             SetProperty(ref selectedSlot, value);
+            SlotGrid.SelectedSlot = value;
             OnPropertyChanged("CanSubmit");
         }
     }

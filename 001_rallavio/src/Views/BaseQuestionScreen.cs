@@ -568,7 +568,7 @@ namespace rallavio.Views
         {
             // here we resize the image
             // using media service to resize images
-            MediaFile mediaFile = new MediaFile(fileResult.FileName, () => { return fileResult.OpenReadAsync().Result; });
+            MediaFile mediaFile = new MediaFile(fileResult.FileName, () => { return File.OpenRead(fileResult.FullPath); });
 
             mediaFile.MimeType = type;
             if (type == MimeType.Photo)

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Runtime.ExceptionServices;
 using rallavio.Util;
+using rallavio.data.service;
 
 namespace rallavio;
 
@@ -29,8 +30,8 @@ public class NotificationsScreen : ZALRARELContentPage
             {
                 if (!notification.Read.HasValue)
                 {
-                    notification.Read = DateTime.Now;
                     await AppSessionUtil.getEvnezaService().markNotificationAsRead(notification.Id);
+                    await RootModel.Root.ProcessUpdates(await UpdateDatabaseServices.Instance.Updates());
                 }
                 await App.NavigateToPush(notification.Content);
             }

@@ -6,6 +6,7 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
+using Android.Views.InputMethods;
 using com.sytenor.seltelio;
 using EvneZa.Droid;
 using Firebase.Messaging;
@@ -20,8 +21,10 @@ var data = Path.GetFullPath(Environment.GetEnvironmentVariable("EVNEZA_DEVICE_DA
 foreach (var (name, sub) in new[] { ("HOME", "."), ("XDG_CONFIG_HOME", "files/.config"), ("XDG_DATA_HOME", "files/.local/share") })
     Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(data, sub)).FullName);
 
-// The phone reaches this machine only: any other host goes to a closed port.
-HttpClient.DefaultProxy = new System.Net.WebProxy("http://127.0.0.1:9") { BypassList = [@"^\w+://127\.0\.0\.1(:\d+)?$"] };
+// The phone reaches this machine only: any other host goes to a closed port (in airplane mode this machine too).
+string[] local = [@"^\w+://127\.0\.0\.1(:\d+)?$"];
+var net = new System.Net.WebProxy("http://127.0.0.1:9") { BypassList = local };
+HttpClient.DefaultProxy = net;
 
 var ui = new UiThread();
 DispatcherProvider.SetCurrent(ui);
@@ -98,9 +101,10 @@ _ = Task.Run(async () =>
 
 Target Find(string sel, Func<Target, bool> ok = null) =>
     (int.TryParse(sel, out var n) && n >= 1 && n <= targets.Count ? targets[n - 1] : null)
-    ?? targets.FirstOrDefault(t => (ok?.Invoke(t) ?? true) && t.Text.Contains(sel, StringComparison.OrdinalIgnoreCase))
+    ?? targets.FirstOrDefault(t => (ok?.Invoke(t) ?? true) && Screen.Clean(t.Text).Contains(sel, StringComparison.OrdinalIgnoreCase))
     ?? throw new ArgumentException("no element " + sel);
 bool Input(Target t) => t.E is InputView;
+InputMethodManager Keyboard() => (InputMethodManager)activity.GetSystemService(Context.InputMethodService);
 T Make<T>(params object[] args) => (T)Activator.CreateInstance(typeof(T), Any, null, args, null);
 var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
 
@@ -132,8 +136,8 @@ while ((line = Console.ReadLine()) != null)
             switch (cmd[0])
             {
                 case "tap": Print(await ui.Run(() => Screen.Tap(Find(rest)))); break;
-                case "type": await ui.Run(() => Screen.Type(Find(sel, Input), value)); break;
-                case "enter": await ui.Run(() => Screen.Enter(Find(rest, Input))); break;
+                case "type": await ui.Run(() => { Screen.Type(Find(sel, Input), value); Keyboard().ShowSoftInput(null, ShowFlags.Implicit); }); break;
+                case "enter": await ui.Run(() => { Keyboard().HideSoftInputFromWindow(null, HideSoftInputFlags.None); Screen.Enter(Find(rest, Input)); }); break;
                 case "pick": await ui.Run(() => Screen.Pick(Find(sel, t => t.E is Picker or DatePicker or TimePicker), value)); break;
                 case "alert": Print(await ui.Run(() => Screen.Answer(rest))); break;
                 case "back": await ui.Run(() => activity.OnBackPressed()); break;
@@ -198,11 +202,13 @@ while ((line = Console.ReadLine()) != null)
                     });
                     break;
                 case "resume": await ui.Run(() => Front()); break;
+                case "offline" or "online": net.BypassList = cmd[0] == "online" ? local : []; break;
                 case "show": break;
+                case "touch": var xy = value.Split(' '); await ui.Run(() => Screen.Touch(Find(sel), float.Parse(xy[0]), float.Parse(xy[1]))); break;
                 case "wait": await Task.Delay(int.Parse(rest)); break;
                 case "quit": return;
                 default:
-                    Console.WriteLine("[?] tap, type, enter, pick, alert, back, link, push, alarm, tapnotification, web, sleep, resume, show, wait, quit");
+                    Console.WriteLine("[?] tap, type, enter, pick, alert, back, link, push, alarm, tapnotification, web, touch, sleep, resume, offline, online, show, wait, quit");
                     break;
             }
         }

@@ -23,7 +23,7 @@ public class Alerts : DispatchProxy
 }
 
 // What Android's navigation view handler does for a NavigationPage: it carries out each requested navigation and reports
-// it finished, which raises MAUI's navigation events (Pushed, Popped, NavigatedTo).
+// it finished, which raises MAUI's navigation events (Pushed, Popped, NavigatedTo). The soft keyboard goes down with the page.
 public class Navigator : DispatchProxy
 {
     IElement view;
@@ -33,7 +33,11 @@ public class Navigator : DispatchProxy
         if (m.Name == "SetVirtualView")
             view = (IElement)a[0];
         if (m.Name == "Invoke" && (string)a[0] == nameof(IStackNavigation.RequestNavigation))
-            MainThread.BeginInvokeOnMainThread(() => ((IStackNavigation)view).NavigationFinished(((NavigationRequest)a[1]).NavigationStack));
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                ((Android.Views.InputMethods.InputMethodManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.InputMethodService)).HideSoftInputFromWindow(null, 0);
+                ((IStackNavigation)view).NavigationFinished(((NavigationRequest)a[1]).NavigationStack);
+            });
         return m.Name == "get_VirtualView" ? view : m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;
     }
 }
@@ -42,6 +46,7 @@ static class Screen
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
     static readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> made = new();
+    static readonly ConditionalWeakTable<object, View> edges = new();
 
     // What Android's platform does for each page and window it shows.
     public static void Platform(Element e)
@@ -120,9 +125,12 @@ static class Screen
     }
 
     // Icon-font glyphs (private use characters) show as their code.
-    static string Clean(string s) => Regex.Replace(Regex.Replace(s ?? "", @"\s*\n\s*", " / "), @"[\uE000-\uF8FF]", m => $"\\u{(int)m.Value[0]:x4}").Trim();
+    public static string Clean(string s) => Regex.Replace(Regex.Replace(s ?? "", @"\s*\n\s*", " / "), @"[\uE000-\uF8FF]", m => $"\\u{(int)m.Value[0]:x4}").Trim();
 
     static string Plain(string html) => WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(html ?? "", "<[^>]+>", " "), @"[ \t]+", " "));
+
+    // A field or box marked red (an input error) shows "(red)".
+    static string Red(Color c) => Colors.Red.Equals(c) ? " (red)" : "";
 
     static IEnumerable<TapGestureRecognizer> Taps(Element e) => (e as IGestureRecognizers)?.GestureRecognizers.OfType<TapGestureRecognizer>() ?? [];
 
@@ -150,21 +158,34 @@ static class Screen
             case ImageButton b: Box($"({Src(b.Source)})"); return;
             case Entry or Editor or SearchBar:
                 var input = (InputView)e;
-                Box($"{input.Placeholder}: " + (e is Entry { IsPassword: true } ? new string('*', input.Text?.Length ?? 0) : input.Text));
+                Box($"{input.Placeholder}: " + (e is Entry { IsPassword: true } ? new string('*', input.Text?.Length ?? 0) : input.Text) + Red(e.GetType().GetProperty("BorderColor")?.GetValue(e) as Color));
                 return;
-            case Microsoft.Maui.Controls.CheckBox x: Box(x.IsChecked ? "[x]" : "[ ]"); return;
+            case Microsoft.Maui.Controls.CheckBox x: Box((x.IsChecked ? "[x]" : "[ ]") + Red(x.Color)); return;
             case Switch s: Box(s.IsToggled ? "(on)" : "(off)"); return;
             case Picker p: Box($"{p.Title}: {p.SelectedItem} <{string.Join(" | ", p.Items.Take(8))}{(p.Items.Count > 8 ? " | ..." : "")}>"); return;
             case DatePicker d: Box($"date: {d.Date:yyyy-MM-dd}"); return;
             case TimePicker t: Box($"time: {t.Time:hh\\:mm}"); return;
             case WebView w: Box("web: " + w.Source switch { UrlWebViewSource u => u.Url, HtmlWebViewSource h => Plain(h.Html), _ => "" }); return;
+            case SkiaSharp.Views.Maui.Controls.SKCanvasView { EnableTouchEvents: true }: Box("(canvas)"); return;
             case Image i:
                 if (Taps(i).Any()) Box($"({Src(i.Source)})"); else c.Line($"({Src(i.Source)})", 2);
                 return;
+            case ZXing.Net.Maui.Controls.BarcodeGeneratorView q: c.Line($"(qr: {Qr(q.Matrix)})"); return;
             case ListView lv: Rows(lv, c); return;
+            // A row's swipe actions, which a swipe reveals, show as buttons after it.
+            case SwipeView sv:
+                Walk(sv.Content, c);
+                foreach (var i in sv.LeftItems.Concat(sv.RightItems).OfType<SwipeItem>()) c.Add(new(i, $"({Src(i.IconImageSource)})"));
+                return;
             case ItemsView iv: Items(iv, c); return;
             case ViewCell vc: Walk(vc.View, c); return;
             case TextCell tc: c.Line(tc.Text); c.Line(tc.Detail); return;
+        }
+        if (e.GetType().GetMethod("ToSvg") is { } svg)
+        {
+            var bars = Regex.Matches((string)svg.Invoke(e, null), @"<rect [^>]*width=""([\d.]+)"" height=""([\d.]+)"" style=""fill:rgb");
+            c.Line("(plot: " + string.Join(" ", bars.Select(m => $"{double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture):0}x{double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture):0}")) + ")");
+            return;
         }
         var kids = ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().ToList();
         if (can && Taps(e).Any())
@@ -173,10 +194,27 @@ static class Screen
             kids.ForEach(k => Walk(k, c));
     }
 
+    // What a camera reads off a QR code on the screen.
+    static string Qr(ZXing.Common.BitMatrix m)
+    {
+        if (m == null) return "";
+        var r = m.getEnclosingRectangle();
+        var bits = new ZXing.Common.BitMatrix(r[2], r[3]);
+        for (int y = 0; y < r[3]; y++)
+            for (int x = 0; x < r[2]; x++)
+                bits[x, y] = m[r[0] + x, r[1] + y];
+        return new ZXing.QrCode.Internal.Decoder().decode(bits, null)?.Text;
+    }
+
     static void Rows(ListView lv, Ctx c)
     {
-        void Edge(object o) { if (o is View v) Walk(v, c); else c.Line(o?.ToString()); }
-        Edge(lv.Header);
+        void Edge(object o, DataTemplate t)
+        {
+            if (o is not View && o != null && t != null)
+                o = edges.GetValue(o, x => { var v = (View)t.CreateContent(); v.BindingContext = x; v.Parent = lv; return v; });
+            if (o is View v) Walk(v, c); else c.Line(o?.ToString());
+        }
+        Edge(lv.Header, lv.HeaderTemplate);
         ITemplatedItemsList<Cell> all = lv.TemplatedItems;
         if (lv.IsGroupingEnabled)
             for (int g = 0; g < all.Count; g++)
@@ -189,7 +227,7 @@ static class Screen
         else
             for (int i = 0; i < all.Count; i++)
                 c.Group(new(lv, "", all[i], -1, i), () => Walk(all[i], c));
-        Edge(lv.Footer);
+        Edge(lv.Footer, lv.FooterTemplate);
     }
 
     // Items of a CollectionView or CarouselView, each made from its template once and kept.
@@ -230,6 +268,7 @@ static class Screen
                 if (!s.SelectedItems.Remove(t.Item)) s.SelectedItems.Add(t.Item);
                 break;
             case SelectableItemsView s: s.SelectedItem = t.Item; break;
+            case SwipeItem s: ((Microsoft.Maui.ISwipeItem)s).OnInvoked(); break;
             case Button b: b.SendClicked(); break;
             case ImageButton b: b.SendClicked(); break;
             case Microsoft.Maui.Controls.CheckBox x: x.IsChecked = !x.IsChecked; break;
@@ -242,6 +281,19 @@ static class Screen
                 break;
         }
         return null;
+    }
+
+    // A finger down and up at (x, y) in dp on a canvas, which is first laid out as Android would: the screen's width, and
+    // the height it or its parent asks for (else the screen's), painting it.
+    public static void Touch(Target t, float x, float y)
+    {
+        var v = (SkiaSharp.Views.Maui.Controls.SKCanvasView)t.E;
+        var (d, p) = (DeviceDisplay.Current.MainDisplayInfo, (VisualElement)v.Parent);
+        for (int i = 0; i < 4; i++)
+            foreach (var e in new[] { p, v })
+                e.Layout(new Rect(0, 0, d.Width / d.Density, v.HeightRequest > 0 ? v.HeightRequest : p.HeightRequest > 0 ? p.HeightRequest : d.Height / d.Density));
+        foreach (var a in new[] { SkiaSharp.Views.Maui.SKTouchAction.Pressed, SkiaSharp.Views.Maui.SKTouchAction.Released })
+            v.SendTouch(a, new SkiaSharp.SKPoint(x * (float)d.Density, y * (float)d.Density));
     }
 
     public static void Type(Target t, string value) => ((InputView)t.E).Text = value;

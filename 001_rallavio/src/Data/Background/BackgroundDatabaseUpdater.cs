@@ -34,6 +34,11 @@ public class BackgroundDatabaseUpdater : IUpdateDatabase
                     await service.UpdateChatModel().ConfigureAwait(false);
                     await service.UpdateEventNews().ConfigureAwait(false);
                     await service.UpdateEventMeetingModel().ConfigureAwait(false);
+                    await service.UpdateEventQuestionModel().ConfigureAwait(false);
+                    await service.UpdateEventScheduleModel().ConfigureAwait(false);
+                    await service.UpdateEventParticipantModel().ConfigureAwait(false);
+                    await service.UpdateEventSponsors().ConfigureAwait(false);
+                    await service.UpdateEventMeetingLocationsModel().ConfigureAwait(false);
                     MainThread.BeginInvokeOnMainThread(async () => await RootModel.Root.ProcessUpdates(updates));
                 }
                 try

@@ -102,6 +102,7 @@ namespace rallavio.data.model
             Position = eventParticipant.Position;
             Company = eventParticipant.Company;
             Image_url = eventParticipant.Image_url;
+            Image_full_url = eventParticipant.Image_full_url;
             SortString = eventParticipant.SortString;
             Linkedin_profile_url = eventParticipant.Linkedin_profile_url;
             Description = eventParticipant.Description;

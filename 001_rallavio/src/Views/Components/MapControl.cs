@@ -913,7 +913,7 @@ namespace rallavio.Views.Components
             BindableProperty.Create("Points",
                                     typeof(IList<MapPoint>),
                                     typeof(MapControl),
-                                    propertyChanged: OnPointsPropertyChanged);
+                                    propertyChanged: OnPointsPropertyChanged, defaultValueCreator: b => new List<MapPoint>());
 
         public static readonly BindableProperty ImagePointSourceProperty =
             BindableProperty.Create("ImagePointSource", typeof(FileImageSource), typeof(MapControl),

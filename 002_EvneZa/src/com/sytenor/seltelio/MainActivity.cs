@@ -563,6 +563,8 @@ namespace com.sytenor.seltelio
 
                     var notificationManager = (NotificationManager)GetSystemService(NotificationService);
                     notificationManager.CreateNotificationChannel(channel);
+                    foreach (var id in new[] { "EVNEZA_REMOTE_NOTIFICATIONS", "EVNEZA_LOCAL_NOTIFICATIONS" })
+                        notificationManager.CreateNotificationChannel(new NotificationChannel(id, name, NotificationImportance.Default) { Description = description });
                 }
             }
             catch

@@ -1,0 +1,341 @@
+using rallavio.Tests.Harness;
+using Xunit;
+
+namespace rallavio.Tests;
+
+// Issue 11: questions, votes, forms and content (J12, J37-J45, J47).
+public class ContentTests
+{
+    static DeviceSession LogIn(string email = "bob@example.org", string password = "bob12345")
+    {
+        var d = DeviceSession.Start();
+        d.WaitFor("(StartupScreen)");
+        d.Send("tap Log in");
+        d.Send("type E-MAIL " + email);
+        d.Send("type PASSWORD " + password);
+        d.Send("tap (Log in)");
+        d.WaitFor("Open Summit 2030");
+        return d;
+    }
+
+    // Opens the summit; its required profile question is answered on the way in.
+    static DeviceSession OpenSummit(string email = "bob@example.org", string password = "bob12345")
+    {
+        var d = LogIn(email, password);
+        d.Send("tap Open Summit 2030");
+        d.Send("tap Continue");
+        d.WaitFor("What is your role?");
+        d.Send("tap 3");
+        d.Send("tap Save");
+        d.WaitFor("(EventHome)");
+        return d;
+    }
+
+    static string Photo()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "content-test.png");
+        File.WriteAllBytes(path, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAEElEQVR4nGM4kWIERAwQCgAorgV5QuEn7gAAAABJRU5ErkJggg=="));
+        return path;
+    }
+
+    static DeviceSession OpenQuestions()
+    {
+        var d = OpenSummit();
+        d.Send("tap event_qa.png");
+        d.WaitFor("Where is lunch served?");
+        return d;
+    }
+
+    [Fact]
+    public void J12_app_feedback_checks_each_group_then_thanks()
+    {
+        using var d = LogIn();
+        d.Send("tap Help us improve");
+        d.WaitFor("What can we improve?");
+        Assert.Contains("Please check your answer.", d.Send("tap Next"));
+        d.Send("type 4 Fewer taps");
+        d.Send("tap Next");
+        d.WaitFor("Your e-mail");
+        d.Send("type 4 bob@example.org");
+        d.Send("type 5 12ab");
+        Assert.Contains("enter a valid phone number", d.Send("tap Send"));
+        d.Send("type 5 +31612345678");
+        d.Send("tap Send");
+        Assert.Contains("Thanks for helping us improve.", d.WaitFor("(ThankYouPage)"));
+    }
+
+    [Fact]
+    public void J37_question_wall_tabs_subscription_and_search()
+    {
+        using var d = OpenQuestions();
+        Assert.Contains("Do we need a laptop", d.Send("tap Workshops"));
+        Assert.DoesNotContain("Where is lunch served?", d.Screen);
+        Assert.Contains("For workshop participants.", d.Screen);
+        d.Send("tap ic_more_horiz.png");
+        d.WaitFor("Question groups");
+        Assert.Contains("[ ]", d.Send("tap [x]"));
+        Assert.DoesNotContain("Workshops", d.Screen);
+        d.Send("tap All");
+        d.Send("tap search_icon.png");
+        d.Send("type Search lunch");
+        d.Send("enter Search");
+        Assert.DoesNotContain("laptop", d.WaitFor("Search: lunch"));
+        d.Send("tap served");
+        d.WaitFor("(QuestionAnswerScreen)");
+    }
+
+    [Fact]
+    public void J38_post_edit_and_delete_a_question_with_a_photo()
+    {
+        using var d = OpenQuestions();
+        d.Send("tap Post a question");
+        Assert.Contains("Please enter a value.", d.Send("tap \\uf1d8"));
+        d.Send("alert OK");
+        d.Send("tap \\uf0c6");
+        d.Send("alert Photo");
+        d.Send(Photo());
+        d.WaitFor("(image)");
+        d.Send("type 5 Is there parking?");
+        d.Send("tap \\uf1d8");
+        d.WaitFor("is uploading");
+        d.Send("alert OK");
+        d.WaitFor("Is there parking?");
+        d.Send("tap parking");
+        Assert.Contains("/files/", d.WaitFor("(QuestionAnswerScreen)"));
+        d.Send("tap \\uf040");
+        d.WaitFor("(AddOrEditQuestionScreen)");
+        d.Send("tap \\uf014");
+        d.WaitFor("Delete this question?");
+        d.Send("alert OK");
+        Assert.DoesNotContain("parking", d.WaitFor("(EventQuestionScreen)"));
+        d.Send("tap served");
+        d.Send("tap \\uf040");
+        Assert.DoesNotContain("\\uf014", d.WaitFor("(AddOrEditQuestionScreen)"));
+    }
+
+    [Fact]
+    public void J39_answer_a_question_then_edit_and_delete_the_answer()
+    {
+        using var d = OpenQuestions();
+        d.Send("tap served");
+        d.WaitFor("And there is coffee");
+        d.Send("tap Reply");
+        Assert.Contains("Please enter a value.", d.Send("tap \\uf1d8"));
+        d.Send("alert OK");
+        d.Send("type 2 Thanks, I found it.");
+        d.Send("wait 1000");
+        d.Send("tap \\uf1d8");
+        d.WaitFor("3 answers");
+        d.Send("tap served");
+        d.WaitFor("Thanks, I found it.");
+        d.Send("tap Edit");
+        d.Send("type 2 Found it in the foyer.");
+        d.Send("tap \\uf1d8");
+        d.WaitFor("(EventQuestionScreen)");
+        d.Send("tap served");
+        d.WaitFor("Found it in the foyer.");
+        d.Send("tap Edit");
+        d.Send("tap \\uf014");
+        d.Send("alert OK");
+        Assert.DoesNotContain("foyer. | Bob", d.WaitFor("(QuestionAnswerScreen)"));
+    }
+
+    [Fact]
+    public void J40_like_a_question_see_who_liked_and_share()
+    {
+        using var d = OpenQuestions();
+        d.Send("tap laptop");
+        d.WaitFor("(0 Likes)");
+        d.Send("tap ()");
+        d.WaitFor("(1 Like)");
+        d.Send("wait 1000");
+        d.Send("tap ()");
+        d.WaitFor("(0 Likes)");
+        d.Send("back");
+        d.Send("tap served");
+        d.Send("tap 1 Like");
+        Assert.Contains("Carol Chen", d.WaitFor("(FavoriteParticipantsScreen)"));
+        d.Send("back");
+        d.Send("tap Share via X");
+        Assert.Contains("twitter.com/share?text=Where%20is%20lunch%20served%3F%20at%20Open%20Summit%202030%20%23opensummit", d.WaitFor("(TwitterShareScreen)"));
+    }
+
+    [Fact]
+    public void J41_required_profile_question_then_vote_results_and_questionnaire()
+    {
+        using var d = LogIn();
+        d.Send("tap Open Summit 2030");
+        d.Send("tap Continue");
+        d.WaitFor("What is your role?");
+        Assert.Contains("This question is required.", d.Send("tap Save"));
+        d.Send("alert OK");
+        d.Send("tap [ ]");
+        d.Send("wait 1000");
+        d.Send("tap Save");
+        d.WaitFor("(EventHome)");
+        d.Send("tap Vote");
+        d.WaitFor("Which workshop do you like best?");
+        d.Send("tap [ ]");
+        d.Send("tap Vote");
+        Assert.Contains("66.7%", d.WaitFor("33.3%"));
+        d.Send("tap Next");
+        d.WaitFor("Thank you for voting!");
+        d.Send("back");
+        d.Send("tap Questionnaire");
+        d.WaitFor("What should we improve?");
+        d.Send("type 2 More coffee");
+        d.Send("tap Save");
+        d.WaitFor("The results are not shown.");
+        d.Send("tap Continue");
+        d.Send("tap Profile");
+        Assert.Contains("What is your role? | Developer", d.WaitFor("(EnrichmentScreen)"));
+    }
+
+    [Fact]
+    public void J42_vote_link_live_voting_results_graph_and_organiser_switching_question()
+    {
+        using var d = OpenSummit();
+        d.Send("tap Live vote");
+        Assert.Contains("web: https://vote.example.org/summit", d.WaitFor("(HyperLinkScreen)"));
+        d.Send("back");
+        var live = System.Text.RegularExpressions.Regex.Matches(d.WaitFor("(EventHome)"), @"\[(\d+)\] Live vote").Last().Groups[1].Value;
+        d.Send("tap " + live);
+        d.WaitFor("Workshop poll");
+        d.Send("tap Keynote poll");
+        d.WaitFor("How do you travel to events?");
+        Assert.Contains("This question is required.", d.Send("tap Save"));
+        d.Send("alert OK");
+        d.Send("tap [ ]");
+        d.Send("wait 1000");
+        d.Send("tap Save");
+        Assert.Contains("(plot: 47x212 47x0 47x0)", d.WaitFor("Train, 100%"));
+
+        using var http = new HttpClient { BaseAddress = new Uri(d.Root) };
+        var login = http.PostAsync("user/login", Json("{\"email\":\"alice@example.org\",\"password\":\"alice123\"}")).Result.Content.ReadAsStringAsync().Result;
+        http.DefaultRequestHeaders.Add("Authorization", "Token " + System.Text.Json.JsonDocument.Parse(login).RootElement.GetProperty("Public_key").GetString());
+        http.PostAsync("livevotings/1501/state", Json("{\"current_question\":1512}")).Result.EnsureSuccessStatusCode();
+        d.WaitFor("One word for today?");
+        d.Send("type 2 Inspiring");
+        d.Send("tap Save");
+        Assert.Contains("Inspiring", d.WaitFor("Vote for another answer"));
+    }
+
+    static StringContent Json(string json) => new(json, System.Text.Encoding.UTF8, "application/json");
+
+    [Fact]
+    public void J43_exhibitors_search_filter_favourite_detail_and_mail_a_sponsor()
+    {
+        using var d = OpenSummit();
+        d.Send("tap Exhibitors");
+        d.WaitFor("Acme Devices");
+        d.Send("type Search soft");
+        d.Send("enter Search");
+        Assert.DoesNotContain("Acme", d.WaitFor("Search: soft"));
+        d.Send("tap Clear search");
+        d.Send("tap ic_filter");
+        Assert.Contains("HARDWARE | 1", d.WaitFor("(ExhibitorListFilterScreen)"));
+        d.Send("tap HARDWARE");
+        d.Send("tap Show results");
+        Assert.DoesNotContain("Globex", d.WaitFor("Acme Devices"));
+        d.Send("tap clear_icon");
+        d.Send("tap Startup alley");
+        d.WaitFor("Tiny Robots");
+        d.Send("back");
+        d.Send("tap Globex");
+        d.WaitFor("(SponsorDetailScreen)");
+        Assert.Contains("Workshop A: Data cleaning", d.WaitFor("Carol Chen"));
+        d.Send("tap (favorite.png)");
+        d.WaitFor("favorite_active.png");
+        d.Send("tap SEND E-MAIL");
+        Assert.Contains("The subject cannot be empty.", d.Send("tap Send"));
+        d.Send("alert ok");
+        d.Send("type 2 Demo request");
+        d.Send("type 3 Can we see the product?");
+        d.Send("wait 1000");
+        Assert.Contains("Sent successfully.", d.Send("tap Send"));
+    }
+
+    [Fact]
+    public void J44_event_buttons_banner_and_web_pages()
+    {
+        using var d = OpenSummit();
+        d.Send("tap VENUE GUIDE");
+        Assert.Contains("web: https://venue.example.org/guide", d.WaitFor("(HyperLinkScreen)"));
+        d.Send("back");
+        d.Send("tap ASK THE SPEAKERS");
+        d.WaitFor("(EventQuestionScreen)");
+        d.Send("back");
+        d.Send("tap ROBOT LAB TOUR");
+        d.WaitFor("robots.example.org/tour");
+        Assert.Contains("favorite_active.png", d.Send("tap (favorite.png)"));
+        d.Send("back");
+        d.Send("tap WORKSHOP SIGN-UP");
+        d.WaitFor("This web address is not valid.");
+        d.Send("alert OK");
+        d.WaitFor("(EventHome)");
+        d.Send("tap (image)");
+        Assert.Contains("Globex Software", d.WaitFor("(SponsorDetailScreen)"));
+    }
+
+    [Fact]
+    public void J45_contact_request_checked_group_by_group_kept_as_draft_then_sent()
+    {
+        using var d = OpenSummit();
+        d.Send("tap icon_knop");
+        d.WaitFor("(FormChoiceScreen)");
+        d.Send("tap Contact");
+        d.WaitFor("Name*");
+        Assert.Contains("Please check your answer.", d.Send("tap Next"));
+        d.Send("type 4 Bob Builder");
+        d.Send("type 5 bob@example");
+        Assert.Contains("enter a valid e-mail address", d.Send("tap Next"));
+        d.Send("type 5 bob@example.org");
+        d.Send("tap Next");
+        d.WaitFor("Number of people*");
+        d.Send("back");
+        d.Send("back");
+        d.WaitFor("(EventHome)");
+        d.Send("tap icon_knop");
+        d.WaitFor("Bob Builder, bob@example.org | Draft");
+        d.Send("tap Draft");
+        d.WaitFor("Number of people*");
+        d.Send("type 4 many");
+        Assert.Contains("Input error", d.Send("tap Send"));
+        d.Send("type 4 3");
+        d.Send("tap Send");
+        Assert.Contains("We will get back to you.", d.WaitFor("(ThankYouPage)"));
+    }
+
+    [Fact]
+    public void J47_play_a_video_remove_it_in_the_editor_and_cancel_an_upload()
+    {
+        var clip = Path.Combine(Path.GetTempPath(), "content-test.mp4");
+        File.WriteAllBytes(clip, [0, 0, 0, 0x18, .. "ftypisom"u8, .. new byte[64]]);
+        using var d = OpenQuestions();
+        d.Send("tap Post a question");
+        d.Send("tap \\uf0c6");
+        d.Send("alert Video");
+        d.Send(clip);
+        d.Send("type 5 Watch the demo");
+        d.Send("tap \\uf1d8");
+        d.WaitFor("is uploading");
+        d.Send("alert OK");
+        d.Send("tap demo");
+        d.WaitFor("(QuestionAnswerScreen)");
+        d.Send("tap \\uf144");
+        d.WaitFor("(FullImageView)");
+        Assert.Contains("[media] playing " + d.Root + "/files/", d.Output);
+        d.Send("back");
+        d.Send("tap \\uf040");
+        d.Send("tap \\uf144");
+        d.Send("tap \\uf1f8");
+        Assert.DoesNotContain("\\uf144", d.WaitFor("(AddOrEditQuestionScreen)"));
+        d.Send("back");
+        d.Send("back");
+        d.Send("tap recording");
+        d.Send("tap talk-recording");
+        Assert.Contains("Your video is being uploaded.", d.WaitFor("(FullImageView)"));
+        d.Send("tap Cancel Upload");
+        d.WaitFor("(EventQuestionScreen)");
+    }
+}
