@@ -6,22 +6,22 @@ namespace rallavio.Tests;
 // Issue 11: questions, votes, forms and content (J12, J37-J45, J47).
 public class ContentTests
 {
-    static DeviceSession LogIn(string email = "bob@example.org", string password = "bob12345")
+    static DeviceSession LogIn()
     {
         var d = DeviceSession.Start();
         d.WaitFor("(StartupScreen)");
         d.Send("tap Log in");
-        d.Send("type E-MAIL " + email);
-        d.Send("type PASSWORD " + password);
+        d.Send("type E-MAIL bob@example.org");
+        d.Send("type PASSWORD bob12345");
         d.Send("tap (Log in)");
         d.WaitFor("Open Summit 2030");
         return d;
     }
 
     // Opens the summit; its required profile question is answered on the way in.
-    static DeviceSession OpenSummit(string email = "bob@example.org", string password = "bob12345")
+    static DeviceSession OpenSummit()
     {
-        var d = LogIn(email, password);
+        var d = LogIn();
         d.Send("tap Open Summit 2030");
         d.Send("tap Continue");
         d.WaitFor("What is your role?");
@@ -210,14 +210,20 @@ public class ContentTests
         d.Send("tap Save");
         Assert.Contains("(plot: 47x212 47x0 47x0)", d.WaitFor("Train, 100%"));
 
-        using var http = new HttpClient { BaseAddress = new Uri(d.Root) };
-        var login = http.PostAsync("user/login", Json("{\"email\":\"alice@example.org\",\"password\":\"alice123\"}")).Result.Content.ReadAsStringAsync().Result;
-        http.DefaultRequestHeaders.Add("Authorization", "Token " + System.Text.Json.JsonDocument.Parse(login).RootElement.GetProperty("Public_key").GetString());
-        http.PostAsync("livevotings/1501/state", Json("{\"current_question\":1512}")).Result.EnsureSuccessStatusCode();
+        Organiser(d, 1501, "{\"current_question\":1512}");
         d.WaitFor("One word for today?");
         d.Send("type 2 Inspiring");
         d.Send("tap Save");
         Assert.Contains("Inspiring", d.WaitFor("Vote for another answer"));
+    }
+
+    // The organiser changes a live voting's state on the backend, as the organiser's console would.
+    static void Organiser(DeviceSession d, int voting, string state)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(d.Root) };
+        var login = http.PostAsync("user/login", Json("{\"email\":\"alice@example.org\",\"password\":\"alice123\"}")).Result.Content.ReadAsStringAsync().Result;
+        http.DefaultRequestHeaders.Add("Authorization", "Token " + System.Text.Json.JsonDocument.Parse(login).RootElement.GetProperty("Public_key").GetString());
+        http.PostAsync($"livevotings/{voting}/state", Json(state)).Result.EnsureSuccessStatusCode();
     }
 
     static StringContent Json(string json) => new(json, System.Text.Encoding.UTF8, "application/json");
@@ -302,40 +308,138 @@ public class ContentTests
         d.Send("type 4 many");
         Assert.Contains("Input error", d.Send("tap Send"));
         d.Send("type 4 3");
+        d.Send("type 5 A guided tour");
         d.Send("tap Send");
         Assert.Contains("We will get back to you.", d.WaitFor("(ThankYouPage)"));
     }
 
     [Fact]
-    public void J47_play_a_video_remove_it_in_the_editor_and_cancel_an_upload()
+    public void J47_remove_a_photo_in_the_editor_play_a_video_and_cancel_an_upload()
     {
-        var clip = Path.Combine(Path.GetTempPath(), "content-test.mp4");
-        File.WriteAllBytes(clip, [0, 0, 0, 0x18, .. "ftypisom"u8, .. new byte[64]]);
         using var d = OpenQuestions();
         d.Send("tap Post a question");
         d.Send("tap \\uf0c6");
-        d.Send("alert Video");
-        d.Send(clip);
-        d.Send("type 5 Watch the demo");
+        d.Send("alert Photo");
+        d.Send(Photo());
+        d.Send("type 5 Is there parking?");
         d.Send("tap \\uf1d8");
         d.WaitFor("is uploading");
         d.Send("alert OK");
-        d.Send("tap demo");
-        d.WaitFor("(QuestionAnswerScreen)");
-        d.Send("tap \\uf144");
-        d.WaitFor("(FullImageView)");
-        Assert.Contains("[media] playing " + d.Root + "/files/", d.Output);
-        d.Send("back");
+        d.Send("tap parking");
         d.Send("tap \\uf040");
-        d.Send("tap \\uf144");
+        d.Send("tap /files/");
+        d.WaitFor("(FullImageView)");
         d.Send("tap \\uf1f8");
-        Assert.DoesNotContain("\\uf144", d.WaitFor("(AddOrEditQuestionScreen)"));
+        Assert.DoesNotContain("/files/", d.WaitFor("(AddOrEditQuestionScreen)"));
         d.Send("back");
         d.Send("back");
         d.Send("tap recording");
+        d.Send("tap \\uf144");
+        d.WaitFor("(FullImageView)");
+        Assert.Contains("[media] playing " + d.Root + "/files/talk-teaser", d.Output);
+        d.Send("back");
         d.Send("tap talk-recording");
         Assert.Contains("Your video is being uploaded.", d.WaitFor("(FullImageView)"));
         d.Send("tap Cancel Upload");
         d.WaitFor("(EventQuestionScreen)");
+    }
+
+    [Fact]
+    public void Question_search_matches_content_and_named_askers_but_never_an_anonymous_asker()
+    {
+        using var d = OpenQuestions();
+        d.Send("tap search_icon.png");
+        foreach (var (query, shown, hidden) in new[] { ("Chen", "recording", "laptop"), ("laptop", "laptop", "recording"), ("Builders", "served", "laptop") })
+        {
+            d.Send("type Search " + query);
+            d.Send("enter Search");
+            Assert.DoesNotContain(hidden, d.WaitFor(shown));
+            d.Send("tap clear_icon");
+            d.Send("tap search_icon.png");
+        }
+    }
+
+    [Fact]
+    public void A_vote_is_cast_once_then_shows_results_and_only_optional_questions_offer_skip()
+    {
+        using var d = LogIn();
+        d.Send("tap Open Summit 2030");
+        d.Send("tap Continue");
+        Assert.DoesNotContain("(Skip)", d.WaitFor("What is your role?"));
+        d.Send("tap [ ]");
+        d.Send("tap Save");
+        d.WaitFor("(EventHome)");
+        d.Send("tap Vote");
+        Assert.Contains("(Skip)", d.WaitFor("Which workshop do you like best?"));
+        d.Send("tap [ ]");
+        d.Send("tap Vote");
+        d.WaitFor("33.3%");
+        d.Send("back");
+        d.Send("tap Vote");
+        Assert.DoesNotContain("[ ]", d.WaitFor("You have already voted."));
+        d.Send("tap View results");
+        d.WaitFor("Which workshop do you like best?");
+    }
+
+    [Fact]
+    public void Live_voting_opens_the_only_open_session_directly_and_alerts_when_none_is_open()
+    {
+        using var d = OpenSummit();
+        var live = "tap " + System.Text.RegularExpressions.Regex.Matches(d.Screen, @"\[(\d+)\] Live vote").Last().Groups[1].Value;
+        Organiser(d, 1503, "{\"is_open\":false}");
+        d.Send(live);
+        d.WaitFor("How do you travel to events?");
+        d.Send("back");
+        Organiser(d, 1501, "{\"is_open\":false}");
+        d.WaitFor("(EventHome)");
+        d.Send("wait 1000");
+        d.Send(live);
+        d.WaitFor("No Live votings open!");
+    }
+
+    [Fact]
+    public void A_form_group_waits_for_its_proceed_condition_and_a_draft_is_deleted_only_when_confirmed()
+    {
+        using var d = OpenSummit();
+        d.Send("tap icon_knop");
+        d.Send("tap Contact");
+        d.WaitFor("Name*");
+        d.Send("type 4 Ann");
+        d.Send("type 5 ann@example.org");
+        d.Send("tap Next");
+        d.WaitFor("Number of people*");
+        d.Send("type 4 2");
+        Assert.Contains("Tell us what you need.", d.Send("tap Send"));
+        d.Send("back");
+        d.Send("back");
+        d.WaitFor("(EventHome)");
+        d.Send("tap icon_knop");
+        d.WaitFor("Ann, ann@example.org | Draft");
+        d.Send("tap \\uf1f8");
+        d.Send("alert No");
+        Assert.Contains("Ann, ann@example.org", d.WaitFor("(RequestListScreen)"));
+        d.Send("tap \\uf1f8");
+        Assert.DoesNotContain("Ann, ann@example.org", d.Send("alert Yes"));
+    }
+
+    [Fact]
+    public void The_feedback_form_resumes_an_unfinished_answer_and_starts_afresh_after_sending()
+    {
+        using var d = LogIn();
+        d.Send("tap Help us improve");
+        d.WaitFor("What can we improve?");
+        d.Send("type 4 Fewer taps");
+        d.Send("tap Next");
+        d.WaitFor("Your e-mail");
+        d.Send("back");
+        d.WaitFor("(MyEvneZaScreen)");
+        d.Send("tap Help us improve");
+        Assert.DoesNotContain("What can we improve?", d.WaitFor("Your e-mail"));
+        d.Send("type 4 bob@example.org");
+        d.Send("tap Send");
+        d.WaitFor("(ThankYouPage)");
+        d.Send("tap Continue");
+        d.Send("tap Help us improve");
+        d.WaitFor("What can we improve?");
     }
 }
