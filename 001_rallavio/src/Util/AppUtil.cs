@@ -6,7 +6,7 @@ namespace rallavio.Util;
 
 public static class AppUtil
 {
-    public enum ParticipantsFilter { query, category, program, program_selection, question_category, top_N }
+    public enum ParticipantsFilter { query, category, program, question_category, top_N }
 
     public static int LEFT_MARGIN_1 = 15;
     public static int RIGHT_MARGIN_1 = 15;
