@@ -20,16 +20,7 @@ public class AccountTests
         return d;
     }
 
-    static DeviceSession LogIn(string email = "bob@example.org", string password = "bob12345")
-    {
-        var d = Start();
-        d.Send("tap Log in");
-        d.Send("type E-MAIL " + email);
-        d.Send("type PASSWORD " + password);
-        d.Send("tap (Log in)");
-        d.WaitFor("(MyEvneZaScreen)");
-        return d;
-    }
+    static DeviceSession LogIn(string email = "bob@example.org", string password = "bob12345") => DeviceSession.LogIn(email, password, "(MyEvneZaScreen)");
 
     static DeviceSession Profile(string email = "bob@example.org", string password = "bob12345")
     {

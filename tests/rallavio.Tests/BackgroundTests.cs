@@ -14,39 +14,11 @@ public class BackgroundTests
 {
     const string Summit = "https://app.sample-host.example/events/101/";
 
-    internal static DeviceSession LogIn(string email = "bob@example.org", string password = "bob12345")
-    {
-        var d = DeviceSession.Start();
-        d.WaitFor("(StartupScreen)");
-        d.Send("tap Log in");
-        d.Send("type E-MAIL " + email);
-        d.Send("type PASSWORD " + password);
-        d.Send("tap (Log in)");
-        d.WaitFor("Open Summit 2030");
-        return d;
-    }
+    static DeviceSession LogIn(string email = "bob@example.org", string password = "bob12345") => DeviceSession.LogIn(email, password);
 
-    // Opens the summit: its welcome, then its required profile question, then its home.
-    static DeviceSession OpenSummit(DeviceSession d)
-    {
-        d.Send("tap Open Summit 2030");
-        d.WaitFor("Two days of talks and workshops.");
-        d.Send("tap Continue");
-        d.WaitFor("What is your role?");
-        d.Send("tap 3");
-        d.Send("tap Save");
-        d.WaitFor("(EventHome)");
-        return d;
-    }
+    static DeviceSession OpenSummit(DeviceSession d) => d.OpenSummit();
 
-    // Another user, or this one on another device, through the server's API.
-    static HttpClient Api(DeviceSession d, string email, string password)
-    {
-        var http = new HttpClient { BaseAddress = new Uri(d.Root) };
-        var me = JsonNode.Parse(http.PostAsJsonAsync("/user/login", new { email, password }).Result.Content.ReadAsStringAsync().Result);
-        http.DefaultRequestHeaders.Add("Authorization", "Token " + me["Public_key"]);
-        return http;
-    }
+    static HttpClient Api(DeviceSession d, string email, string password) => d.Api(email, password);
 
     static void Post(HttpClient http, string path, object body) => http.PostAsJsonAsync(path, body).Result.EnsureSuccessStatusCode();
 
@@ -377,7 +349,7 @@ public class DeepLinkTests
     [Fact]
     public void N6_each_link_opens_its_screen_and_one_to_an_unknown_event_or_section_opens_nothing()
     {
-        using var d = BackgroundTests.LogIn();
+        using var d = DeviceSession.LogIn();
         const string app = "https://app.sample-host.example/", e = app + "events/101/";
         foreach (var (link, screen) in new[]
         {

@@ -6,30 +6,9 @@ namespace rallavio.Tests;
 // Issue 11: questions, votes, forms and content (J12, J37-J45, J47).
 public class ContentTests
 {
-    static DeviceSession LogIn()
-    {
-        var d = DeviceSession.Start();
-        d.WaitFor("(StartupScreen)");
-        d.Send("tap Log in");
-        d.Send("type E-MAIL bob@example.org");
-        d.Send("type PASSWORD bob12345");
-        d.Send("tap (Log in)");
-        d.WaitFor("Open Summit 2030");
-        return d;
-    }
+    static DeviceSession LogIn() => DeviceSession.LogIn();
 
-    // Opens the summit; its required profile question is answered on the way in.
-    static DeviceSession OpenSummit()
-    {
-        var d = LogIn();
-        d.Send("tap Open Summit 2030");
-        d.Send("tap Continue");
-        d.WaitFor("What is your role?");
-        d.Send("tap 3");
-        d.Send("tap Save");
-        d.WaitFor("(EventHome)");
-        return d;
-    }
+    static DeviceSession OpenSummit() => LogIn().OpenSummit();
 
     static string Photo()
     {

@@ -9,30 +9,9 @@ public class EventsTests
 {
     const string Link = "link https://app.sample-host.example";
 
-    static DeviceSession LogIn(string email = "bob@example.org", string password = "bob12345")
-    {
-        var d = DeviceSession.Start();
-        d.WaitFor("(StartupScreen)");
-        d.Send("tap Log in");
-        d.Send("type E-MAIL " + email);
-        d.Send("type PASSWORD " + password);
-        d.Send("tap (Log in)");
-        d.WaitFor("Open Summit 2030");
-        return d;
-    }
+    static DeviceSession LogIn(string email = "bob@example.org", string password = "bob12345") => DeviceSession.LogIn(email, password);
 
-    // Opens the summit, answering its required profile question on the way in.
-    static DeviceSession Summit()
-    {
-        var d = LogIn();
-        d.Send("tap Open Summit 2030");
-        d.Send("tap Continue");
-        d.WaitFor("What is your role?");
-        d.Send("tap Developer");
-        d.Send("tap (Save)");
-        d.WaitFor("(EventHome)");
-        return d;
-    }
+    static DeviceSession Summit() => LogIn().OpenSummit();
 
     // Taps the element whose whole line is the text (icon glyphs show as \uXXXX).
     static string Tap(DeviceSession d, string text)

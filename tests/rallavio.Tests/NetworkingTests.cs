@@ -13,28 +13,12 @@ public class NetworkingTests
 {
     const string Bob = "bob@example.org bob12345", Alice = "alice@example.org alice123", Carol = "carol@example.org carol123";
 
-    static DeviceSession LogIn(string user)
-    {
-        var d = DeviceSession.Start();
-        d.WaitFor("(StartupScreen)");
-        d.Send("tap Log in");
-        d.Send("type E-MAIL " + user.Split(' ')[0]);
-        d.Send("type PASSWORD " + user.Split(' ')[1]);
-        d.Send("tap (Log in)");
-        d.WaitFor("Open Summit 2030");
-        return d;
-    }
+    static DeviceSession LogIn(string user) => DeviceSession.LogIn(user.Split(' ')[0], user.Split(' ')[1]);
 
     // Opens the summit, answering its one required profile question on the way, and then a tab of its bar.
     static DeviceSession Summit(DeviceSession d, string tab = null)
     {
-        d.Send("tap Open Summit 2030");
-        d.WaitFor("(Continue)");
-        d.Send("tap Continue");
-        d.WaitFor("What is your role?");
-        d.Send("tap [ ]");
-        d.Send("tap Save");
-        d.WaitFor("(EventHome)");
+        d.OpenSummit();
         if (tab != null)
             d.Send("tap " + tab);
         return d;

@@ -12,32 +12,13 @@ public class ProgramTests
     // Logs in, opens the summit (answering its required profile question) and its programme tab.
     static DeviceSession Programme(string email = "bob@example.org", string password = "bob12345")
     {
-        var d = DeviceSession.Start();
-        d.WaitFor("(StartupScreen)");
-        d.Send("tap Log in");
-        d.Send("type E-MAIL " + email);
-        d.Send("type PASSWORD " + password);
-        d.Send("tap (Log in)");
-        d.WaitFor("Open Summit 2030");
-        d.Send("tap Open Summit 2030");
-        d.Send("tap Continue");
-        d.WaitFor("What is your role?");
-        d.Send("tap 3");
-        d.Send("tap Save");
-        d.WaitFor("(EventHome)");
+        var d = DeviceSession.LogIn(email, password).OpenSummit();
         d.Send("tap eventschedules.png");
         d.WaitFor("WORKSHOPS");
         return d;
     }
 
-    // Another user, or the test looking at what the server holds, through the server's API.
-    static HttpClient Api(DeviceSession d, string email, string password)
-    {
-        var http = new HttpClient { BaseAddress = new Uri(d.Root) };
-        var me = JsonNode.Parse(http.PostAsJsonAsync("/user/login", new { email, password }).Result.Content.ReadAsStringAsync().Result);
-        http.DefaultRequestHeaders.Add("Authorization", "Token " + me["Public_key"]);
-        return http;
-    }
+    static HttpClient Api(DeviceSession d, string email, string password) => d.Api(email, password);
 
     // A session of the summit as the server shows it to the user, once it satisfies the condition.
     static JsonNode Session(DeviceSession d, int id, Func<JsonNode, bool> until, string email = "bob@example.org", string password = "bob12345")

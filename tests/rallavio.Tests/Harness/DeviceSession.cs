@@ -104,6 +104,41 @@ public sealed class DeviceSession : IDisposable
         }
     }
 
+    // A fresh program whose user logs in with e-mail, up to the home screen showing the given text.
+    public static DeviceSession LogIn(string email = "bob@example.org", string password = "bob12345", string home = "Open Summit 2030")
+    {
+        var d = Start();
+        d.WaitFor("(StartupScreen)");
+        d.Send("tap Log in");
+        d.Send("type E-MAIL " + email);
+        d.Send("type PASSWORD " + password);
+        d.Send("tap (Log in)");
+        d.WaitFor(home);
+        return d;
+    }
+
+    // Opens the summit from home, answering its required profile question on the way in.
+    public DeviceSession OpenSummit()
+    {
+        Send("tap Open Summit 2030");
+        WaitFor("(Continue)");
+        Send("tap Continue");
+        WaitFor("What is your role?");
+        Send("tap Developer");
+        Send("tap (Save)");
+        WaitFor("(EventHome)");
+        return this;
+    }
+
+    // Another user, or this one on another device, through the server's API.
+    public HttpClient Api(string email, string password)
+    {
+        var http = new HttpClient { BaseAddress = new Uri(Root) };
+        var me = System.Text.Json.Nodes.JsonNode.Parse(System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, "/user/login", new { email, password }).Result.Content.ReadAsStringAsync().Result);
+        http.DefaultRequestHeaders.Add("Authorization", "Token " + me["Public_key"]);
+        return http;
+    }
+
     public void Dispose()
     {
         foreach (var p in new[] { device, server })
