@@ -321,7 +321,7 @@ public class AccountTests
         d.WaitFor("(UserProfile)");
         d.Send("tap LANGUAGE");
         d.Send("tap DEUTSCH");
-        d.WaitFor("(MyEvneZaScreen)");
+        d.WaitFor("MEINE KONTAKTE");
         var me = Server(d, "rob@example.org", "bob12345");
         Assert.Equal(("Robert", "de"), ((string)me["First_name"], (string)me["Language_code"]));
     }
