@@ -33,7 +33,6 @@ namespace rallavio
 
         public void ResetClient()
         {
-            _client?.Dispose();
             _client = null;
         }
 

@@ -269,9 +269,10 @@ namespace rallavio
             zalrarelEvent.can_join = true;
             zalrarelEvent.unregistered = true;
 
-            // The change is persisted first, then mirrored into the in-memory copies. These are
-            // the top-level event and, for a subevent, the entry in its parent's Subevents list.
-            await rallavio.data.service.EventService.Instance.SaveEvent(new rallavio.data.model.EventModel(zalrarelEvent)).ConfigureAwait(false);
+            // The stored row is dropped first, as only joined events are stored, then the change is
+            // mirrored into the in-memory copies. These are the top-level event and, for a
+            // subevent, the entry in its parent's Subevents list.
+            await rallavio.data.service.EventService.Instance.DeleteEvent(zalrarelEvent.id).ConfigureAwait(false);
 
             Event eventObj = RootModel.Root.Events.FirstOrDefault(e => e.id == zalrarelEvent.id);
             if (eventObj != null)

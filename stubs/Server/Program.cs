@@ -480,7 +480,7 @@ On("GET", "/events", r => new { Fetch_Time = Store.Now, Result = s.Where("member
 On("GET", "/events/preview", r =>
 {
     var code = s.All("codes").FirstOrDefault(c => string.Equals((string)c["code"], r.Q("code"), StringComparison.OrdinalIgnoreCase))
-        ?? throw new Fail(404, "code does not exist");
+        ?? throw new Fail(404, "code does not exist", new { summary = new JObject() });
     var e = s.Get("events", (int)code["event_id"]);
     var v = Store.Without(code, "participant_email");
     v["name"] = e["name"];

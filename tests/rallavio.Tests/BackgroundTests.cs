@@ -113,6 +113,7 @@ public class BackgroundTests
         Debug("false", "false");
         Toggle();
         Debug("true", "true");
+        Assert.DoesNotContain("timed out", d.Output);
     }
 
     [Fact]

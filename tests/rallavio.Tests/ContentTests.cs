@@ -216,7 +216,8 @@ public class ContentTests
         d.Send("type Search soft");
         d.Send("enter Search");
         Assert.DoesNotContain("Acme", d.WaitFor("Search: soft"));
-        d.Send("tap Clear search");
+        d.Send("type Search ");
+        d.WaitFor("Acme Devices");
         d.Send("tap ic_filter");
         Assert.Contains("HARDWARE | 1", d.WaitFor("(ExhibitorListFilterScreen)"));
         d.Send("tap HARDWARE");

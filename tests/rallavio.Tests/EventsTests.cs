@@ -56,6 +56,9 @@ public class EventsTests
     public void J7_code_link_shows_a_preview_and_joins_or_opens_an_added_event()
     {
         using var d = LogIn();
+        d.Send(Link + "/add/NOSUCH");
+        Assert.Contains("This event code is not valid.", d.WaitFor("(AddEventCodePreview)"));
+        d.Send("back");
         d.Send(Link + "/add/MEETUPUSED");
         var used = d.WaitFor("(AddEventCodePreview)");
         Assert.Contains("MEMBERS MEETUP", used);
@@ -178,6 +181,9 @@ public class EventsTests
         d.Send("tap (Leave event)");
         Alert(d, "Are you sure you want to leave?", "Yes");
         Assert.DoesNotContain("(Leave event)", d.WaitFor("MEETING POINTS"));
+        var home = d.Send("back");
+        Assert.DoesNotContain("LEAVE EVENT", home);
+        Assert.DoesNotContain("(eventschedules.png)", home);
     }
 
     [Fact]
@@ -275,6 +281,9 @@ public class EventsTests
         d.Send("tap Example Community");
         d.Send("tap Continue");
         d.WaitFor("Next | 10 Jun - 11 Jun 2030 | OPEN SUMMIT 2030");
+        d.Send("tap (eventschedules.png)");
+        Alert(d, "! Error: Something went wrong. [OK]");
+        d.Send("tap (eventhome.png)");
         Tap(d, "EVENTS");
         var upcoming = d.WaitFor("(EventListScreen)");
         Assert.Matches(@"\] OPEN SUMMIT 2030 .*\n.*CLOSED WORKSHOP DAY.*\n.*MEMBERS MEETUP.*\n.*MASTERCLASS.*\n.*BOARD DINNER.*\n.*ONLINE Q&A HOUR", upcoming);

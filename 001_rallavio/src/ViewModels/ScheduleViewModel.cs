@@ -332,7 +332,7 @@ namespace rallavio.ViewModels
             // blocks are left as they were.
             if (eventScheduleOnDate.Keys.Count == 0)
             {
-                await DialogService.ShowError(Event.GetLocalizedString("label.error"), Event.GetLocalizedString("msg.message.error.message"), Event.GetLocalizedString("label.ok"), null);
+                await DialogService.ShowError(Event.GetLocalizedString("msg.message.error.message"), Event.GetLocalizedString("label.error"), Event.GetLocalizedString("label.ok"), null);
                 return;
             }
 
