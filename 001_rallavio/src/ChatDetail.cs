@@ -63,11 +63,6 @@ namespace rallavio
         Color selfBgColor = Configuration.SELF_CHAT_BACKGROUND_COLOR;
 
         /// <summary>
-        /// The page subscribes to the event's PropertyChanged here, and AfterPop removes the
-        /// handler. Without that removal the event would keep the page alive and keep triggering
-        /// reloads.
-        /// </summary>
-        /// <summary>
         /// Opens the chat with the other side of a stored chat, as the chat list does.
         /// </summary>
         public ChatDetail(Chat chat, Event _event) : this(new EventParticipant
@@ -79,6 +74,11 @@ namespace rallavio
             events_connected_ids = chat.events_connected
         }, _event) { }
 
+        /// <summary>
+        /// The page subscribes to the event's PropertyChanged here, and AfterPop removes the
+        /// handler. Without that removal the event would keep the page alive and keep triggering
+        /// reloads.
+        /// </summary>
         public ChatDetail(EventParticipant eventParticipant, Event _event, bool isFromChatList = false)
         {
             HideSoftInputOnTapped = true;

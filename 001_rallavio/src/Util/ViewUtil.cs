@@ -1561,9 +1561,6 @@ public static class ViewUtil
     }
 
     /// <summary>
-    /// Marshals to the main thread, so this may be called from any thread.
-    /// </summary>
-    /// <summary>
     /// Runs a tap's action; a failure is logged and the tap ends quietly.
     /// </summary>
     public static async Task ExecuteAndIgnoreExceptions(Func<Task> action)
@@ -1578,6 +1575,9 @@ public static class ViewUtil
         }
     }
 
+    /// <summary>
+    /// Marshals to the main thread, so this may be called from any thread.
+    /// </summary>
     public static void ShowIndicator(ActivityIndicator indicator)
     {
         Microsoft.Maui.Controls.Device.BeginInvokeOnMainThread(() =>

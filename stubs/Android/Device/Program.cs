@@ -133,6 +133,8 @@ while ((line = Console.ReadLine()) != null)
         var (sel, value) = (two[0], two.Length > 1 ? two[1] : "");
         try
         {
+            if (cmd[0] is "tap" or "type" or "enter" or "pick" or "back" && Alerts.Pending.Count > 0)
+                throw new ArgumentException("an alert is open; answer it first with: alert <button>");
             switch (cmd[0])
             {
                 case "tap": Print(await ui.Run(() => Screen.Tap(Find(rest)))); break;
