@@ -44,6 +44,18 @@ public class BackgroundTests
         }
     }
 
+    // Fills in the feedback form and sends it while the phone is offline.
+    static void SendFeedbackOffline(DeviceSession d)
+    {
+        d.Send("tap Help us improve");
+        d.Send("type 4 Faster sync");
+        d.Send("tap Next");
+        d.Send("type 4 bob@example.org");
+        d.Send("offline");
+        d.Send("tap Send");
+        d.WaitFor("(ThankYouPage)");
+    }
+
     static void Home(DeviceSession d)
     {
         for (var i = 0; i < 6 && !d.Screen.Contains("(MyEvneZaScreen)"); i++)
@@ -70,13 +82,7 @@ public class BackgroundTests
         using var d = LogIn();
         using var bob = Api(d, "bob@example.org", "bob12345");
         var unread = int.Parse(Regex.Match(d.WaitFor("| NOTIFICATIONS"), @"(\d+) \| NOTIFICATIONS").Groups[1].Value);
-        d.Send("tap Help us improve");
-        d.Send("type 4 Faster sync");
-        d.Send("tap Next");
-        d.Send("type 4 bob@example.org");
-        d.Send("offline");
-        d.Send("tap Send");
-        d.WaitFor("(ThankYouPage)");
+        SendFeedbackOffline(d);
         d.Send("tap Continue");
         d.Send("sleep");
         d.Send("online");
@@ -217,13 +223,7 @@ public class BackgroundTests
     {
         using var d = LogIn();
         using var bob = Api(d, "bob@example.org", "bob12345");
-        d.Send("tap Help us improve");
-        d.Send("type 4 Faster sync");
-        d.Send("tap Next");
-        d.Send("type 4 bob@example.org");
-        d.Send("offline");
-        d.Send("tap Send");
-        d.WaitFor("(ThankYouPage)");
+        SendFeedbackOffline(d);
         d.Send("wait 1000");
         Assert.Empty(Get(bob, "forms/803/answers"));
         d.Send("online");

@@ -400,35 +400,28 @@ public class NetworkingTests
     public void J36_a_blocked_slot_refuses_meetings_until_it_is_freed()
     {
         using var d = Summit(LogIn(Bob), "eventmeeting.png");
-        d.Send("tap Manage availability");
-        d.WaitFor("14:30");
-        d.Send("tap 14:30");
-        d.Send("back");
-        d.Send("tap Deelnemers_icon");
-        d.WaitFor("Carol Chen");
-        d.Send("tap Carol Chen");
-        d.Send("tap Send meeting invitation");
-        d.WaitFor("14:30");
-        d.Send("tap 14:30");
-        d.Send("pick location Lounge");
-        d.Send("tap Confirm");
-        d.WaitFor("! Error: This time slot is no longer available. Please choose another time. [OK]");
+        // Toggles 14:30 in the availability, then invites Carol at 14:30 and waits for the answer.
+        void ToggleAndInvite(string answer)
+        {
+            d.Send("tap Manage availability");
+            d.WaitFor("14:30");
+            d.Send("tap 14:30");
+            d.Send("back");
+            d.Send("tap Deelnemers_icon");
+            d.WaitFor("Carol Chen");
+            d.Send("tap Carol Chen");
+            d.Send("tap Send meeting invitation");
+            d.WaitFor("14:30");
+            d.Send("tap 14:30");
+            d.Send("pick location Lounge");
+            d.Send("tap Confirm");
+            d.WaitFor(answer);
+        }
+        ToggleAndInvite("! Error: This time slot is no longer available. Please choose another time. [OK]");
         d.Send("alert OK");
         d.Send("back");
         d.Send("back");
         d.Send("tap eventmeeting.png");
-        d.Send("tap Manage availability");
-        d.WaitFor("14:30");
-        d.Send("tap 14:30");
-        d.Send("back");
-        d.Send("tap Deelnemers_icon");
-        d.WaitFor("Carol Chen");
-        d.Send("tap Carol Chen");
-        d.Send("tap Send meeting invitation");
-        d.WaitFor("14:30");
-        d.Send("tap 14:30");
-        d.Send("pick location Lounge");
-        d.Send("tap Confirm");
-        d.WaitFor("! Your request has been sent.:  [OK]");
+        ToggleAndInvite("! Your request has been sent.:  [OK]");
     }
 }
