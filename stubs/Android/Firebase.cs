@@ -42,9 +42,13 @@ namespace Android.Gms.Tasks
 
         internal Task(Java.Lang.Object result) => this.result = result;
 
+        // As on Android, a listener added on the main thread is called there later, not inside this call.
         public Task AddOnSuccessListener(IOnSuccessListener listener)
         {
-            listener.OnSuccess(result);
+            if (System.Threading.SynchronizationContext.Current is { } main)
+                main.Post(_ => listener.OnSuccess(result), null);
+            else
+                listener.OnSuccess(result);
             return this;
         }
     }
