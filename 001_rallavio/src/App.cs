@@ -272,8 +272,14 @@ namespace rallavio
             if (_isPushing == false)
             {
                 _isPushing = true;
-                await Navigation.PushAsync(page, animated);
-                _isPushing = false;
+                try
+                {
+                    await Navigation.PushAsync(page, animated);
+                }
+                finally
+                {
+                    _isPushing = false;
+                }
                 return true;
             }
 
