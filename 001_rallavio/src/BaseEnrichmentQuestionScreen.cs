@@ -332,6 +332,17 @@ public abstract class BaseEnrichmentQuestionScreen : ZALRARELContentPage
         AnswerLayout.Children.Clear();
         AnswerLayout.BackgroundColor = Configuration.PAGE_BACKGROUND_COLOR;
 
+        // Title and description may still sit inside an earlier in-between screen; put them back
+        // above the answers.
+        if (!contentViewPage.Children.Contains(titleLayout))
+        {
+            (titleLayout.Parent as Layout)?.Children.Remove(titleLayout);
+            (descriptionLayout.Parent as Layout)?.Children.Remove(descriptionLayout);
+            var answerIndex = contentViewPage.Children.IndexOf(AnswerLayout);
+            contentViewPage.Children.Insert(answerIndex, descriptionLayout);
+            contentViewPage.Children.Insert(answerIndex, titleLayout);
+        }
+
         if ("rating" == enrichment?.question?.answer_type)
         {
             AnswerLayout.Padding = new Thickness(AppUtil.SPACE_UNIT);

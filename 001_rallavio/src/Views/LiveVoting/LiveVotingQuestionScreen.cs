@@ -155,6 +155,8 @@ public class LiveVotingQuestionScreen : BaseEnrichmentQuestionScreen
                         // above it.
                         if (!contentViewPage.Children.Contains(titleLayout))
                         {
+                            (titleLayout.Parent as Layout)?.Children.Remove(titleLayout);
+                            (descriptionLayout.Parent as Layout)?.Children.Remove(descriptionLayout);
                             contentViewPage.Children.Insert(1, descriptionLayout);
                             contentViewPage.Children.Insert(1, titleLayout);
                             AnswerLayout.Padding = new Thickness(AppUtil.LEFT_MARGIN_1);
@@ -259,6 +261,8 @@ public class LiveVotingQuestionScreen : BaseEnrichmentQuestionScreen
                 descriptionLayout.IsVisible = true;
                 if (!contentViewPage.Children.Contains(titleLayout))
                 {
+                    (titleLayout.Parent as Layout)?.Children.Remove(titleLayout);
+                    (descriptionLayout.Parent as Layout)?.Children.Remove(descriptionLayout);
                     contentViewPage.Children.Insert(1, descriptionLayout);
                     contentViewPage.Children.Insert(1, titleLayout);
                     AnswerLayout.Padding = new Thickness(AppUtil.LEFT_MARGIN_1);
