@@ -101,6 +101,8 @@ namespace rallavio
 
                     return true;
                 }
+                ViewUtil.HideIndicator(indicator);
+                CapturedNormalException = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(new Exception(sessionUser?.Error_msg));
             }
             catch (System.Net.WebException wex)
             {
