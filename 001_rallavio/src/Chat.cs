@@ -179,6 +179,7 @@ namespace rallavio {
         private readonly Color primaryColor, secondaryColor;
         private ObservableCollection<Chat> chatList;
         private readonly StackLayout _contentStl;
+        private readonly PushReceivedEventHandler pushHandler;
 
         public ChatListScreen(Event _event) {
 
@@ -283,8 +284,8 @@ namespace rallavio {
 
             Content = stackLayout;
 
-            // Register to push notifications.
-            App.PushReceived += new PushReceivedEventHandler(async (PushMessageInfo info) => {
+            // Register to push notifications, until the page is popped.
+            App.PushReceived += pushHandler = new PushReceivedEventHandler(async (PushMessageInfo info) => {
                 // different event - we do nothing.
                 if (_event != null && info.event_id != _event.id) {
                     return;
@@ -311,6 +312,11 @@ namespace rallavio {
         public override async Task<bool> AfterPush() {
             await LoadChats();
             return true;
+        }
+
+        public override Task<bool> AfterPop() {
+            App.PushReceived -= pushHandler;
+            return base.AfterPop();
         }
         #endregion
 

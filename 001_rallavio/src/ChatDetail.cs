@@ -37,6 +37,7 @@ namespace rallavio
         Frame chatSubmit;
         Grid buttonLayout;
         bool active;
+        PushReceivedEventHandler pushHandler;
 		/// <summary>
 		/// Runs on whatever thread raised PropertyChanged. Only a rise in UnreadChatCount above
 		/// zero triggers a reload, and only after a 5 second delay. The reload is marshalled back
@@ -379,7 +380,7 @@ namespace rallavio
 
         /// <summary>
         /// Marks the page inactive, so later loads stop marking chats as read, and detaches from
-        /// the event.
+        /// the event and from pushes.
         /// </summary>
         public override Task<bool> AfterPop()
         {
@@ -388,6 +389,8 @@ namespace rallavio
             {
                 zalrarelEvent.PropertyChanged -= ZalrarelEventPropertyChanged; ;
             }
+            App.PushReceived -= pushHandler;
+            pushHandler = null;
             return Task.FromResult(true);
         }
 
@@ -444,12 +447,14 @@ namespace rallavio
                     }
                 }
 
-                // A handler is added on every AfterPush and is never removed, so each subscription
-                // outlives the page. A push is ignored when it is for a different event. A reload
+                // A handler is added once per push of the page and removed in AfterPop; it ignores
+                // pushes while the page is inactive. A push is ignored when it is for a different event. A reload
                 // happens only for a new-chat message whose chatId matches the first loaded chat.
-                App.PushReceived += async (info) =>
+                if (pushHandler == null)
                 {
-                    if ((zalrarelEvent != null && info.event_id != zalrarelEvent.id))
+                pushHandler = async (info) =>
+                {
+                    if (!active || (zalrarelEvent != null && info.event_id != zalrarelEvent.id))
                     {
                         return;
                     }
@@ -463,6 +468,8 @@ namespace rallavio
                         }
                     }
                 };
+                App.PushReceived += pushHandler;
+                }
 
                 // LoadMessages handles its own errors with alerts. The catches below therefore
                 // mainly cover the initial getChatObject call.
@@ -510,13 +517,17 @@ namespace rallavio
             {
                 if (zalrarelEvent != null)
                 {
-                    // A null result from getChatObject ends up as a null entry in the list here,
-                    // whereas LoadMessages skips null results.
-                    chatObjects = new List<Chat> { AppSessionUtil.getEvnezaService().getChatObject(zalrarelEvent.id, CreatorId).Result };
+                    // A null result from getChatObject is skipped here, as in LoadMessages.
+                    var chat = Task.Run(() => AppSessionUtil.getEvnezaService().getChatObject(zalrarelEvent.id, CreatorId)).Result;
+                    chatObjects = new List<Chat>();
+                    if (chat != null)
+                    {
+                        chatObjects.Add(chat);
+                    }
                 }
                 else
                 {
-                    chatObjects = AppSessionUtil.getEvnezaService().GetAllChatObjects(CreatorId).Result;
+                    chatObjects = Task.Run(() => AppSessionUtil.getEvnezaService().GetAllChatObjects(CreatorId)).Result;
                 }
             }
 
