@@ -177,7 +177,7 @@ namespace rallavio.data.service
             List<Exhibitor> eventsresult;
             string search = query ?? "";
             // Child listing covers rows directly under parent_id and rows whose
-            // in_virtual_directoriesString contains the parent id as text. Coordinates fall back
+            // in_virtual_directoriesString lists the parent id as one of its entries. Coordinates fall back
             // to the parent's, and On_Map is true if either the row or its parent is on the map.
             if (parent_id > 0)
             {
@@ -186,7 +186,7 @@ namespace rallavio.data.service
                     ParticipantsQueryString,PresentationsString,
                     (On_Map OR(select on_map from PromotionalItem where id = p.parent_id)) as On_Map
                     FROM PromotionalItem AS p
-                    Where (event_id = ? AND (parent_id = ? OR in_virtual_directoriesString like '%' || ? || '%')) AND (TagsString like '%' || ? || '%' OR Name like '%' || ? || '%' OR Description like '%' || ? || '%')";
+                    Where (event_id = ? AND (parent_id = ? OR (',' || in_virtual_directoriesString || ',') GLOB ('*[^0-9]' || ? || '[^0-9]*'))) AND (TagsString like '%' || ? || '%' OR Name like '%' || ? || '%' OR Description like '%' || ? || '%')";
                 eventsresult = await readOnlyDatabase.QueryAsync<Exhibitor>(query_sub, eventId, parent_id, parent_id.ToString(), search, search, search).ConfigureAwait(false);
             }
             else
