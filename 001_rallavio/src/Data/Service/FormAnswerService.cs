@@ -93,14 +93,15 @@ namespace rallavio.Data.Service
         /// <returns></returns>
         public async Task<List<FormAnswerQuestionModel>> GetAnswerQuestionList(FormStatus status,int formId)
         {
-            // DISTINCT is needed because the join is on form_id alone. Each answer row matches
-            // every FormAnswerModel of that form with the given status. With three such
-            // FormAnswerModel rows, each answer would otherwise come back three times. The
+            // The join matches each answer row only to its own FormAnswerModel, through form_id
+            // and formanswer_id, when that model has the given status. DISTINCT guards against
+            // repeated rows. The
             // question filter keeps only ids whose entry in a group's questions JSON has
             // in_summary = 0. Null values are excluded.
             string str = " SELECT distinct faqm.*  FROM FormAnswerQuestionModel AS faqm " +
               "  JOIN FormAnswerModel  as fam " +
                " ON faqm.form_id = fam.form_id " +
+               "  AND faqm.formanswer_id = fam.id " +
                "  AND fam.status = ? " +
                "  AND fam.form_id = ? " +
                " where faqm.value IS NOT NULL " +
