@@ -57,7 +57,7 @@ namespace rallavio.data.service
             int res = 0;
             // This static semaphore is shared by both bulk saves, so a replace and a full reload
             // never interleave their delete and insert steps.
-            await reloadEventsLock.WaitAsync(10000);
+            await reloadEventsLock.WaitAsync();
             try
             {
                 // The delete runs before the insert transaction starts. An eventId of 0 or less
@@ -110,7 +110,7 @@ namespace rallavio.data.service
         public async Task<int> SaveMeetingResult(List<MeetingModel> Models)
         {
 			int res = 0;
-			await reloadEventsLock.WaitAsync(10000);
+			await reloadEventsLock.WaitAsync();
 			try
 			{
 				// This clears the meetings of every event before the new list is inserted.
