@@ -246,7 +246,7 @@ namespace rallavio.data.service
                     var events = new List<int>(evnezaService.SessionUserEvents);
                     foreach (int eventid in events)
                     {
-                        var response = await evnezaService.GetEventMeetingPointAsync(eventid, false).ConfigureAwait(false);
+                        var response = await evnezaService.GetEventMeetingPointAsync(eventid, force).ConfigureAwait(false);
                     }
 
                 }
