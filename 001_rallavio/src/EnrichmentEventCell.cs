@@ -96,8 +96,8 @@ public class EnrichmentEventCell : ZALRARELCell
     protected override void OnBindingContextChanged()
     {
         base.OnBindingContextChanged();
-        // The cast throws InvalidCastException when the context is neither null nor an Exhibitor.
-        Exhibitor exhibitor = (Exhibitor)BindingContext;
+        // The value is null when the context is not an Exhibitor.
+        Exhibitor exhibitor = BindingContext as Exhibitor;
 
         // Hides an empty location so the name is not followed by a blank line. The binding has
         // already updated Text at this point because base is called first.
