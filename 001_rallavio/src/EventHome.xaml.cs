@@ -57,6 +57,7 @@ public class EventHome : ZALRARELContentPage
     private int loadTries = 0;
     private List<AskedQuestion> questionList = new List<AskedQuestion>();
     private IList<Meeting> meetings = new List<Meeting>();
+    private List<EventSchedule> mergedMeetingItems = new List<EventSchedule>();
     private Dictionary<int, ButtonLayout> enrichButtons = new Dictionary<int, ButtonLayout>();
 
     public EventHome(Event zalrarelEvent, bool fromCommunity = false, Color communityColor = null)
@@ -2067,6 +2068,11 @@ public class EventHome : ZALRARELContentPage
     /// </summary>
     private void MergeMeetings(IList<EventSchedule> scheduleList)
     {
+        foreach (var merged in mergedMeetingItems)
+        {
+            scheduleList.Remove(merged);
+        }
+        mergedMeetingItems.Clear();
         if (this.meetings.Count > 0)
         {
             foreach (var m in this.meetings)
@@ -2082,6 +2088,7 @@ public class EventHome : ZALRARELContentPage
                         if (sm.start_utc >= m.start_utc)
                         {
                             scheduleList.Insert(i, fakeScheduleItem);
+                            mergedMeetingItems.Add(fakeScheduleItem);
                             inserted = true;
                             break;
                         }
@@ -2090,6 +2097,7 @@ public class EventHome : ZALRARELContentPage
                     if (!inserted)
                     {
                         scheduleList.Add(fakeScheduleItem);
+                        mergedMeetingItems.Add(fakeScheduleItem);
                     }
                 }
             }
