@@ -34,6 +34,7 @@ public partial class EventMapScreen : ZALRARELContentPage, IExhibitorsScreen
     private CustomSearchBar _searchBar;
 
     private bool startOnExhibitors;
+    bool overrideRecommendation = false;
 
     /// <summary>
     /// False when the event has no exhibitor map.
@@ -183,6 +184,8 @@ public partial class EventMapScreen : ZALRARELContentPage, IExhibitorsScreen
 
     private void ClearAllFilters()
     {
+        // Stops the recommended filter from being reapplied after the user has cleared filters.
+        overrideRecommendation = true;
         if (_mapExhibitorsControl != null)
         {
             _mapExhibitorsControl.ResetSelected();
@@ -221,8 +224,8 @@ public partial class EventMapScreen : ZALRARELContentPage, IExhibitorsScreen
             // Clearing the text drops the search filter at once, without pressing search.
             if (string.IsNullOrEmpty(e.NewTextValue))
             {
-                _mapExhibitorsControl.ResetSearchFilter();
-                _mapExhibitorsControl.Render();
+                _mapExhibitorsControl?.ResetSearchFilter();
+                _mapExhibitorsControl?.Render();
             }
         };
 
@@ -272,8 +275,11 @@ public partial class EventMapScreen : ZALRARELContentPage, IExhibitorsScreen
             if (sender is FavoriteButton btn)
             {
                 btn.Selected = !btn.Selected;
-                _mapExhibitorsControl.FavoriteApplied = btn.Selected;
-                _mapExhibitorsControl.Render();
+                if (_mapExhibitorsControl != null)
+                {
+                    _mapExhibitorsControl.FavoriteApplied = btn.Selected;
+                    _mapExhibitorsControl.Render();
+                }
             }
         };
 
@@ -347,10 +353,11 @@ public partial class EventMapScreen : ZALRARELContentPage, IExhibitorsScreen
 
         if (ExhibitorsResult?.recommended_filter != null)
         {
-            // Recommended filters replace the current selection only when it is not empty. Options
+            // Recommended filters are applied only when the current selection is empty and the
+            // user has not cleared filters. Options
             // are matched by name against the event's tag options, and categories with no matching
             // option are left out.
-            if (ExhibitorsResult?.recommended_filter.Count > 0 && SelectedFiltersDic.Any())
+            if (ExhibitorsResult?.recommended_filter.Count > 0 && !SelectedFiltersDic.Any() && !overrideRecommendation)
             {
                 SelectedFiltersDic.Clear();
 
