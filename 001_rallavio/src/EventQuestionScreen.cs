@@ -155,7 +155,7 @@ public class EventQuestionScreen : ZALRARELContentPage
             Task.Run(async () =>
             {
                 await RefreshListView();
-                MainThread.BeginInvokeOnMainThread(() =>
+                await MainThread.InvokeOnMainThreadAsync(() =>
                 {
                     eventQuestionList.IsRefreshing = false;
                 });
@@ -334,7 +334,11 @@ public class EventQuestionScreen : ZALRARELContentPage
         ((Microsoft.Maui.Controls.VisualElement)postQuestionButton).IsVisible = this.userCanPostQuestions;
         ((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible = false;
         this.Content = mainLayout;
+        SubscribeUploadMessages();
+    }
 
+    private void SubscribeUploadMessages()
+    {
         MessagingCenter.Subscribe<string>(this, "FileUploadFailed", m =>
         {
             // Upload results arrive keyed by attachment uid. They are looked up across all
@@ -374,10 +378,20 @@ public class EventQuestionScreen : ZALRARELContentPage
         }
     }
 
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        MessagingCenter.Unsubscribe<string>(this, "FileUploadSuccess");
+        MessagingCenter.Unsubscribe<string>(this, "FileUploadFailed");
+        SubscribeUploadMessages();
+        // Update questions when notification
+        zalrarelEvent.PropertyChanged -= ZalrarelEvent_PropertyChanged;
+        zalrarelEvent.PropertyChanged += ZalrarelEvent_PropertyChanged;
+    }
+
     protected override void OnDisappearing()
     {
-        // These handlers are removed when the page disappears. The property handler is added again
-        // in AfterPush.
+        // These handlers are removed when the page disappears and added again in OnAppearing.
         zalrarelEvent.PropertyChanged -= ZalrarelEvent_PropertyChanged;
         MessagingCenter.Unsubscribe<string>(this, "FileUploadSuccess");
         MessagingCenter.Unsubscribe<string>(this, "FileUploadFailed");
@@ -770,8 +784,10 @@ public class EventQuestionScreen : ZALRARELContentPage
         int categoryId = 0;
 
         // Show post question button
-        ((Microsoft.Maui.Controls.VisualElement)postQuestionButton).IsVisible = userCanPostQuestions;
-        ((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible = false;
+        MainThread.BeginInvokeOnMainThread(() => {
+            ((Microsoft.Maui.Controls.VisualElement)postQuestionButton).IsVisible = userCanPostQuestions;
+            ((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible = false;
+        });
         
         // Tabs are told apart by their localized text. "My" shows questions the current user asked
         // or answered (answers.mine > 0).
@@ -792,8 +808,10 @@ public class EventQuestionScreen : ZALRARELContentPage
             if (qc != null)
             {
                 header = new ListHeaderViewModel(qc);
-                ((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible = qc.subscribable && !qc.subscribed;
-                ((Microsoft.Maui.Controls.VisualElement)postQuestionButton).IsVisible = !((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible && userCanPostQuestions;
+                MainThread.BeginInvokeOnMainThread(() => {
+                    ((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible = qc.subscribable && !qc.subscribed;
+                    ((Microsoft.Maui.Controls.VisualElement)postQuestionButton).IsVisible = !((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible && userCanPostQuestions;
+                });
             }
         }
         else
@@ -979,9 +997,6 @@ public class EventQuestionScreen : ZALRARELContentPage
 			// network.
 			await getRestData();
 		});
-
-		// Update questions when notification
-		zalrarelEvent.PropertyChanged += ZalrarelEvent_PropertyChanged;
 
 		// highlight questions
 		if (_highlightCategoryId != null) {
