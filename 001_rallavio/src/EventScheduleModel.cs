@@ -261,6 +261,7 @@ namespace rallavio
             waiting_room_display_time = copyFrom.waiting_room_display_time;
             show_waiting_room = copyFrom.show_waiting_room;
             session_content_display_time = copyFrom.session_content_display_time;
+            session_content_display_time_after = copyFrom.session_content_display_time_after;
             session_content_display_type = copyFrom.session_content_display_type;
             session_content_button_label = copyFrom.session_content_button_label;
             rate_enabled = copyFrom.rate_enabled;

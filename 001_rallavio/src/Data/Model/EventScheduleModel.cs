@@ -184,8 +184,7 @@ namespace rallavio.data.model
 
         /// <summary>
         /// Refreshes only the live content, waiting-room and rating fields of an existing row.
-        /// Other fields are left unchanged, including session_content_description,
-        /// session_content_display_time_after and sidestream_url.
+        /// Other fields are left unchanged, including session_content_description and sidestream_url.
         /// </summary>
         public void UpdateSessionContent(EventSchedule copyFrom)
         {
@@ -194,6 +193,7 @@ namespace rallavio.data.model
             waiting_room_display_time = copyFrom.waiting_room_display_time;
             show_waiting_room = copyFrom.show_waiting_room;
             session_content_display_time = copyFrom.session_content_display_time;
+            session_content_display_time_after = copyFrom.session_content_display_time_after;
             session_content_display_type = copyFrom.session_content_display_type;
             session_content_button_label = copyFrom.session_content_button_label;
             rate_enabled = copyFrom.rate_enabled;
