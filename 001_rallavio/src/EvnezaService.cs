@@ -167,6 +167,7 @@ namespace rallavio
             }
             catch (Exception e)
             {
+                App.PushTokenRegistered = false;
                 App.ErrorTracker.LogException(e, "RegisterDeviceToken");
             }
             return false;
@@ -401,7 +402,7 @@ namespace rallavio
 
             var DbSchedules = await rallavio.data.service.EventScheduleService.Instance.GetSchedulesByPK(es.id)
                 .ConfigureAwait(false);
-            if (DbSchedules.Count > 0)
+            if (DbSchedules.Count > 0 && response != null)
             {
                 var dbSchedule = DbSchedules[0];
                 es.rate_mine = dbSchedule.rate_mine = response.rate_mine;
@@ -664,12 +665,15 @@ namespace rallavio
                 CurrentEvent = new Event(DbEvent[0]);
             }
 
-            // AddOrUpdateEvent runs later on the main thread. The CurrentEvent it assigns may not
-            // be seen by the lines below, which keep using the object they already hold.
-            Device.BeginInvokeOnMainThread(async () =>
+            if (CurrentEvent == null)
             {
-                CurrentEvent = await RootModel.Root.AddOrUpdateEvent(CurrentEvent);
-            });
+                return null;
+            }
+
+            // AddOrUpdateEvent runs on the main thread and is awaited, so the lines below use the
+            // event it returns.
+            var eventToMerge = CurrentEvent;
+            CurrentEvent = await MainThread.InvokeOnMainThreadAsync(() => RootModel.Root.AddOrUpdateEvent(eventToMerge)).ConfigureAwait(false);
 
             var logs = await ActionLogService.Instance.GetActionByEvent(CurrentEvent.id).ConfigureAwait(false);
             CurrentEvent.ActionLogs = new List<EventActionLog>();
@@ -954,11 +958,6 @@ namespace rallavio
                         try
                         {
                             eventsresult = await RemoteAPI.GetEventParticipantsAsync(eventId, null, include_hidden);
-                            // The cache is cleared only after the server call returns, then
-                            // rewritten at once. If saving fails, the catch below may swallow it
-                            // and the cached rows are gone.
-                            await EventParticipantResultService.Instance.DeleteByEventId(eventId);
-                            await GetEventParticipantsAsyncDBCall(eventsresult, eventId, null);
                         }
                         catch (Exception ex)
                         {
@@ -970,6 +969,11 @@ namespace rallavio
 
                         if (eventsresult != null)
                         {
+                            // The cache is cleared only after the server call returns, then
+                            // rewritten at once. A save failure reaches the caller and the
+                            // segment is not marked fresh.
+                            await EventParticipantResultService.Instance.DeleteByEventId(eventId);
+                            await GetEventParticipantsAsyncDBCall(eventsresult, eventId, null);
 
                             segmentInfo.last_update_server = segmentInfo.new_update_server;
                             segmentInfo.last_fetch_server = eventsresult.Fetch_Time;
@@ -2250,9 +2254,8 @@ namespace rallavio
         {
             bool response = await RemoteAPI.FavoriteProgramAsync(pi.id).ConfigureAwait(false);
 
-            // The UI-bound flag is set on the main thread. The database write right after may run
-            // before it and read the old value.
-            MainThread.BeginInvokeOnMainThread(() =>
+            // The UI-bound flag is set on the main thread and awaited before the database write.
+            await MainThread.InvokeOnMainThreadAsync(() =>
             {
                 pi.is_favorite = true;
             });
@@ -2446,9 +2449,9 @@ namespace rallavio
         {
             if (response != null)
             {
-                // meeting.Update runs later on the main thread. The reminder and the database row
-                // built below can still see the earlier values.
-                Device.BeginInvokeOnMainThread(delegate
+                // meeting.Update runs on the main thread and is awaited, so the reminder and the
+                // database row built below see the updated values.
+                await MainThread.InvokeOnMainThreadAsync(() =>
                 {
                     meeting.Update(response);
                 });
