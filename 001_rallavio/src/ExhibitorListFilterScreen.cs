@@ -173,9 +173,9 @@ namespace rallavio
 
                     filterCategoryItemLayout.SetCatergoryExpand(filterCategoryOptionLayout, null, activeFilterCount, isSingle);
 
-                    // Throws on a category with an empty options list, since Max has no elements
-                    // to compare.
-                    int maxCount = epCategoryOptions.Max(y => y.count);
+                    // A category with an empty options list takes zero as its maximum, since Max
+                    // has no elements to compare.
+                    int maxCount = epCategoryOptions.Count > 0 ? epCategoryOptions.Max(y => y.count) : 0;
 
                     foreach (var epCategoryOption in epCategoryOptions)
                     {
