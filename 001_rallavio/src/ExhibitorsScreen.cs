@@ -57,6 +57,7 @@ namespace rallavio
         private readonly string filterKeyword;
         Grid _buttonGrid;
         bool _customFilter;
+        StackLayout _filterButtonStrip;
 
         ActivityIndicator active;
         public ZALRARELContentPage zalrarelContentPage { get { return this; } }
@@ -164,7 +165,7 @@ namespace rallavio
             _selectedFilterBtnWrapLayout.Children.Clear();
             wrapperLayout.Children.Remove(_selectedFilterLayout);
             // The old list source is cleared so stale results are not shown until the next
-            // getPageContent.
+            // getPageContent or search.
             exhibitors.ItemsSource = null;
             ClearAllFilters();
         }
@@ -250,8 +251,12 @@ namespace rallavio
                     getPageContent(fal);
                 }
             };
+            btnFavorites.Selected = FavoriteFilterOn;
             stl.Children.Add(btnFavorites);
 
+            if (_filterButtonStrip != null)
+                _buttonGrid.Remove(_filterButtonStrip);
+            _filterButtonStrip = stl;
             _buttonGrid.Add(stl, 1, 0);
         }
         private Grid CreateSearchArea()
@@ -361,11 +366,8 @@ namespace rallavio
                 {
                     ExhibitorList.Add(new Grouping<string, Exhibitor>(defaultHeaderText, new ObservableCollection<Exhibitor>(exhibitors)));
                 }
-                else
-                {
-                    SetListViewHeader();
-                    this.exhibitors.ItemsSource = null;
-                }
+                SetListViewHeader();
+                this.exhibitors.ItemsSource = ExhibitorList.Count > 0 ? ExhibitorList : null;
             }
         }
         public void RecreateFilterState()
@@ -497,8 +499,8 @@ namespace rallavio
 
                 }
                 // ShowFilterButton runs first in the constructor, before any tags have loaded.
-                // This call is the one that can add the filter icon, in a new strip placed into
-                // the same grid cell.
+                // This call is the one that can add the filter icon, in a new strip that replaces
+                // the previous one in the same grid cell.
                 ShowFilterButton();
             }
             catch (Exception ex)
