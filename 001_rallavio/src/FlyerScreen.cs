@@ -366,7 +366,7 @@ public class FlyerScreen : ZALRARELContentPage
     /// <summary>
     /// Fills the placeholders {0} first name, {1} last name and {2} e-mail of the localized
     /// "demo-form.url" template. Each value is URI-escaped, and an empty string is used when no
-    /// user is signed in.
+    /// user is signed in or a value is missing.
     /// </summary>
     protected async void OpenInAppRequestForm()
     {
@@ -379,9 +379,9 @@ public class FlyerScreen : ZALRARELContentPage
         await App.PushAsync(
             new HyperLinkScreen(
                 string.Format(MessageUtil.getValue("demo-form.url"),
-                isLoggedIn ? Uri.EscapeDataString(service.CurrentUser?.First_name) : "",
-                isLoggedIn ? Uri.EscapeDataString(service.CurrentUser?.Last_name) : "",
-                isLoggedIn ? Uri.EscapeDataString(service.CurrentUser?.Email) : ""
+                isLoggedIn ? Uri.EscapeDataString(service.CurrentUser?.First_name ?? "") : "",
+                isLoggedIn ? Uri.EscapeDataString(service.CurrentUser?.Last_name ?? "") : "",
+                isLoggedIn ? Uri.EscapeDataString(service.CurrentUser?.Email ?? "") : ""
                 ),
                 Configuration.PRIMARY_APP_COLOR
             ),
