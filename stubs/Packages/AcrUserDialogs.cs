@@ -13,7 +13,7 @@ public class UserDialogs
     public void Toast(string message) => Console.WriteLine($"[toast] {message}");
 
     // onCancel would be run by the dialog's cancel button, which a console has not got.
-    public ProgressDialog Progress(string title = null, Action onCancel = null) => new ProgressDialog(title);
+    public IProgressDialog Progress(string title = null, Action onCancel = null) => new ProgressDialog(title);
 
     public Task<bool> ConfirmAsync(string message, string title = null, string okText = "OK", string cancelText = "Cancel")
     {
@@ -23,7 +23,14 @@ public class UserDialogs
     }
 }
 
-public class ProgressDialog
+public interface IProgressDialog
+{
+    int PercentComplete { get; set; }
+    void Show();
+    void Hide();
+}
+
+public class ProgressDialog : IProgressDialog
 {
     readonly string title;
     int percent = -1;

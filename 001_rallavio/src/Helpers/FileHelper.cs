@@ -176,13 +176,14 @@ namespace rallavio.Helpers
 
         public static void DownloadFile(string url, string path, Action<string, WebHeaderCollection> onCompleted, Action<Exception> onError = null)
         {
+            IProgressDialog dlg = null;
             try
             {
                 using (var wc = new WebClient())
                 {
                     // The dialog's cancel action calls CancelAsync, which ends up in the cancelled
                     // branch below.
-                    var dlg = UserDialogs.Instance.Progress("Downloading...", wc.CancelAsync);
+                    dlg = UserDialogs.Instance.Progress("Downloading...", wc.CancelAsync);
                     wc.DownloadFileCompleted += (sender, e) =>
                     {
                         dlg.Hide();
@@ -216,9 +217,11 @@ namespace rallavio.Helpers
                 }
             }catch(Exception ex)
             {
-                // Exceptions raised while starting the download are only logged. Neither callback
-                // is invoked in that case.
+                // Exceptions raised while starting the download are logged, the dialog is hidden
+                // and the error callback is invoked.
                 Console.WriteLine("ERROR:" + ex.Message);
+                dlg?.Hide();
+                onError?.Invoke(ex);
             }
         }
     }
