@@ -144,9 +144,9 @@ namespace rallavio.Helpers
                     {
                         try
                         {
-                            // Because of ConfigureAwait(false), the page constructors below may
-                            // run off the UI thread.
-                            zalrarelEvent = await service.GetUserEventAsync(eventId).ConfigureAwait(false);
+                            // The fetch resumes on the calling context, so the page constructors
+                            // below run there.
+                            zalrarelEvent = await service.GetUserEventAsync(eventId);
                         }
                         catch (Exception) { }
 
@@ -205,9 +205,9 @@ namespace rallavio.Helpers
             }
             if (uri.StartsWith("mailto:"))
             {
-                // The recipient is the uri with the "mailto:" text removed. Only
+                // The recipient is the uri with the "mailto:" text and any query removed. Only
                 // FeatureNotSupportedException is caught here, and it is logged and gives false.
-                string email = uri.Replace("mailto:", "");
+                string email = uri.Replace("mailto:", "").Split('?')[0];
                 try
                 {
                     await Email.Default.ComposeAsync(new EmailMessage
@@ -737,7 +737,7 @@ namespace rallavio.Helpers
                 var service = AppSessionUtil.getEvnezaService();
                 if (evFull == null && (obj.joined || obj.Preview_Allowed))
                 {
-                    evFull = await service.GetUserEventAsync(obj.id).ConfigureAwait(false);
+                    evFull = await service.GetUserEventAsync(obj.id);
                 }
             }
             catch (Exception ex)
