@@ -191,7 +191,7 @@ public class HyperLinkScreen : ZALRARELContentPage
         // Initialize chat browser with the chat URI
         chatBrowser = new ZALRARELWebView
         {
-            Source = new Uri(_chatUri),
+            Source = _chatUri,
             IsVisible = true,
             IsEnabled = true,
             AutoResize = true,
@@ -322,6 +322,14 @@ public class HyperLinkScreen : ZALRARELContentPage
         // remove all children
         parentLayout.Children.Clear();
 
+        // Views reused from a previous build must leave their old containers before being added again
+        if (chatBrowser != null)
+        {
+            DetachFromParent(browserLayout);
+            DetachFromParent(chatBrowser);
+            DetachFromParent(chatIcon);
+        }
+
         // Controleer of chatBrowser is ingesteld
         if (chatBrowser != null)
         {
@@ -345,6 +353,14 @@ public class HyperLinkScreen : ZALRARELContentPage
 
         // Set content
         Content = parentLayout;
+    }
+
+    private static void DetachFromParent(View view)
+    {
+        if (view?.Parent is Layout layout)
+            layout.Remove(view);
+        else if (view?.Parent is ContentView contentView)
+            contentView.Content = null;
     }
 
     private void SetupLandscapeLayout()
