@@ -371,10 +371,9 @@ namespace rallavio
 							_goToEventLayout.IsVisible = false;
 							_signUpLayout.IsVisible = false;
 							_addCodeLayout.IsVisible = true;
-							// The whole bottom bar is hidden for private events. The access-code
-							// link stays in it, so it can't be reached from this branch even
-							// though it is set visible.
-							_buttonLayout.IsVisible = false;
+							// The bottom bar stays visible for private events so the access-code
+							// link in it can be reached.
+							_buttonLayout.IsVisible = true;
 							// Index 3 assumes the first three children are the header image,
 							// indicator and info grid. Inserting here, ahead of any meeting button
 							// or notes, puts the private label right under the event info. Fewer
