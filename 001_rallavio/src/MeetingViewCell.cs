@@ -311,7 +311,7 @@ public class MeetingViewCell : ViewCell
 
     void OnStateChanged( object sender, System.ComponentModel.PropertyChangedEventArgs e )
     {
-        if ( e.PropertyName == "state" || e.PropertyName == "cancelled" )
+        if ( BindingContext is Meeting && ( e.PropertyName == "state" || e.PropertyName == "cancelled" ) )
             _UpdateView();
     }
     
@@ -336,8 +336,7 @@ public class MeetingViewCell : ViewCell
 
     void _UpdateView()
     {
-        // Safe only because callers are OnBindingContextChanged after the type check and
-        // OnStateChanged, which is subscribed on a Meeting.
+        // Safe only because both callers check that BindingContext is a Meeting first.
         var m = (BindingContext as Meeting)!;
         var picked = m.findInvited( CurrentUserId );
         var isInitiator = m.initiator_id == CurrentUserId;
@@ -384,14 +383,15 @@ public class MeetingViewCell : ViewCell
         {
             _profilePic.BindingContext  = pickedUser;
             _profilePic.Source          = pickedUser.Image_url;
+            _profilePic.IsVisible       = true;
             _otherName.Text             = pickedUser.Fullname;
             _profilePosition.Text       = pickedUser.Position;
             _profileCompany.Text        = pickedUser.Company;
         }
         else
         {
-            // The photo is hidden for a group invite but nothing here sets it visible again; only
-            // the blocked branch also touches it.
+            // The photo is hidden for a group invite and shown again when a single counterpart is
+            // bound; the blocked branch also hides it.
             if ( alsoPicked.Count > 0 )
             {
                 _otherName.Text         = zalrarelEvent.GetLocalizedString( "label.group_invite" );
@@ -503,6 +503,8 @@ public class MeetingViewCell : ViewCell
             eventLocationName.IsVisible     = false;
             View.BackgroundColor            = Colors.White;
             meetingInfo.IsVisible           = true;
+            meetingInfo.Opacity             =
+            timeLabel.Opacity               = 1;
             _statusImage.IsVisible          = false;
             rejectLabel.IsVisible           = false;
         }
