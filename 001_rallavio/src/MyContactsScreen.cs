@@ -243,6 +243,7 @@ namespace rallavio
                 Orientation = StackOrientation.Vertical,
 
                 VerticalOptions = LayoutOptions.FillAndExpand,
+                HorizontalOptions = LayoutOptions.FillAndExpand,
 
                 Spacing = 0,
                 Children = { _tipLayout, ContactsListView }
@@ -251,6 +252,21 @@ namespace rallavio
             IndexsearchList index = new IndexsearchList();
 
             ListView listAlphabet = index.GetAlphabetListView(alphabetList);
+
+            // Tapping a letter scrolls the contacts to that letter's position.
+            setIndexForList(participantList);
+            listAlphabet.ItemSelected += (sender, e) =>
+            {
+                if (e.SelectedItem is char letter)
+                {
+                    listAlphabet.SelectedItem = null;
+                    int row = indexedTableItems[letter];
+                    if (row >= 0)
+                    {
+                        ContactsListView.ScrollTo(participantList[row], ScrollToPosition.Start, false);
+                    }
+                }
+            };
 
             StackLayout stl2 = new StackLayout
             {
@@ -271,7 +287,13 @@ namespace rallavio
             contentStl.Children.Clear();
             contentStl.Children.Add(RetriveLabel);
             contentStl.Children.Add(RefreshButton);
-            contentStl.Children.Add(stl1);
+            contentStl.Children.Add(new StackLayout
+            {
+                Orientation = StackOrientation.Horizontal,
+                VerticalOptions = LayoutOptions.FillAndExpand,
+                Spacing = 0,
+                Children = { stl1, stl2 }
+            });
 
         }
 
