@@ -22,6 +22,9 @@ namespace rallavio.Platforms
 				LabelHandler labelHandler = (LabelHandler)handler;
 				RoundLabel roundLabel = (RoundLabel)view;
 
+				if (roundLabel.BackgroundColor == null)
+					return;
+
 				//get the background color of the label
 				var androidColor = roundLabel.BackgroundColor.ToAndroid();
 
