@@ -673,8 +673,8 @@ namespace rallavio
 
         private View CreateTipPrivacyShowOnList()
         {
-            // zalrarelEvent is dereferenced here. The tip is added only for the viewer's own profile.
-            View v = (View)ViewUtil.TipLayout(GetLocalizedString("tip.show_on_list"), zalrarelEvent.PrimaryColor, null, async () =>
+            // The tip is added only for the viewer's own profile.
+            View v = (View)ViewUtil.TipLayout(GetLocalizedString("tip.show_on_list"), zalrarelEvent != null ? zalrarelEvent.PrimaryColor : Configuration.PRIMARY_APP_COLOR, null, async () =>
             {
                 await App.PushAsync(new PrivacySetting(RootModel.Root.CurrentUser), true);
             });
@@ -771,23 +771,20 @@ namespace rallavio
                                     {
                                         if (entry.type == "email")
                                         {
-                                            // Email, link and phone always use the first value of
-                                            // the entry, whichever button was pressed. Only the
-                                            // back-reference branch uses the pressed button's own
-                                            // value.
-                                            await Launcher.OpenAsync(new Uri("mailto:" + entry.value[0]));
+                                            // Every branch uses the pressed button's own value.
+                                            await Launcher.OpenAsync(new Uri("mailto:" + value));
                                             break;
                                         }
                                         else if (entry.type == "link")
                                         {
-                                            await rallavio.Helpers.LinkManager.Instance.NavigateToLink(zalrarelEvent, entry.value[0], zalrarelEvent.PrimaryColor, null, null, null, null);
+                                            await rallavio.Helpers.LinkManager.Instance.NavigateToLink(zalrarelEvent, value, zalrarelEvent?.PrimaryColor ?? primaryColor, null, null, null, null);
                                             break;
                                         }
                                         else if (entry.type == "phone")
                                         {
                                             // Spaces become dashes so the number forms a valid
                                             // tel: URI.
-                                            await Launcher.OpenAsync(new Uri("tel:" + entry.value[0].Replace(' ', '-')));
+                                            await Launcher.OpenAsync(new Uri("tel:" + value.Replace(' ', '-')));
                                             break;
                                         }
                                         else if (entry.Exhibitor_backrefs != null)
