@@ -718,9 +718,9 @@ namespace rallavio
                         List<EventSchedule> implied_sessions = new List<EventSchedule>();
                         for (int i = 0; i < implied.Count; i++)
                         {
-                            // FirstOrDefault adds null when an implied id is not in the loaded
-                            // result; the sort below then dereferences that null.
-                            implied_sessions.Add(all.Result.Where(X => X.id == implied[i]).FirstOrDefault());
+                            // Implied ids that are not in the loaded result are skipped.
+                            var implied_session = all.Result.Where(X => X.id == implied[i]).FirstOrDefault();
+                            if (implied_session != null) { implied_sessions.Add(implied_session); }
                         }
 
                         // Sort key is start text, then order padded to 8 digits (missing order
@@ -1366,7 +1366,7 @@ namespace rallavio
                                 foreach(int impliedSessionID in schedule.implied)
                                 {
                                     var implied = schedules.Where(X => X.id == impliedSessionID).FirstOrDefault();
-                                    if(implied.Overlaps(programItem))
+                                    if(implied != null && implied.Overlaps(programItem))
                                     {
                                         message += FormatSessionName(implied, zalrarelEvent);
                                     }
