@@ -1026,8 +1026,11 @@ namespace rallavio
                 active_in_question_categories = JsonConvert.DeserializeObject<Dictionary<int, int[]>>(eventParticipant.active_in_question_categories);
             }
 
-            // Unlike the fields above, categories is parsed without a null check.
-            categories = JsonConvert.DeserializeObject<Dictionary<string, string>>(eventParticipant.categories);
+            // Like the fields above, categories is parsed only when present.
+            if (eventParticipant.categories != null)
+            {
+                categories = JsonConvert.DeserializeObject<Dictionary<string, string>>(eventParticipant.categories);
+            }
             can_poke = eventParticipant.can_poke;
             is_contact = eventParticipant.is_contact;
             hidden = eventParticipant.hidden;
