@@ -189,8 +189,8 @@ namespace rallavio {
                         }
                     }
                 }
-                // asker_id.Value throws when the question has no asker id.
-                if (!participantIds.Contains(_askedQuestion.asker_id.Value) && _askedQuestion.asker_id.Value != _app.CurrentUser.Id)
+                // The asker is added only when the question has an asker id.
+                if (_askedQuestion.asker_id.HasValue && !participantIds.Contains(_askedQuestion.asker_id.Value) && _askedQuestion.asker_id.Value != _app.CurrentUser.Id)
                 {
                     participants.Add(new EventParticipant(_askedQuestion.asker));
                     participantIds.Add(_askedQuestion.asker_id.Value);
