@@ -98,7 +98,7 @@ namespace rallavio {
                 {
                     participantList.AddRange(eventParticipant.Result);
                 }
-                ParticipantListView.updateEventParticipants(participantList, false);
+                ((QuestionCategoryParticipantListView)ParticipantListView).updateEventParticipants(participantList, false);
                 HideRefreshTab(false);
                 return true;
             }
@@ -142,7 +142,7 @@ namespace rallavio {
                 await RefreshListView();
                 ParticipantListView.IsRefreshing = false;
             });
-            ParticipantListView.updateEventParticipants(participantList, false);
+            ((QuestionCategoryParticipantListView)ParticipantListView).updateEventParticipants(participantList, false);
 
             ParticipantListView.ItemSelected += async delegate (object sender, SelectedItemChangedEventArgs e) {
                 // Clearing the selection below raises ItemSelected again with null; this check
