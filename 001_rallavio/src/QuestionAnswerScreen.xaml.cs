@@ -176,12 +176,13 @@ namespace rallavio {
                     foreach (var item in _messageDataList)
                     {
                         // The list compares answerer.Id, so it is overwritten from answerer_id
-                        // first; a null answerer_id throws here.
-                        if (item is AnswerData ans)
+                        // first; an answer without an answerer or answerer_id is skipped.
+                        if (item is not AnswerData ans || ans.answerer == null || !ans.answerer_id.HasValue)
                         {
-                            // Take the answerer's id from answerer_id.
-                            ans.answerer.Id = ans.answerer_id.Value;
+                            continue;
                         }
+                        // Take the answerer's id from answerer_id.
+                        ans.answerer.Id = ans.answerer_id.Value;
                         if (item is AnswerData answer && !participantIds.Contains(answer.answerer.Id) && answer.answerer.Id != _app.CurrentUser.Id)
                         {
                             participants.Add(new EventParticipant(answer.answerer));

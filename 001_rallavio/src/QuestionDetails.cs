@@ -293,7 +293,7 @@ namespace rallavio
             }
 
             // Anonymous answers show the default avatar instead of the answerer's picture.
-            if (answer.anonymous == false)
+            if (answer.anonymous == false && answer.answerer != null)
             {
                 _answererProfilePic.Source = answer.answerer.Image_url;
             }
@@ -303,7 +303,7 @@ namespace rallavio
             }
 
             var userInfo = answer.answerer;
-            if (answer.anonymous == false)
+            if (answer.anonymous == false && userInfo != null)
             {
                 _answererDetail.Text = userInfo.Fullname;
                 // Position and company are appended only when non-empty, for example "Name, Role,
@@ -335,10 +335,10 @@ namespace rallavio
 
             var isAnswerCreator = answer.answerer_id == currentUserId;
 
-            // Chat is hidden for anonymous answers because it needs the answerer's identity; the
-            // meeting button does not check anonymity.
-            _chatButton.IsVisible = isQuestionCreator && answer.anonymous == false;
-            _appointmentButton.IsVisible = isQuestionCreator;
+            // Chat and meeting need the answerer, so both are hidden for an answer without one; chat
+            // is also hidden for anonymous answers, while the meeting button does not check anonymity.
+            _chatButton.IsVisible = isQuestionCreator && answer.anonymous == false && answer.answerer != null;
+            _appointmentButton.IsVisible = isQuestionCreator && answer.answerer != null;
             _editButton.IsVisible = isAnswerCreator;
             // The whole button row collapses when no button applies, so it leaves no empty space
             // under the answer.
