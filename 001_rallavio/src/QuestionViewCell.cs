@@ -230,11 +230,12 @@ namespace rallavio
 			// Throws if answers is null; no null check guards it.
 			int answerCount = question.answers.count;
 
+			imagelayout.Children.Clear();
 			if (question.attachments != null && question.attachments.Count > 0)
 			{
 
-				// Thumbnails are appended to imagelayout and never cleared, so a recycled cell
-				// keeps the previous question's images alongside the new ones.
+				// Thumbnails are appended to imagelayout, which is cleared first, so a recycled cell
+				// shows only the current question's images.
 				for (int i = 0; i < question.attachments.Count; ++i)
 				{
 					var pics = new CachedImage
