@@ -536,12 +536,12 @@ namespace rallavio
 
                 // When the event shows venue time and the user's offset differs, the venue's local
                 // times go in the header and the device-local times appear as a secondary line.
-                // end.Value assumes the session has an end time.
+                // A session without an end time gets an empty stop time.
                 if(!zalrarelEvent.show_in_user_timezone && !programItem.IsUserOnSameOffset())
                 {
                     onlineTimeLabel.Text = $"({zalrarelEvent.GetLocalizedString("label.in-your-timezone")}: {startTime} - {stopTime})";
                     startTime = programItem.start.ToString("HH:mm");
-                    stopTime = programItem.end.Value.ToString("HH:mm");
+                    stopTime = programItem.end?.ToString("HH:mm") ?? "";
                     onlineTimeLabel.IsVisible = true;
                 }
 

@@ -95,13 +95,13 @@ namespace rallavio
             backgroundLayout.Children.Add(titleLayout);
 
             // Cuts the time of day at its last colon to drop the seconds, e.g. 09:30:00 becomes
-            // 09:30. The end time uses .Value, so an item without an end time throws.
+            // 09:30. An item without an end time shows only its start time.
             var startTimeString = programItem.start.TimeOfDay.ToString().Remove(programItem.start.TimeOfDay.ToString().LastIndexOf(":"));
-            var endTimeString = programItem.end.Value.TimeOfDay.ToString().Remove(programItem.end.Value.TimeOfDay.ToString().LastIndexOf(":"));
+            var endTimeString = programItem.end.HasValue ? programItem.end.Value.TimeOfDay.ToString().Remove(programItem.end.Value.TimeOfDay.ToString().LastIndexOf(":")) : "";
             // The " - " separator is only added when a location is present. An empty location
             // yields just "09:30 to 10:15", with "to" being the localized label. A null location
             // throws.
-            string timeString = programItem.location + (programItem.location.Length > 0 ? " - " : "") + startTimeString + " " + zalrarelEvent.GetLocalizedString("label.to") + " " + endTimeString;
+            string timeString = programItem.location + (programItem.location.Length > 0 ? " - " : "") + startTimeString + (programItem.end.HasValue ? " " + zalrarelEvent.GetLocalizedString("label.to") + " " + endTimeString : "");
 
             var timeLabel = new StackLayout
             {

@@ -319,7 +319,7 @@ namespace rallavio.Views.NewScheduleList
                     IsFull = x.is_full.GetValueOrDefault(),
                     Speakers = formatSpeakers(x.speakers),
                     StartTime = !currentEvent.show_in_user_timezone ? x.start.ToString("HH:mm") : x.start_utc.ToLocalTime().ToString("HH:mm"),
-                    EndTime = !currentEvent.show_in_user_timezone ? x.end.Value.ToString("HH:mm") : x.end_utc.ToLocalTime().ToString("HH:mm"),
+                    EndTime = !currentEvent.show_in_user_timezone ? x.end?.ToString("HH:mm") ?? "" : x.end_utc.ToLocalTime().ToString("HH:mm"),
                     IsSelectable = x.is_selectable.GetValueOrDefault(),
                     IsSelected = x.is_selected.GetValueOrDefault(),
                     IsFavorite = x.is_favorite,
