@@ -245,9 +245,8 @@ namespace rallavio
         {
             var retries = 0;
 
-            // Only thrown exceptions count as retries, with a growing wait of 1 s, 2 s and so on
-            // up to 5 s. A response with no result neither breaks nor increments, so it is
-            // requested again at once without limit.
+            // Thrown exceptions and responses with no result count as retries, with a growing
+            // wait of 1 s, 2 s and so on up to 5 s.
             while (retries < 5)
             {
                 try
@@ -259,6 +258,8 @@ namespace rallavio
                         this.all = programItemsResponse.Response;
                         break;
                     }
+                    retries += 1;
+                    await Task.Delay(retries * 1000);
                 }
                 catch (Exception)
                 {
