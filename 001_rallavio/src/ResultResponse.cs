@@ -116,7 +116,7 @@ namespace rallavio
         /// </summary>
         public bool MatchesToken(string lowercaseToken)
         {
-            foreach (var filterOut in options)
+            foreach (var filterOut in options ?? Enumerable.Empty<string>())
             {
                 if (filterOut.Contains(lowercaseToken))
                 {

@@ -132,7 +132,7 @@ namespace rallavio
 						{
 							foreach (string option in filterCategory.options)
 							{
-								if (itemCategory.options.Contains(option))
+								if (itemCategory.options?.Contains(option) == true)
 								{
 									found = true;
 									break;
