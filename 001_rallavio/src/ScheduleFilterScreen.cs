@@ -77,7 +77,7 @@ public class ScheduleFilterScreen : ZALRARELContentPage, IDisposable
     private async void OnAppearingScreen()
     {
         contentFilterLayout = baseFilterScreen.contentFilterLayout;
-        if (scheduleResult.recommended_filter == null || scheduleResult.recommended_filter?.Count == 0)
+        if (scheduleResult?.recommended_filter == null || scheduleResult.recommended_filter?.Count == 0)
         {
             btnRecommended.IsVisible = false;
         }
@@ -92,6 +92,8 @@ public class ScheduleFilterScreen : ZALRARELContentPage, IDisposable
         // are rebuilt.
         contentFilterLayout.Children.Clear();
 
+        if (scheduleResult == null)
+            return;
 
         bool IsRightAligned = false;
 
@@ -145,7 +147,7 @@ public class ScheduleFilterScreen : ZALRARELContentPage, IDisposable
             List<CategoryOption> categoryOptions = epCategory.options;
 
             // The largest option count in this category is the 100% reference for every bar.
-            int totalCounter = categoryOptions.Max(y => y.count);
+            int totalCounter = categoryOptions.Select(y => y.count).DefaultIfEmpty(0).Max();
 
             foreach (CategoryOption epCategoryOption in categoryOptions)
 
@@ -256,7 +258,7 @@ public class ScheduleFilterScreen : ZALRARELContentPage, IDisposable
         ScheduleFilterModel filterModel = GetScheduleFilterModel();
         int counter = 0;
 
-        if (filterModel == null)
+        if (filterModel == null || scheduleResult?.Result == null)
         {
             return counter;
         }
