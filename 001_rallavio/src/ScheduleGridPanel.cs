@@ -367,7 +367,7 @@ namespace rallavio {
 
 				//draw blocks
 				for (int i = 0; i < container.Positions.Count; i++) {
-					var position = container.Positions[i];
+					var blockPosition = container.Positions[i];
 					var view = container.Blocks[i];
 
 					//check to see if row has changed, play with y position
@@ -376,7 +376,7 @@ namespace rallavio {
 						// A different start position begins a fresh column, so stacking restarts
 						// from the top of the container. Blocks with the same start keep stacking
 						// below each other.
-						if (!AlmostEqual(lastPosition.StartPosition, position.StartPosition)) {
+						if (!AlmostEqual(lastPosition.StartPosition, blockPosition.StartPosition)) {
 							//go to the next row
 							indicatorPositions.Add(positionOfBlock.YPosition);
 							blockY = startYOfRow;
@@ -393,8 +393,8 @@ namespace rallavio {
 							//search for previous row
 							//determine if overlaps here
 							var positionBlock = container.Positions[j];
-							var overlaps = !(position.EndPosition <= positionBlock.StartPosition
-							                 || position.StartPosition >= positionBlock.EndPosition);
+							var overlaps = !(blockPosition.EndPosition <= positionBlock.StartPosition
+							                 || blockPosition.StartPosition >= positionBlock.EndPosition);
 							if (overlaps && indexOfUs == -1) {
 								//zero index container block above us
 								indexOfUs = j;
@@ -413,7 +413,7 @@ namespace rallavio {
 					}
 
 					//normal stuff
-					position.YPosition = blockY += totalVerticalSpace;
+					blockPosition.YPosition = blockY += totalVerticalSpace;
 					// The 3 pixels here and in RowHeight + 3 are the gap between stacked rows.
 					positionOfBlock.YPosition = blockY + 3;
 
@@ -448,7 +448,7 @@ namespace rallavio {
                             }
                         }
 					}
-					_parentLayout.Children.Add(view, new Point(position.StartPosition, blockY));
+					_parentLayout.Children.Add(view, new Point(blockPosition.StartPosition, blockY));
 
 					//update total vertical space
 					totalVerticalSpace = container.RowHeight + 3;
