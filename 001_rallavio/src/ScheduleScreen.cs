@@ -241,6 +241,10 @@ namespace rallavio
 
                     // The handler is attached only here, after the date bar and list exist, so the
                     // first LoadData notifications find daysTabBar and listPanel already set.
+                    if (ViewModel == null)
+                    {
+                        return;
+                    }
                     ViewModel.PropertyChanged += ViewModel_PropertyChanged;
                     await ViewModel.LoadData(false);
                 });
@@ -376,6 +380,10 @@ namespace rallavio
 
             MainThread.BeginInvokeOnMainThread(() =>
             {
+                if (ViewModel == null || listPanel == null)
+                {
+                    return;
+                }
                 _indicator.SetBinding(ActivityIndicator.IsRunningProperty,
                     $"{nameof(ScheduleViewModel.DataRequester)}.{nameof(IDataRequester.IsBusy)}");
                 _indicator.SetBinding(VisualElement.IsVisibleProperty,
