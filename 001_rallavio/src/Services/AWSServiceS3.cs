@@ -40,6 +40,7 @@ namespace rallavio.Services
                 }
 
                 if (r) r = await UploadObject(eventid, tempFile, key2, progressAction, errorAction, true);
+                if (!r) File.Delete(tempFile);
 
                 return r;
             }
@@ -53,7 +54,9 @@ namespace rallavio.Services
                     mediaFile.Source.CopyTo(fileStream);
                 }
 
-                return await UploadObject(eventid, tempFile, key, progressAction, errorAction, true);
+                if (await UploadObject(eventid, tempFile, key, progressAction, errorAction, true)) return true;
+                File.Delete(tempFile);
+                return false;
             }
             else
             {
@@ -179,7 +182,7 @@ namespace rallavio.Services
                         InvokeProgress((float)stream.Position * 1f / (float)(stream.Length * 1f), key, progressAction, errorAction);
                     }
 
-                    var response = await httpRequest.GetResponseAsync().WithTimeout(TimeSpan.FromSeconds(30)) as HttpWebResponse;
+                    using var response = await httpRequest.GetResponseAsync().WithTimeout(TimeSpan.FromSeconds(30)) as HttpWebResponse;
                     // Any status below 300 counts as success. Error statuses usually come as a
                     // WebException from GetResponseAsync and land in the catch.
                     if (response != null && response.StatusCode < HttpStatusCode.MultipleChoices)
