@@ -20,6 +20,8 @@ namespace rallavio.Services
         private readonly Queue<Func<Task>> _stillPending;
         private readonly ManualResetEvent _event;
         private bool _isRunning;
+        private volatile int _generation;
+        private Task _loop;
 
         public static RestQueueService Instance
         {
@@ -44,7 +46,7 @@ namespace rallavio.Services
         {
             get
             {
-                return _stillPending.Count;
+                lock (_stillPending) return _stillPending.Count;
             }
         }
 
@@ -55,19 +57,28 @@ namespace rallavio.Services
         {
             if (_isRunning) return;
 
+            int generation = ++_generation;
+            var previous = _loop;
             _isRunning = true;
-            Task.Factory.StartNew(() =>
+            _loop = Task.Factory.StartNew(() =>
             {
-                while (_isRunning)
+                previous?.Wait();
+                while (_isRunning && generation == _generation)
                 {
-                    while (_stillPending.Count > 0 && _isRunning)
+                    while (QueueCount > 0 && _isRunning && generation == _generation)
                     {
                         try
                         {
                             // Peek before Dequeue, so a failing task stays at the head and is
                             // retried after the wait below. Later tasks wait behind it.
-                            _stillPending.Peek()().Wait();
-                            _stillPending.Dequeue();
+                            Func<Task> head;
+                            lock (_stillPending) head = _stillPending.Peek();
+                            head().Wait();
+                            lock (_stillPending)
+                            {
+                                if (_stillPending.Count > 0 && _stillPending.Peek() == head)
+                                    _stillPending.Dequeue();
+                            }
                         } catch (Exception)
                         {
                         }
@@ -76,7 +87,7 @@ namespace rallavio.Services
                         _event.WaitOne(10000);
                         _event.Reset();
                     }
-                    if (!_isRunning) break;
+                    if (!_isRunning || generation != _generation) break;
                     // With an empty queue, the loop sleeps until a new task or Stop sets the
                     // event.
                     _event.WaitOne();
@@ -88,7 +99,7 @@ namespace rallavio.Services
         public void AddTask2Queue(Func<Task> task)
         {
             Run();
-            _stillPending.Enqueue(task);
+            lock (_stillPending) _stillPending.Enqueue(task);
             _event.Set();
         }
 
@@ -157,7 +168,7 @@ namespace rallavio.Services
         /// </summary>
         public async Task<bool> OnLogout()
         {
-            if (_stillPending.Count == 0) 
+            if (QueueCount == 0) 
                 return true;
 
             // Wakes the loop so the head task is tried now rather than after the pause.
@@ -169,7 +180,7 @@ namespace rallavio.Services
                                                 MessageUtil.getValue("label.no"));
             if (action)
             {
-                _stillPending.Clear();
+                lock (_stillPending) _stillPending.Clear();
             }
             Stop();
             return action;
