@@ -145,7 +145,7 @@ namespace rallavio.Services
                             var resEnrichment = JsonConvert.DeserializeObject<LiveVotingEnrichment>(decodedMessage, jsonSerializerSettings);
                             if (resEnrichment?.question != null && string.IsNullOrWhiteSpace(resEnrichment.question.answer_type))
                             {
-                                var tmp = JsonConvert.DeserializeObject<TmpHack>($"[{decodedMessage}]");
+                                var tmp = JsonConvert.DeserializeObject<TmpHack>(decodedMessage, jsonSerializerSettings);
                                 resEnrichment.question.answer_type = tmp.question.answer_type;
                             }
 
