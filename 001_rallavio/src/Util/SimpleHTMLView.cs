@@ -341,7 +341,7 @@ public class SimpleHTMLView
 
     /// <summary>
     /// Returns -1, MAUI's unset size, for blank input or 100%. Other percentages scale by 3.4, so
-    /// 50% gives 170. Any other suffix such as px makes float.Parse throw.
+    /// 50% gives 170. Any other suffix such as px, or a keyword, also gives -1.
     /// </summary>
     private float ParseHtmlSize(string val)
     {
@@ -356,16 +356,24 @@ public class SimpleHTMLView
             sizeModifier = 3.4f;
         }
 
-        return float.Parse(val, CultureInfo.InvariantCulture) * sizeModifier;
+        if (!float.TryParse(val, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed)) {
+            return -1;
+        }
+
+        return parsed * sizeModifier;
     }
 
     private List<object> ProcessIframe(List<object> to_render,HtmlNode node)
     {
         var src = node.GetAttributeValue("src", null);
-        // Height defaults to 320. new Uri throws on a relative or malformed src.
+        // Height defaults to 320. A protocol-relative src gets https, and a src that does not parse
+        // as an absolute address (such as "video.html") is skipped.
         var height = ParseHtmlSize(node.GetAttributeValue("height", "320"));
-        if (src != null) {
-            var iframe = new WebViewUtil() { HeightRequest = height, Source = new Uri(src) };
+        if (src != null && src.StartsWith("//")) {
+            src = "https:" + src;
+        }
+        if (src != null && Uri.TryCreate(src, UriKind.Absolute, out var srcUri)) {
+            var iframe = new WebViewUtil() { HeightRequest = height, Source = srcUri };
             to_render.Add(iframe);
         }
 
