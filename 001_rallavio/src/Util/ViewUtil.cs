@@ -214,9 +214,9 @@ public static class ViewUtil
                 Width = GridLength.Auto
             });
 
-            buttonLayout.Children.Add(leftImage);
-            buttonLayout.Children.Add(contentView);
-            buttonLayout.Children.Add(rightImage);
+            buttonLayout.Add(leftImage, 0);
+            buttonLayout.Add(contentView, 1);
+            buttonLayout.Add(rightImage, 2);
 
             buttonLayout.Label = mainLabel;
 
