@@ -126,7 +126,7 @@ public class FormViewModel : BindableBase
                 NextButtonClicked.Execute(null);
             }
             else 
-            { if (fg.position < FirstUnansweredIndex)
+            { if (fg.position <= FirstUnansweredIndex)
                 {
                     _currentFormIndex = fg.position;
                     CurrentFormChanged();
