@@ -74,7 +74,7 @@ public class PushMessageViewModel : BindableBase
 		}
 
 		// The server is asked only when no loaded event has the pushed event id.
-		if (this.Event == null)
+		if (this.Event == null || this.Event.id != this.PushMessageInfo.event_id)
 		{
 			this.Event = await zalrarelService.GetUserEventAsync(this.PushMessageInfo.event_id, false);
 		}
@@ -92,8 +92,9 @@ public class PushMessageViewModel : BindableBase
 
 		// With no match in the loaded news, the event's news list is replaced by the server's list
 		// and searched again below.
-		if (this.News == null)
+		if (this.News == null || this.News.Id != this.PushMessageInfo.news_id || this.Event.News == null)
 		{
+			this.News = null;
 			this.Event.News = await zalrarelService.GetEventNewsAsync(this.PushMessageInfo.event_id, false);
 		}
 		foreach (var news in this.Event.News)
