@@ -577,7 +577,7 @@ namespace rallavio.ViewModels
         // ViewModel
         public async Task Reset()
         {
-            CurrentState = DefaultState;
+            await ChangeState(DefaultState);
             await LoadData();
         }
 
@@ -847,7 +847,7 @@ namespace rallavio.ViewModels
                                     // text. The id is looked up in the loaded programme.
                                     EventSchedule impliedSession = AllSchedule?.Result?.Where(X => X.id == impliedSessionID).FirstOrDefault();
 
-                                    if (impliedSession.Overlaps(programItem))
+                                    if (impliedSession != null && impliedSession.Overlaps(programItem))
                                     {
                                         sessionName += this.FormatSessionName(impliedSession);
                                     }
