@@ -88,6 +88,7 @@ public class AddOrEditAnswerScreen : BaseQuestionScreen
     public override async Task Post(bool goBack= false)
     {
         bool isNewAnswer = false;
+        bool posted = false;
 
         if (_answerData == null)
         {
@@ -131,6 +132,7 @@ public class AddOrEditAnswerScreen : BaseQuestionScreen
 
             if (uploaded)
             {
+                posted = true;
                 MarkToBeRefreshed<EventQuestionScreen>();
                 // Any attached id triggers the notice, including attachments kept from the
                 // original reply.
@@ -155,6 +157,14 @@ public class AddOrEditAnswerScreen : BaseQuestionScreen
         catch (Exception ex)
         {
             CapturedNormalException = ExceptionDispatchInfo.Capture(ex);
+        }
+        finally
+        {
+            // A new reply that was not posted is created afresh on the next attempt.
+            if (isNewAnswer && !posted)
+            {
+                _answerData = null;
+            }
         }
 
         // Reached on success and failure alike; returns before this point leave the indicator as
