@@ -509,6 +509,7 @@ public class AddOrEditQuestionScreen : BaseQuestionScreen
         if (!zalrarelEvent.QADefaultCategoryEnabled && subtabs.Count > 0 && !activeTabFound)
         {
             (subtabs[0].BindingContext as ScrollTabBarModel).IsActive = true;
+            _previousSelectedCategoryId = (subtabs[0].BindingContext as ScrollTabBarModel).Id;
 
         }
 
