@@ -38,8 +38,8 @@ namespace rallavio.Views.Components
         #region Bindable properties
 
         /// <summary>
-        /// Two-way so the bound model can drive the state. The Selected property in the base class
-        /// writes a field and not this property, so the value never flows back to the source.
+        /// Two-way so the bound model can drive the state. Selected writes this property, and the
+        /// base class field follows it, so the value flows back to the source.
         /// </summary>
         public static BindableProperty SelectedProperty = BindableProperty.Create(
             nameof(Selected),
@@ -47,7 +47,13 @@ namespace rallavio.Views.Components
             typeof(FavoriteButton),
             false,
             BindingMode.TwoWay,
-            propertyChanged: (bindable, oldValue, newValue) => ((FavoriteButton)(object)bindable).Selected = (bool)newValue);
+            propertyChanged: (bindable, oldValue, newValue) => ((FavoriteImage)(object)bindable).Selected = (bool)newValue);
+
+        public new bool Selected
+        {
+            get => (bool)GetValue(SelectedProperty);
+            set => SetValue(SelectedProperty, value);
+        }
 
         #endregion        
     }
