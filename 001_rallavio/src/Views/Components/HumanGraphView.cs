@@ -9,10 +9,10 @@ public class HumanGraphView : ContentView
   public HumanGraphView(string option1Label, double option1Percentage, string option2Label, double option2Percentage)
   {
     var maxPercentage = option1Percentage >= option2Percentage ? option1Percentage : option2Percentage;
-    // Figures are drawn at 3 units per percentage point, so the row is sized to the taller figure.
-    // For 60 and 40, the row is 180 high and the figures are 180 and 120. If both shares are zero,
-    // the row collapses to zero height.
-    var humanHeight = (int)(3 * maxPercentage);
+    // Figures are drawn at 3 units per percentage point, so the row is sized to the taller figure plus its vertical margin.
+    // For 60 and 40, the row is 200 high and the figures are 180 and 120. If both shares are zero,
+    // the row holds only the margin.
+    var humanHeight = (int)(3 * maxPercentage) + 20;
 
 
     var grid = new Grid
