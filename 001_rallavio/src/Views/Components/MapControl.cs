@@ -236,7 +236,7 @@ namespace rallavio.Views.Components
 
         private void DoubTCallBack(object state)
         {
-            Doubleclick_timer.Dispose();
+            Doubleclick_timer?.Dispose();
             Doubleclick_timer = null;
             var pos = LastTapPoint;
             if (pos != null)
@@ -736,7 +736,8 @@ namespace rallavio.Views.Components
             }
 
             // The view re-fits only when the plan has not yet been panned or zoomed away from the
-            // scale of 1 set in the constructor; later size changes keep the user's current view.
+            // scale of 1 set in the constructor or by a new ImageSource; later size changes keep the
+            // user's current view.
             if (FloorImage.Height > 0 && _container.TranslationX <= 0 && _container.TranslationY <= 0 && Math.Abs(_container.Scale - 1) <= 0.01)
             {
                 _startScale = 0.0;
@@ -811,6 +812,7 @@ namespace rallavio.Views.Components
             // to the top left again, and OnContainerSizeChanged does the same when it re-fits.
             containerView.AnchorX = 0.5;
             containerView.AnchorY = 0.5;
+            containerView.Scale = 1;
             containerView.TranslationX = 0;
             containerView.TranslationY = 0;
             control.FloorImage.Source = (ImageSource)newValue;
@@ -1170,6 +1172,8 @@ namespace rallavio.Views.Components
                         continue;
                     }
 
+                    lock (_containerLock)
+                    {
                     if (mapPoint.Image is null)
                     {
                         mapPoint.Image = new MapPointImage()
@@ -1201,6 +1205,7 @@ namespace rallavio.Views.Components
                             }
                         });
                     }
+                    }
                     // The balloon is created on this thread, but it is only attached and
                     // positioned inside the main-thread callback, after the image has been moved
                     // to the top.
@@ -1223,7 +1228,7 @@ namespace rallavio.Views.Components
                     }
                     else
                     {
-                        ImageResize(mapPoint.Image);
+                        MainThread.BeginInvokeOnMainThread(() => ImageResize(mapPoint.Image));
                     }
                 }
             });
