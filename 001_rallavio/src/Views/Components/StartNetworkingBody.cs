@@ -108,6 +108,7 @@ namespace rallavio.Views.Components
             SKImageInfo info = e.Info;
             SKCanvas canvas = e.Surface.Canvas;
             canvas.Clear(SKColors.Transparent);
+            hitAreas.Clear();
             float circleWH = Math.Min(480 * scale, Math.Min(info.Width, info.Height));
 
             // Worked example at density 2 on a 1080 px wide, tall canvas: circleWH = min(960,
@@ -246,8 +247,8 @@ namespace rallavio.Views.Components
             string txt = _event.GetLocalizedString(group.Description);
             int counter = 0;
             // Word wrap. BreakText gives how many characters fit in 70% of the canvas width. If
-            // the cut lands inside a word, the line is shortened back to its last space. The
-            // trimmed rest is carried into the next line.
+            // the cut lands inside a word, the line is shortened back to its last space or, when
+            // the line has no space, broken mid-word. The trimmed rest is carried into the next line.
             for (int n; txt.Length > 0; counter++, y0 += lineHeight)
             {
                 n = (int)paint.BreakText(txt, info.Width * 0.7f);
@@ -255,8 +256,12 @@ namespace rallavio.Views.Components
                 if (n >= txt.Length || (txt.Substring(n, 1) == " ")) { }
                 else
                 {
-                    n = line.LastIndexOf(" ");
-                    line = line.Substring(0, n);
+                    int space = line.LastIndexOf(" ");
+                    if (space >= 0)
+                    {
+                        n = space;
+                        line = line.Substring(0, n);
+                    }
                 }
 
                 txt = txt.Substring(n).Trim();
