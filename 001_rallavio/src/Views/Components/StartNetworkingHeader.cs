@@ -5,6 +5,7 @@ using FFImageLoading.Maui;
 using FFImageLoading.Transformations;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
+using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using rallavio.Extensions;
@@ -206,12 +207,16 @@ namespace rallavio.Views.Components
         }
 
         /// <summary>
-        /// The three hit tests are independent rather than chained, so one touch can trigger more
-        /// than one of them.
+        /// The say-hello hit test is independent of the other two. The next and start-networking
+        /// hit tests are chained, so a touch on the next button does not also start networking.
         /// </summary>
         private void _canvas_SKClick(object sender, SKTouchEventArgs e)
         {
-            if (_doubleFavorite != null && e.Location.X <= buttonRect.Left + buttonRect.Width &&
+            if (e.ActionType != SKTouchAction.Pressed)
+            {
+                return;
+            }
+            if (_doubleFavorite != null && _frame > _maxFrame / 2 && e.Location.X <= buttonRect.Left + buttonRect.Width &&
                 e.Location.X >= buttonRect.Left &&
                 e.Location.Y <= buttonRect.Top + buttonRect.Height &&
                 e.Location.Y >= buttonRect.Top)
@@ -254,9 +259,9 @@ namespace rallavio.Views.Components
                     _canvas.InvalidateSurface();
                 }
             }
-            // Start-networking taps are accepted only until the say-hello view is fully shown,
-            // because the ghost circle is hidden in the second half.
-            if (_frame < _maxFrame)
+            // Start-networking taps are accepted only while the ghost circle is drawn, which is
+            // in the first half of the transition.
+            else if (_frame <= _maxFrame / 2)
             {
                 if (Math.Pow(e.Location.X - rightCircle.X, 2) + Math.Pow(e.Location.Y - rightCircle.Y, 2) < rightCircle.Radius * rightCircle.Radius)
                 {
@@ -308,7 +313,10 @@ namespace rallavio.Views.Components
             _currentParticipant = _doubleFavorite.First();
             _tapRightImage.CommandParameter = _currentParticipant;
             RightImage.Source = _currentParticipant.Image_url;
-            RightImage.GestureRecognizers.Add(_tapRightImage);
+            if (!RightImage.GestureRecognizers.Contains(_tapRightImage))
+            {
+                RightImage.GestureRecognizers.Add(_tapRightImage);
+            }
             // While a contact is shown, the edit button is taken out of the layout.
             // ShowNormalHeader and the Id -1 branch add it back.
             _mainField.Children.Remove(circleButton);
@@ -316,20 +324,22 @@ namespace rallavio.Views.Components
         }
 
         /// <summary>
-        /// Only one timer runs at a time. A request made while an animation is running is dropped,
-        /// not queued.
+        /// Only one timer runs at a time. A request made while an animation is running stops the
+        /// running timer and continues from the current frame.
         /// </summary>
         bool animationIsRunning = false;
+        private IDispatcherTimer _animationTimer;
         protected void RunAnimationPositive()
         {
             if (animationIsRunning)
             {
-                return;
+                _animationTimer?.Stop();
             }
 
             animationIsRunning = true;
 
             var timer = Application.Current.Dispatcher.CreateTimer();
+            _animationTimer = timer;
             timer.Interval = TimeSpan.FromMilliseconds(10);
 
             timer.Tick += (s, args) =>
@@ -357,12 +367,13 @@ namespace rallavio.Views.Components
         {
             if (animationIsRunning)
             {
-                return;
+                _animationTimer?.Stop();
             }
 
             animationIsRunning = true;
 
             var timer = Application.Current.Dispatcher.CreateTimer();
+            _animationTimer = timer;
             timer.Interval = TimeSpan.FromMilliseconds(10);
 
             timer.Tick += (s, args) =>
