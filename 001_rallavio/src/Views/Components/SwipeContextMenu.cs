@@ -287,14 +287,15 @@ public class ContextMenuGestureRecognizer : PanGestureRecognizer, IDisposable
 
                 if (OpenDirection == OpenDirectionEnum.Left && (newX >= 0 || newX <= OpenMaxPixel))
                 {
-                    offset = Math.Max(Math.Min(args.TotalX >= 0 ? args.TotalX : OpenMaxPixel + args.TotalX, OpenMaxPixel), 0);
+                    offset = Math.Max(Math.Min(_isOpen ? OpenMaxPixel + args.TotalX : args.TotalX, OpenMaxPixel), 0);
                     view.TranslateTo(offset, 0, 250);
                 }
                 else if (OpenDirection == OpenDirectionEnum.Right && (newX <= 0 || newX >= -OpenMaxPixel))
                 {
                     // Clamps the slide to [-OpenMaxPixel, 0]; with OpenMaxPixel 50, TotalX -80
-                    // gives -50 and TotalX 20 gives -30, sliding back from the open position.
-                    offset = Math.Min(Math.Max(args.TotalX <= 0 ? args.TotalX : -OpenMaxPixel + args.TotalX, -OpenMaxPixel), 0);
+                    // gives -50 and TotalX 20 gives -30 for an open menu, sliding back from the open
+                    // position; for a closed menu it gives 0.
+                    offset = Math.Min(Math.Max(_isOpen ? -OpenMaxPixel + args.TotalX : args.TotalX, -OpenMaxPixel), 0);
                     view.TranslateTo(offset, 0, 250);
                 }
                 break;
@@ -344,7 +345,7 @@ public class ContextMenuGestureRecognizer : PanGestureRecognizer, IDisposable
         {
             if (!_isOpen && component.TranslationX <= -threshHold)
             {
-                component.TranslateTo(component.TranslationX < 0 ? -OpenMaxPixel : OpenMaxPixel, 0, 250);
+                component.TranslateTo(-OpenMaxPixel, 0, 250);
                 _isOpen = true;
             }
             else
