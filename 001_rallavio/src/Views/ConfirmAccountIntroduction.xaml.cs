@@ -27,6 +27,8 @@ public class ConfirmOldPassword : ZALRARELContentPage
         var forgotPasswordRecognizer = new TapGestureRecognizer { Command = new DebounceCommand(async () => 
         {
             EvnezaService netService = AppSessionUtil.getEvnezaService();
+            CapturedNormalException = null;
+            CapturedWebException = null;
             try
             {
                 var result = await netService.RecoverPassword(user.Email);
@@ -84,6 +86,8 @@ public class ConfirmOldPassword : ZALRARELContentPage
         continueButton.Command = new DebounceCommand(async () =>
         {
             EvnezaService netService = AppSessionUtil.getEvnezaService();
+            CapturedNormalException = null;
+            CapturedWebException = null;
             try
             {
                 
@@ -124,10 +128,16 @@ public class ConfirmOldPassword : ZALRARELContentPage
                     await DisplayAlert(MessageUtil.getValue("label.input-error"), MessageUtil.getValue("message.invalid-password"), "OK");
                 }
             }
-            catch (Exception)
+            catch (WebException wex)
             {
                 ViewUtil.HideIndicator(indicator);
-                await DisplayAlert(MessageUtil.getValue("label.input-error"), MessageUtil.getValue("message.invalid-password"), "OK");
+                CapturedWebException = ExceptionDispatchInfo.Capture(wex);
+                await ProcessException(false);
+            }
+            catch (Exception ex)
+            {
+                ViewUtil.HideIndicator(indicator);
+                CapturedNormalException = ExceptionDispatchInfo.Capture(ex);
                 await ProcessException(false);
             }
         });
