@@ -107,6 +107,7 @@ public class RequestListScreen : ZALRARELContentPage
                 }
                 // This runs on success and on failure alike. Only a captured exception gives it
                 // anything to handle.
+                ViewUtil.HideIndicator(_indicator);
                 await ProcessException();
             }
             else
@@ -239,6 +240,7 @@ public class RequestListScreen : ZALRARELContentPage
                 HasOpened = false;
                 CapturedNormalException = ExceptionDispatchInfo.Capture(ex);
             }
+            ViewUtil.HideIndicator(_indicator);
             await ProcessException();
         };
         headerContainer.GestureRecognizers.Add(headerTapped);
@@ -421,6 +423,7 @@ public class RequestListScreen : ZALRARELContentPage
             {
                 CapturedNormalException = ExceptionDispatchInfo.Capture(ex);
             }
+            ViewUtil.HideIndicator(_indicator);
             await ProcessException();
         }
         else

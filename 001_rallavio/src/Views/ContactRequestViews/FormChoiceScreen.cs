@@ -216,7 +216,7 @@ namespace rallavio.Views.ContactRequestViews
                 await service.GetForm(form_id);
                 var formModel = await service.GetFormByFormId(form_id, formAnswerId.ToString());
 
-                // Indicator is hidden only on success. On an exception this method never hides it.
+                // Indicator is hidden here before navigating. On an exception it is hidden after the catch blocks.
                 ViewUtil.HideIndicator(_indicator);
                 await App.PushAsync(new FormScreen(new ViewModels.FormViewModel(zalrarelEvent, form_id, formAnswerId.ToString(), formModel, null)), true);
             }
@@ -229,6 +229,7 @@ namespace rallavio.Views.ContactRequestViews
                 CapturedNormalException = ExceptionDispatchInfo.Capture(e);
             }
 
+            ViewUtil.HideIndicator(_indicator);
             // Runs after both success and failure, handling whatever exception was captured above.
             await ProcessException(false, true);
         }
