@@ -68,8 +68,8 @@ public class QuestionContainer : StackLayout
         Padding = new Thickness(16, 8, 16, 16);
         Children.Add(errorLabelContainer);
         Children.Add(_scrollView);
-        // The first group is sorted by position, but later groups set in VMPropertyChanged keep
-        // their list order.
+        // Questions are sorted by position, both here and for later groups set in
+        // VMPropertyChanged.
         Questions = _vm.CurrentFormGroup.questions?.OrderBy(q => q.position).ToList();
     }
 
@@ -108,7 +108,7 @@ public class QuestionContainer : StackLayout
             // Prevent setting the same questions array.
             if (Questions != _vm.CurrentFormGroup.questions)
             {
-                Questions = _vm.CurrentFormGroup.questions;
+                Questions = _vm.CurrentFormGroup.questions?.OrderBy(q => q.position).ToList();
             }
         }
     }
