@@ -3,6 +3,7 @@ using rallavio.Models;
 using rallavio.Util;
 using rallavio.ViewModels;
 using Newtonsoft.Json;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Runtime.ExceptionServices;
@@ -128,10 +129,11 @@ public class QuestionView : ContentView
             case ControlType.date:
                 
                DatePicker datePicker = new DatePicker { HeightRequest=50, Format = "dd-MM-yyyy"};
-               // Parses the stored value with the current culture, while the answer is written
-               // back as dd-MM-yyyy. A value that fails to parse leaves the picker on its default
-               // date.
-               if(DateTime.TryParse(_formQuestion.Value?.FirstOrDefault(),out DateTime _date))
+               // Parses the stored value as dd-MM-yyyy, the format the answer is written back in,
+               // falling back to the current culture. A value that fails both leaves the picker on
+               // its default date.
+               if(DateTime.TryParseExact(_formQuestion.Value?.FirstOrDefault(), "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime _date)
+                  || DateTime.TryParse(_formQuestion.Value?.FirstOrDefault(), out _date))
                 datePicker.Date = _date;
 
                 datePicker.DateSelected += (sender, e) =>
@@ -445,7 +447,7 @@ public class QuestionView : ContentView
                 if (o != null) o.isChecked = (_cb.Value.Value == checkBox.Value) ? newValue : false;
             }
         }
-        else if(SelectedCount >= _formQuestion.max_options)
+        else if(newValue && SelectedCount >= _formQuestion.max_options)
         {
             return ! newValue;
         }
