@@ -33,8 +33,16 @@ namespace rallavio.Views
         //init all data
         private async Task initUIAsync()
         {
-            await getEventsFromApiAsync();
+            try
+            {
+                await getEventsFromApiAsync();
+            }
+            catch (Exception ex)
+            {
+                CapturedNormalException = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex);
+            }
             setData();
+            await ProcessException(false);
         }
         private void setData()
         {
