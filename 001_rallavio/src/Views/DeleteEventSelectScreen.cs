@@ -26,14 +26,13 @@ namespace rallavio.Views
 
         public DeleteEventSelectScreen()
         {
+            // Must be assigned before setData uses navigationLayout.
+            navigationLayout = new NavigationUtil().Navigate(true, Configuration.DARK_PRIMARY_APP_COLOR, MessageUtil.getValue("label.delete.mydata"), null, null, null, null);
+
             // Not awaited. The constructor finishes before the events load, and Content is only
             // set when setData runs.
             initUIAsync();
             NavigationPage.SetHasNavigationBar(this, false);
-
-            // Must be assigned before setData uses navigationLayout. This works only because
-            // initUIAsync yields at its first await.
-            navigationLayout = new NavigationUtil().Navigate(true, Configuration.DARK_PRIMARY_APP_COLOR, MessageUtil.getValue("label.delete.mydata"), null, null, null, null);
 
             
         }
@@ -43,8 +42,16 @@ namespace rallavio.Views
         private async Task initUIAsync()
         {
              
-            await this.getEventsFromApiAsync();
+            try
+            {
+                await this.getEventsFromApiAsync();
+            }
+            catch (Exception ex)
+            {
+                CapturedNormalException = ExceptionDispatchInfo.Capture(ex);
+            }
             setData();
+            await ProcessException(false);
            
         }
         void setData()
