@@ -183,6 +183,8 @@ namespace rallavio.Views
             {
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
+                    if (_status != "uploading")
+                        return;
                     _status = "upload_error";
                     LoadContent(imageSource, videoSource);
                 });
@@ -194,6 +196,8 @@ namespace rallavio.Views
             {
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
+                    if (_status != "uploading")
+                        return;
                     if (_mimiType == MimeType.Video)
                     {
                         _status = "converting";
