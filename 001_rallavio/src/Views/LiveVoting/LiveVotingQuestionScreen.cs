@@ -276,7 +276,7 @@ public class LiveVotingQuestionScreen : BaseEnrichmentQuestionScreen
                 AnswerLayout.Children.Clear();
                 if (currentQuestion?.answer_type == "text")
                 {
-                    if (lve != null)
+                    if (lve?.results != null)
                     {
                         // Lets the user add another text answer; the button hides itself through
                         // the votingEnabled binding when voting closes.
