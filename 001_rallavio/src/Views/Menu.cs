@@ -34,8 +34,8 @@ public class Menu : ContentView
         {
             HorizontalOptions = LayoutOptions.End
         };
-        // A single auto row and column are defined, and cells are added without a row or column,
-        // so every cell lands in the same grid slot.
+        // A single auto row and column are defined up front; a further auto row is added for each
+        // extra cell, so the cells stack vertically.
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
@@ -76,7 +76,10 @@ public class Menu : ContentView
                 });
             });
             cell.GestureRecognizers.Add(tapGestureRecognizer);
-            grid.Add(cell);
+            var row = grid.Children.Count;
+            if (row > 0)
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid.Add(cell, 0, row);
         }
         // The 1-unit padding over a translucent black background shows as a thin border round the
         // grid.
