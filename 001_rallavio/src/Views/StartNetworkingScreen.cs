@@ -465,11 +465,10 @@ namespace rallavio.Views
             // Second render, now with the find steps.
             _body.ShowMain(roadmap);
 
-            // These calls block on .Result, which can hold up the UI thread until the chats and
-            // meetings are loaded.
-            hasQuests = service.GetAllChatSession(zalrarelEvent.id).Result.Result.Count > 0;
+            // These calls await the chats and meetings before the last group is built.
+            hasQuests = (await service.GetAllChatSession(zalrarelEvent.id)).Result.Count > 0;
             var meetingTask = service.GetMeetingsAsync(zalrarelEvent.id);
-            var hasMeetings = meetingTask.Result.Count > 0;
+            var hasMeetings = (await meetingTask).Count > 0;
             // Meetings still to confirm are those in the New state that start in the future.
             var hasActive = meetingTask.Result.Count(m => m.start_utc > DateTimeOffset.UtcNow && m.state == Meeting.MeetingState.New) > 0;
             chatMeetGroup.Steps = new List<NetworkingStepViewModel>(){
