@@ -64,9 +64,9 @@ namespace EvneZa.Droid
             intent.PutExtra(SELTELIO.NOTIFICATION_BODY_KEY, notification.Body);
             intent.PutExtra(SELTELIO.NOTIFICATION_ID_KEY, seltelio_id);
 
-            // OneShot makes the tap intent usable once; request code 0 is shared by all remote
-            // notifications.
-            var pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.OneShot | PendingIntentFlags.Immutable);
+            // OneShot makes the tap intent usable once; each remote notification gets its own
+            // request code so its tap intent carries its own data.
+            var pendingIntent = PendingIntent.GetActivity(this, System.Environment.TickCount, intent, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable);
             
             var defaultSoundUri = RingtoneManager.GetDefaultUri(RingtoneType.Notification);
 
