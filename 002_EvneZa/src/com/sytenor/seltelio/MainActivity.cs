@@ -354,6 +354,7 @@ namespace com.sytenor.seltelio
                 if(intent.Data is not null && intent.Action == Intent.ActionView)
                 {
                     App.HandleUri(new System.Uri(intent.Data.ToString()), onStart);
+                    intent.SetData(null);
                 }
             }
         }
@@ -385,7 +386,7 @@ namespace com.sytenor.seltelio
              * */
             Intent mainIntent = Intent;
 
-            string[] keys = { NOTIFICATION_DATA_KEY, NOTIFICATION_ID_KEY, NOTIFICATION_BODY_KEY };
+            string[] keys = { NOTIFICATION_DATA_KEY, NOTIFICATION_ID_KEY, NOTIFICATION_BODY_KEY, "Type", "EventId", "Id" };
 
             foreach (string key in keys)
             {
