@@ -36,7 +36,9 @@ namespace EvneZa.Droid
                 {
                     mediaFile.ResizeSource.CopyTo(fs);
                 }
-                return await UploadObject(eventid, path, uploadKey, progressAction, errorAction, deleteFileAfterUpload);
+                if (await UploadObject(eventid, path, uploadKey, progressAction, errorAction, deleteFileAfterUpload)) return true;
+                File.Delete(path);
+                return false;
             }
             else if (mediaFile.Source != null)
             {
@@ -46,7 +48,9 @@ namespace EvneZa.Droid
                 {
                     mediaFile.Source.CopyTo(fs);
                 }
-                return await UploadObject(eventid, path, key, progressAction, errorAction, true);
+                if (await UploadObject(eventid, path, key, progressAction, errorAction, true)) return true;
+                File.Delete(path);
+                return false;
             }
 
             return false;
@@ -131,6 +135,7 @@ namespace EvneZa.Droid
             return Task.Run(async () =>
             {
                 Stream uploadStream = null;
+                WebResponse webResponse = null;
                 try
                 {
                     var httpRequest = WebRequest.Create(url) as HttpWebRequest;
@@ -159,7 +164,7 @@ namespace EvneZa.Droid
                     }
                     // Cancellation is only checked between chunks, so once all data is written the
                     // request is not cancelled.
-                    var webResponse = await httpRequest.GetResponseAsync().WithTimeout(TimeSpan.FromSeconds(30));
+                    webResponse = await httpRequest.GetResponseAsync().WithTimeout(TimeSpan.FromSeconds(30));
                     var response = webResponse as HttpWebResponse;
                     // Any status below 300 counts as success. A null response is reported as an
                     // error.
@@ -180,6 +185,7 @@ namespace EvneZa.Droid
                 finally
                 {
                     uploadStream?.Close();
+                    webResponse?.Close();
                 }
                 return false;
             });
