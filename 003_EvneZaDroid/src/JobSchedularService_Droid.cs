@@ -60,13 +60,13 @@ namespace EvneZa.Droid
         }
 
         /// <summary>
-        /// Only rewrites a cache file that already exists; it never creates one. Write errors are
+        /// Creates the cache file when it does not exist yet, otherwise rewrites it. Write errors are
         /// swallowed.
         /// </summary>
         protected void WriteJsonCache()
         {
             if (!File.Exists(cacheFile))
-                return;
+                Directory.CreateDirectory(Path.GetDirectoryName(cacheFile));
 
             try
             {
@@ -218,7 +218,14 @@ namespace EvneZa.Droid
 
             var uri = RingtoneManager.GetDefaultUri(RingtoneType.Notification);
 
-            var builder = new NotificationCompat.Builder(context)
+            const string channelId = "evneza_alarm";
+            if ((int)Build.VERSION.SdkInt >= 26)
+            {
+                var channel = new NotificationChannel(channelId, "Reminders", NotificationImportance.Default);
+                NotificationManager.FromContext(context).CreateNotificationChannel(channel);
+            }
+
+            var builder = new NotificationCompat.Builder(context, channelId)
             .SetExtras(_intent.Extras)
             .SetAutoCancel(true)
             .SetContentTitle(title)
