@@ -99,14 +99,14 @@ namespace EvneZa.Droid
         {
             try
             {
-                // A null socket gives a null state, so this check does not stop the call below
-                // from returning a null Task.
+                // A null socket gives a null state, so this check does not catch it; the call
+                // below then falls back to a completed Task.
                 if (_clientSocket?.State == WebSocketState.Closed)
                 {
                     return Task.CompletedTask;
                 }
 
-                Task result = _clientSocket?.CloseAsync(failure ? WebSocketCloseStatus.InternalServerError : WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
+                Task result = _clientSocket?.CloseAsync(failure ? WebSocketCloseStatus.InternalServerError : WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None) ?? Task.CompletedTask;
 
                 // On failure the close handshake is started and then cut off by Abort, without
                 // waiting for the server's reply.
@@ -166,7 +166,7 @@ namespace EvneZa.Droid
                             : data)}]";
 
             sendId++;
-            await _clientSocket?.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json)), WebSocketMessageType.Text, true, CancellationToken.None);
+            await (_clientSocket?.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json)), WebSocketMessageType.Text, true, CancellationToken.None) ?? Task.CompletedTask);
 
             return sendId - 1;
         }
@@ -179,7 +179,7 @@ namespace EvneZa.Droid
             }
 
 
-            return  _clientSocket?.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, CancellationToken.None);
+            return  _clientSocket?.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, CancellationToken.None) ?? Task.CompletedTask;
         }
 
         private void RunReadWebSocket(ClientWebSocket socket)
@@ -195,9 +195,8 @@ namespace EvneZa.Droid
                 {
                     while (socket?.State == WebSocketState.Open)
                     {
-                        // The buffer is cleared before each read because the whole buffer is
-                        // decoded, not only result.Count bytes; the NUL padding is stripped before
-                        // OnMessage.
+                        // The buffer is cleared before each read; only result.Count bytes are
+                        // decoded, and any NUL characters are stripped before OnMessage.
                         Array.Clear(buffer, 0, 4096);
                         WebSocketReceiveResult result = await socket?.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
 
@@ -212,13 +211,15 @@ namespace EvneZa.Droid
                         else
                         {
                             // handel messages
-                            string msg = Encoding.UTF8.GetString(buffer);
+                            Decoder decoder = Encoding.UTF8.GetDecoder();
+                            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(4096)];
+                            string msg = new string(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
 
                             while (!result.EndOfMessage)
                             {
                                 Array.Clear(buffer, 0, 4096);
                                 result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                                msg += Encoding.UTF8.GetString(buffer);
+                                msg += new string(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
                             }
 
                             OnMessage?.Invoke(msg?.Replace("\0", string.Empty));
