@@ -120,6 +120,33 @@ public class ContentTests
     }
 
     [Fact]
+    public void J39_a_reply_that_failed_offline_is_posted_on_retry_and_answerers_of_an_anonymous_question_get_a_group_invite()
+    {
+        using var d = LogIn();
+        using (var alice = d.Api("alice@example.org", "alice123"))
+            alice.PostAsync("questions/502/answers", new StringContent("{\"content\":\"Yes, bring one.\"}", System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+        d.OpenSummit();
+        d.Send("tap event_qa.png");
+        d.Send("tap laptop");
+        d.WaitFor("Yes, bring one.");
+        d.Send("tap Reply");
+        d.Send("type 2 Me too.");
+        d.Send("wait 1000");
+        d.Send("offline");
+        d.Send("tap \\uf1d8");
+        d.WaitFor("No connection");
+        d.Send("alert OK");
+        d.Send("online");
+        d.Send("wait 1000");
+        d.Send("tap \\uf1d8");
+        d.WaitFor("2 answers");
+        d.Send("tap laptop");
+        d.WaitFor("Me too.");
+        d.Send("tap Group invite");
+        Assert.Contains("Alice Admin", d.WaitFor("(CreateInviteScreen)"));
+    }
+
+    [Fact]
     public void J40_like_a_question_see_who_liked_and_share()
     {
         using var d = OpenQuestions();
