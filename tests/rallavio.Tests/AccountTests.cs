@@ -351,6 +351,10 @@ public class AccountTests
         d.Send("tap Continue");
         Alert(d, "The password is not correct.");
         d.Send("type 2 bob12345");
+        d.Send("offline");
+        d.Send("tap Continue");
+        Alert(d, "No connection");
+        d.Send("online");
         d.Send("tap Continue");
         d.WaitFor("(ChangePassword)");
         d.Send("type New short123");

@@ -240,11 +240,14 @@ public class ContentTests
         using var d = OpenSummit();
         d.Send("tap Exhibitors");
         d.WaitFor("Acme Devices");
+        d.Send("type Search zzz");
+        d.Send("enter Search");
+        d.WaitFor("Search: zzz");
         d.Send("type Search soft");
         d.Send("enter Search");
-        Assert.DoesNotContain("Acme", d.WaitFor("Search: soft"));
+        Assert.DoesNotContain("Acme", d.WaitFor("Globex Software"));
         d.Send("type Search ");
-        d.WaitFor("Acme Devices");
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(d.WaitFor("Acme Devices").Split("Sponsors")[0], "favorite"));
         d.Send("tap ic_filter");
         Assert.Contains("HARDWARE | 1", d.WaitFor("(ExhibitorListFilterScreen)"));
         d.Send("tap HARDWARE");

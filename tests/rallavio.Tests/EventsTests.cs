@@ -171,6 +171,9 @@ public class EventsTests
         d.Send("tap BOARD DINNER");
         var dinner = d.WaitFor("(This is a private event.)");
         Assert.DoesNotContain("JOIN EVENT", dinner);
+        d.Send("tap Enter your code");
+        d.WaitFor("(ExplainEventCodeCommunity)");
+        d.Send("back");
         d.Send("back");
         d.Send("tap MEMBERS MEETUP");
         d.WaitFor("JOIN EVENT");
