@@ -8,7 +8,7 @@ using Xunit;
 
 namespace rallavio.Tests;
 
-// Issue 7: account, profile and settings (J1-J5, J13-J15).
+// Account, profile and settings.
 public class AccountTests
 {
     const string LinkedIn = "web 2 {0}/linkedin/authorize?redirect_uri=https%3A%2F%2Fapi.eventapp.example%2Foauth_success&state=s&email={1}&first_name={2}&last_name={3}";
@@ -82,7 +82,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J1_about_support_terms_privacy_and_debug_info()
+    public void About_support_terms_privacy_and_debug_info()
     {
         using var d = Start();
         d.Send("tap eventinfo.png");
@@ -101,7 +101,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J2_an_address_in_use_offers_log_in_set_password_or_register_anyway()
+    public void An_address_in_use_offers_log_in_set_password_or_register_anyway()
     {
         using var d = Start();
         d.Send("tap Register with e-mail");
@@ -120,7 +120,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J2_register_asks_for_each_name_a_valid_address_and_the_terms()
+    public void Register_asks_for_each_name_a_valid_address_and_the_terms()
     {
         using var d = Start();
         d.Send("tap Register with e-mail");
@@ -140,7 +140,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J3_linkedin_registers_a_new_user_who_confirms_their_details()
+    public void Linkedin_registers_a_new_user_who_confirms_their_details()
     {
         using var d = Start();
         d.Send("tap Register with LinkedIn");
@@ -161,7 +161,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J3_linkedin_without_a_code_offers_retry_a_used_code_fails_and_a_known_account_logs_in()
+    public void Linkedin_without_a_code_offers_retry_a_used_code_fails_and_a_known_account_logs_in()
     {
         using var d = Start();
         d.Send("tap Register with LinkedIn");
@@ -181,7 +181,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J4_log_in_checks_fields_address_password_and_forced_reset()
+    public void Log_in_checks_fields_address_password_and_forced_reset()
     {
         using var d = Start();
         d.Send("tap Log in");
@@ -206,7 +206,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J5_forgot_password_checks_the_address_and_resets_the_password()
+    public void Forgot_password_checks_the_address_and_resets_the_password()
     {
         using var d = Start();
         d.Send("tap Log in");
@@ -229,7 +229,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J13_organiser_account_form_marks_each_mistake_then_thanks()
+    public void Organiser_account_form_marks_each_mistake_then_thanks()
     {
         using var d = Start();
         d.Send("tap eventinfo.png");
@@ -264,7 +264,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J13_upgrade_to_organiser_then_already_organiser()
+    public void Upgrade_to_organiser_then_already_organiser()
     {
         using var d = LogIn();
         d.Send("tap ORGANISE YOUR OWN EVENT");
@@ -281,7 +281,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J14_social_links_open_outside_and_the_store_opens_nothing()
+    public void Social_links_open_outside_and_the_store_opens_nothing()
     {
         using var d = LogIn();
         d.Send("tap \\uf005");
@@ -295,7 +295,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J15_edit_profile_change_email_and_language()
+    public void Edit_profile_change_email_and_language()
     {
         using var d = Profile();
         d.Send("tap EDIT PROFILE");
@@ -327,7 +327,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J15_a_picked_photo_is_resized_and_uploaded_and_a_non_picture_is_refused()
+    public void A_picked_photo_is_resized_and_uploaded_and_a_non_picture_is_refused()
     {
         var text = Path.Combine(Path.GetTempPath(), "account-notes.txt");
         File.WriteAllText(text, "not a picture");
@@ -343,7 +343,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J15_change_password_checks_old_length_and_repeat_then_log_out_and_in()
+    public void Change_password_checks_old_length_and_repeat_then_log_out_and_in()
     {
         using var d = Profile();
         d.Send("tap CHANGE PASSWORD");
@@ -379,7 +379,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J15_privacy_settings_linkedin_connect_event_questions_and_community_data()
+    public void Privacy_settings_linkedin_connect_event_questions_and_community_data()
     {
         using var d = Profile();
         d.Send("tap PRIVACY SETTINGS");
@@ -409,7 +409,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J15_delete_a_past_event_then_the_account()
+    public void Delete_a_past_event_then_the_account()
     {
         using var d = Profile("fay@example.org", "fay12345");
         d.Send("tap DELETE MY DATA");
@@ -434,7 +434,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void J15_log_out_with_an_unsent_form_asks_first()
+    public void Log_out_with_an_unsent_form_asks_first()
     {
         using var d = LogIn();
         d.Send("tap Help us improve");

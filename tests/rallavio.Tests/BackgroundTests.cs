@@ -8,7 +8,7 @@ using Xunit;
 
 namespace rallavio.Tests;
 
-// Issue 12: what runs without a screen (N1-N15), delivered as Android would: pushes, notification taps, alarms, links,
+// What runs without a screen, delivered as Android would: pushes, notification taps, alarms, links,
 // sleep and resume, airplane mode, the keyboard.
 public class BackgroundTests
 {
@@ -77,7 +77,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N1_N7_on_resume_the_queue_sends_a_form_kept_offline_and_the_sync_brings_what_was_missed()
+    public void On_resume_the_queue_sends_a_form_kept_offline_and_the_sync_brings_what_was_missed()
     {
         using var d = LogIn();
         using var bob = Api(d, "bob@example.org", "bob12345");
@@ -95,7 +95,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N2_the_push_token_is_registered_at_log_in_dropped_when_push_is_off_and_registered_again()
+    public void The_push_token_is_registered_at_log_in_dropped_when_push_is_off_and_registered_again()
     {
         using var d = LogIn();
         void Debug(string initialized, string preference)
@@ -123,7 +123,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N3_a_push_is_posted_and_refreshes_the_open_chat_with_each_new_message()
+    public void A_push_is_posted_and_refreshes_the_open_chat_with_each_new_message()
     {
         using var d = LogIn();
         using var alice = Api(d, "alice@example.org", "alice123");
@@ -139,7 +139,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N3_a_repeated_push_is_handled_once_and_one_without_a_type_not_at_all()
+    public void A_repeated_push_is_handled_once_and_one_without_a_type_not_at_all()
     {
         using var d = LogIn();
         d.Send("push " + Chat("Alice sent a message"));
@@ -156,7 +156,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N4_a_tapped_notification_opens_the_chat_news_meeting_answer_or_programme_it_names()
+    public void A_tapped_notification_opens_the_chat_news_meeting_answer_or_programme_it_names()
     {
         using var d = LogIn();
         void Tap(string push, params string[] screens)
@@ -185,7 +185,7 @@ public class BackgroundTests
     static void Alarms(DeviceSession d, string expected) => Eventually(() => Printed(d, "alarm").Contains(expected), "alarms " + expected);
 
     [Fact]
-    public void N5_a_confirmed_meeting_gets_a_reminder_that_opens_it_and_loses_it_when_cancelled()
+    public void A_confirmed_meeting_gets_a_reminder_that_opens_it_and_loses_it_when_cancelled()
     {
         using var d = OpenSummit(LogIn());
         Alarms(d, "[alarm] 0 due, 1 later");
@@ -206,7 +206,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N7_the_sync_refreshes_the_open_question_wall_when_the_server_has_new_questions()
+    public void The_sync_refreshes_the_open_question_wall_when_the_server_has_new_questions()
     {
         using var d = OpenSummit(LogIn());
         d.Send("tap event_qa.png");
@@ -219,7 +219,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N8_a_form_sent_offline_goes_out_once_the_server_answers_again()
+    public void A_form_sent_offline_goes_out_once_the_server_answers_again()
     {
         using var d = LogIn();
         using var bob = Api(d, "bob@example.org", "bob12345");
@@ -232,7 +232,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N10_the_live_voting_socket_shows_its_state_and_reconnects_after_the_server_was_away()
+    public void The_live_voting_socket_shows_its_state_and_reconnects_after_the_server_was_away()
     {
         using var d = OpenSummit(LogIn());
         Eventually(() => Regex.Matches(d.Send("show"), @"\[\d+\] Live vote").Count == 2, "live vote button");
@@ -256,7 +256,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N11_an_attachment_is_uploaded_with_a_progress_notification_and_one_of_unknown_type_is_refused()
+    public void An_attachment_is_uploaded_with_a_progress_notification_and_one_of_unknown_type_is_refused()
     {
         using var d = OpenSummit(LogIn());
         d.Send("tap event_qa.png");
@@ -282,7 +282,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N12_typing_brings_the_keyboard_up_and_its_height_goes_to_the_screen_until_it_goes_down()
+    public void Typing_brings_the_keyboard_up_and_its_height_goes_to_the_screen_until_it_goes_down()
     {
         using var d = LogIn();
         d.Send("tap Help us improve");
@@ -293,7 +293,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N13_an_error_goes_to_the_error_tracker_with_sentry_off_and_the_app_carries_on()
+    public void An_error_goes_to_the_error_tracker_with_sentry_off_and_the_app_carries_on()
     {
         using var d = LogIn();
         Assert.Contains("[sentry] not started: DSN 'YOUR_SENTRY_DSN'", d.Output);
@@ -306,7 +306,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N14_a_wrong_password_keeps_the_session_but_one_the_server_rejects_logs_out()
+    public void A_wrong_password_keeps_the_session_but_one_the_server_rejects_logs_out()
     {
         using var d = LogIn();
         d.Send("tap (image)");
@@ -329,7 +329,7 @@ public class BackgroundTests
     }
 
     [Fact]
-    public void N15_reading_the_welcome_is_logged_here_and_on_the_server_and_an_exhibitor_view_is_tracked()
+    public void Reading_the_welcome_is_logged_here_and_on_the_server_and_an_exhibitor_view_is_tracked()
     {
         using var d = OpenSummit(LogIn());
         Home(d);
@@ -344,11 +344,11 @@ public class BackgroundTests
     }
 }
 
-// The deep links of N6, in a class of their own so that they run beside the others.
+// The deep links, in a class of their own so that they run beside the others.
 public class DeepLinkTests
 {
     [Fact]
-    public void N6_each_link_opens_its_screen_and_one_to_an_unknown_event_or_section_opens_nothing()
+    public void Each_link_opens_its_screen_and_one_to_an_unknown_event_or_section_opens_nothing()
     {
         using var d = DeviceSession.LogIn();
         const string app = "https://app.sample-host.example/", e = app + "events/101/";
@@ -377,11 +377,11 @@ public class DeepLinkTests
     }
 }
 
-// N9 and N13 in process: ticks follow the clock (which seeded data can't), and Sentry is off on the device.
+// Clock ticks and error tracking in process: ticks follow the clock (which seeded data can't), and Sentry is off on the device.
 public class BackgroundRulesTests
 {
     [Fact]
-    public void N9_the_second_tick_counts_down_and_the_minute_tick_moves_on_to_the_next_session_attended_and_opens_qa()
+    public void The_second_tick_counts_down_and_the_minute_tick_moves_on_to_the_next_session_attended_and_opens_qa()
     {
         var now = DateTimeOffset.UtcNow;
         rallavio.EventSchedule Item(int id, double from, double to, bool? selectable = null, bool? selected = null) =>
@@ -410,7 +410,7 @@ public class BackgroundRulesTests
     }
 
     [Fact]
-    public void N13_an_exception_reaches_sentry_with_the_user_and_tags_and_the_app_tags_win()
+    public void An_exception_reaches_sentry_with_the_user_and_tags_and_the_app_tags_win()
     {
         var sent = new List<Sentry.SentryEvent>();
         using (Sentry.SentrySdk.Init(o =>
@@ -422,12 +422,12 @@ public class BackgroundRulesTests
             var tracker = (rallavio.IErrorTracker)new com.sytenor.seltelio.SELTELIO();
             tracker.AddExtraData("platform", "Android");
             tracker.SetUserIdentifier("2");
-            tracker.LogException(new InvalidOperationException("boom"), true, new Dictionary<string, string> { ["where"] = "N13", ["platform"] = "other" });
+            tracker.LogException(new InvalidOperationException("boom"), true, new Dictionary<string, string> { ["where"] = "test", ["platform"] = "other" });
         }
         var e = Assert.Single(sent);
         Assert.Equal("boom", e.Exception.Message);
         Assert.Equal("2", e.User.Id);
-        Assert.Equal("N13", e.Tags["where"]);
+        Assert.Equal("test", e.Tags["where"]);
         Assert.Equal("Android", e.Tags["platform"]);
         Assert.Equal("2", e.Tags["user_id"]);
     }

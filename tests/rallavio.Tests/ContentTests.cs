@@ -3,7 +3,7 @@ using Xunit;
 
 namespace rallavio.Tests;
 
-// Issue 11: questions, votes, forms and content (J12, J37-J45, J47).
+// Questions, votes, forms and content.
 public class ContentTests
 {
     static DeviceSession LogIn() => DeviceSession.LogIn();
@@ -26,7 +26,7 @@ public class ContentTests
     }
 
     [Fact]
-    public void J12_app_feedback_checks_each_group_then_thanks()
+    public void App_feedback_checks_each_group_then_thanks()
     {
         using var d = LogIn();
         d.Send("tap Help us improve");
@@ -44,7 +44,7 @@ public class ContentTests
     }
 
     [Fact]
-    public void J37_question_wall_tabs_subscription_and_search()
+    public void Question_wall_tabs_subscription_and_search()
     {
         using var d = OpenQuestions();
         Assert.Contains("Do we need a laptop", d.Send("tap Workshops"));
@@ -64,7 +64,7 @@ public class ContentTests
     }
 
     [Fact]
-    public void J38_post_edit_and_delete_a_question_with_a_photo()
+    public void Post_edit_and_delete_a_question_with_a_photo()
     {
         using var d = OpenQuestions();
         d.Send("tap Post a question");
@@ -93,7 +93,7 @@ public class ContentTests
     }
 
     [Fact]
-    public void J39_answer_a_question_then_edit_and_delete_the_answer()
+    public void Answer_a_question_then_edit_and_delete_the_answer()
     {
         using var d = OpenQuestions();
         d.Send("tap served");
@@ -120,7 +120,7 @@ public class ContentTests
     }
 
     [Fact]
-    public void J39_a_reply_that_failed_offline_is_posted_on_retry_and_answerers_of_an_anonymous_question_get_a_group_invite()
+    public void A_reply_that_failed_offline_is_posted_on_retry_and_answerers_of_an_anonymous_question_get_a_group_invite()
     {
         using var d = LogIn();
         using (var alice = d.Api("alice@example.org", "alice123"))
@@ -147,7 +147,7 @@ public class ContentTests
     }
 
     [Fact]
-    public void J40_like_a_question_see_who_liked_and_share()
+    public void Like_a_question_see_who_liked_and_share()
     {
         using var d = OpenQuestions();
         d.Send("tap laptop");
@@ -167,7 +167,7 @@ public class ContentTests
     }
 
     [Fact]
-    public void J41_required_profile_question_then_vote_results_and_questionnaire()
+    public void Required_profile_question_then_vote_results_and_questionnaire()
     {
         using var d = LogIn();
         d.Send("tap Open Summit 2030");
@@ -198,7 +198,7 @@ public class ContentTests
     }
 
     [Fact]
-    public void J42_vote_link_live_voting_results_graph_and_organiser_switching_question()
+    public void Vote_link_live_voting_results_graph_and_organiser_switching_question()
     {
         using var d = OpenSummit();
         d.Send("tap Live vote");
@@ -235,7 +235,7 @@ public class ContentTests
     static StringContent Json(string json) => new(json, System.Text.Encoding.UTF8, "application/json");
 
     [Fact]
-    public void J43_exhibitors_search_filter_favourite_detail_and_mail_a_sponsor()
+    public void Exhibitors_search_filter_favourite_detail_and_mail_a_sponsor()
     {
         using var d = OpenSummit();
         d.Send("tap Exhibitors");
@@ -272,7 +272,7 @@ public class ContentTests
     }
 
     [Fact]
-    public void J44_event_buttons_banner_and_web_pages()
+    public void Event_buttons_banner_and_web_pages()
     {
         using var d = OpenSummit();
         d.Send("tap VENUE GUIDE");
@@ -294,7 +294,7 @@ public class ContentTests
     }
 
     [Fact]
-    public void J45_contact_request_checked_group_by_group_kept_as_draft_then_sent()
+    public void Contact_request_checked_group_by_group_kept_as_draft_then_sent()
     {
         using var d = OpenSummit();
         d.Send("tap icon_knop");
@@ -324,7 +324,7 @@ public class ContentTests
     }
 
     [Fact]
-    public void J47_remove_a_photo_in_the_editor_play_a_video_and_cancel_an_upload()
+    public void Remove_a_photo_in_the_editor_play_a_video_and_cancel_an_upload()
     {
         using var d = OpenQuestions();
         d.Send("tap Post a question");

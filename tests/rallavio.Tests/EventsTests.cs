@@ -1,4 +1,4 @@
-// Issue 8: my events and communities (J6-J9, J16-J21, J46) as their users run them on the phone stand-in.
+// My events and communities as their users run them on the phone stand-in.
 using System.Text.RegularExpressions;
 using rallavio.Tests.Harness;
 using Xunit;
@@ -28,7 +28,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J6_add_event_by_code_checks_blank_used_and_unknown_codes()
+    public void Add_event_by_code_checks_blank_used_and_unknown_codes()
     {
         using var d = LogIn();
         d.Send("tap ADD EVENT");
@@ -53,7 +53,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J7_code_link_shows_a_preview_and_joins_or_opens_an_added_event()
+    public void Code_link_shows_a_preview_and_joins_or_opens_an_added_event()
     {
         using var d = LogIn();
         d.Send(Link + "/add/NOSUCH");
@@ -75,7 +75,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J8_home_shows_communities_events_and_the_archived_ones()
+    public void Home_shows_communities_events_and_the_archived_ones()
     {
         using var d = LogIn("alice@example.org", "alice123");
         var home = d.WaitFor("Archived events");
@@ -92,7 +92,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J8_a_new_account_sees_the_add_event_hint_instead_of_tiles()
+    public void A_new_account_sees_the_add_event_hint_instead_of_tiles()
     {
         using var d = DeviceSession.Start();
         d.WaitFor("(StartupScreen)");
@@ -110,7 +110,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J9_notifications_open_their_target_and_are_marked_read()
+    public void Notifications_open_their_target_and_are_marked_read()
     {
         using var d = LogIn();
         d.WaitFor("2 | NOTIFICATIONS");
@@ -131,7 +131,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J16_open_event_asks_the_required_question_then_shows_its_home()
+    public void Open_event_asks_the_required_question_then_shows_its_home()
     {
         using var d = LogIn();
         d.Send("tap Open Summit 2030");
@@ -158,7 +158,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J17_join_leave_and_the_full_and_private_events()
+    public void Join_leave_and_the_full_and_private_events()
     {
         using var d = LogIn();
         d.Send(Link + "/events/100/agenda");
@@ -190,7 +190,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J18_event_info_shows_location_meeting_points_ratings_site_and_sponsor()
+    public void Event_info_shows_location_meeting_points_ratings_site_and_sponsor()
     {
         using var d = Summit();
         d.Send("tap EVENT INFO");
@@ -210,7 +210,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J18_a_malformed_website_warns_and_an_event_without_code_has_no_qr()
+    public void A_malformed_website_warns_and_an_event_without_code_has_no_qr()
     {
         using var d = LogIn();
         d.Send("tap ADD EVENT");
@@ -225,7 +225,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J19_exhibitor_map_search_and_category_filter()
+    public void Exhibitor_map_search_and_category_filter()
     {
         using var d = Summit();
         d.Send("tap MAP");
@@ -254,7 +254,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J20_qr_code_is_encoded_from_the_event_code()
+    public void Qr_code_is_encoded_from_the_event_code()
     {
         using var d = Summit();
         d.Send("tap QR CODE");
@@ -262,7 +262,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J21_event_news_lists_items_and_opens_their_detail()
+    public void Event_news_lists_items_and_opens_their_detail()
     {
         using var d = Summit();
         d.Send("tap 1 | NOTIFICATIONS");
@@ -278,7 +278,7 @@ public class EventsTests
     }
 
     [Fact]
-    public void J46_community_agenda_lists_sub_events_and_joins_an_agenda_session()
+    public void Community_agenda_lists_sub_events_and_joins_an_agenda_session()
     {
         using var d = LogIn();
         d.Send("tap Example Community");

@@ -1,4 +1,4 @@
-// Jobs J10, J11, J26-J29 and J31-J36 (participants, chats, meetings) as their users run them on the phone stand-in.
+// Participants, chats and meetings as their users run them on the phone stand-in.
 // What other people do at the same time (a reply, an invitation, a photo) goes to the backend stand-in over its REST API.
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -52,7 +52,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J10_my_contacts_lists_the_people_I_met_and_opens_one_with_the_events_we_share()
+    public void My_contacts_lists_the_people_I_met_and_opens_one_with_the_events_we_share()
     {
         using var d = LogIn(Bob);
         d.Send("tap MY CONTACTS");
@@ -66,7 +66,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J11_all_my_chats_show_one_row_per_person_and_a_reply_goes_to_the_event_we_share()
+    public void All_my_chats_show_one_row_per_person_and_a_reply_goes_to_the_event_we_share()
     {
         using var d = LogIn(Bob);
         d.Send("tap eventchat.png");
@@ -81,7 +81,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J26_the_participant_tabs_show_all_active_favourites_and_contacts_and_the_star_marks_a_favourite()
+    public void The_participant_tabs_show_all_active_favourites_and_contacts_and_the_star_marks_a_favourite()
     {
         using var d = Summit(LogIn(Bob), "Deelnemers_icon");
         var all = d.WaitFor("Erin Evans");
@@ -100,7 +100,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J26_recommended_puts_full_matches_first_and_search_and_filter_narrow_the_list()
+    public void Recommended_puts_full_matches_first_and_search_and_filter_narrow_the_list()
     {
         using var d = Summit(LogIn(Bob), "Deelnemers_icon");
         d.WaitFor("Erin Evans");
@@ -126,7 +126,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J26_a_new_mutual_favourite_gets_a_say_hello_that_opens_a_chat()
+    public void A_new_mutual_favourite_gets_a_say_hello_that_opens_a_chat()
     {
         using var d = Summit(LogIn(Alice), "Deelnemers_icon");
         d.Send("tap " + StarOf(d.WaitFor("Carol Chen"), "Carol Chen"));
@@ -136,7 +136,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J27_the_networking_roadmap_leads_to_speed_dating_and_to_the_participants()
+    public void The_networking_roadmap_leads_to_speed_dating_and_to_the_participants()
     {
         using var d = Summit(LogIn(Bob), "network_icon");
         d.WaitFor("(canvas)");
@@ -153,7 +153,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J27_J31_without_chats_the_chat_list_offers_networking_whose_chat_step_is_not_there_yet()
+    public void Without_chats_the_chat_list_offers_networking_whose_chat_step_is_not_there_yet()
     {
         using var d = Summit(LogIn(Carol), "eventchat.png");
         d.WaitFor("(Start networking)");
@@ -167,7 +167,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J28_a_profile_shows_the_persons_details_and_full_photo_and_a_speakers_shows_their_sessions()
+    public void A_profile_shows_the_persons_details_and_full_photo_and_a_speakers_shows_their_sessions()
     {
         using var d = LogIn(Bob);
         using var carol = As(d, Carol);
@@ -188,7 +188,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J29_inviting_a_participant_without_the_app_needs_a_message()
+    public void Inviting_a_participant_without_the_app_needs_a_message()
     {
         using var d = Summit(LogIn(Bob), "Deelnemers_icon");
         d.WaitFor("Erin Evans");
@@ -204,7 +204,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J29_an_email_to_a_contact_needs_a_subject_and_a_message_and_goes_only_to_who_takes_email()
+    public void An_email_to_a_contact_needs_a_subject_and_a_message_and_goes_only_to_who_takes_email()
     {
         using var d = LogIn(Bob);
         d.Send("tap MY CONTACTS");
@@ -228,7 +228,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J31_the_event_chat_list_counts_a_new_message_when_its_push_arrives()
+    public void The_event_chat_list_counts_a_new_message_when_its_push_arrives()
     {
         using var d = Summit(LogIn(Bob), "eventchat.png");
         Assert.Contains("Alice Admin | Organiser | Example Org | 1", d.WaitFor("Alice Admin"));
@@ -239,7 +239,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J32_a_chat_with_a_participant_refuses_a_blank_message_and_shows_a_sent_one()
+    public void A_chat_with_a_participant_refuses_a_blank_message_and_shows_a_sent_one()
     {
         using var d = Summit(LogIn(Bob), "Deelnemers_icon");
         d.WaitFor("Carol Chen");
@@ -256,7 +256,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J32_a_new_chat_is_refused_while_three_of_mine_are_unanswered()
+    public void A_new_chat_is_refused_while_three_of_mine_are_unanswered()
     {
         using var d = LogIn(Bob);
         using var bob = As(d, Bob);
@@ -280,7 +280,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J33_my_meetings_open_on_requests_and_each_tab_lists_its_meetings_by_day()
+    public void My_meetings_open_on_requests_and_each_tab_lists_its_meetings_by_day()
     {
         using var d = LogIn(Bob);
         using var carol = As(d, Carol);
@@ -297,7 +297,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J34_a_meeting_request_needs_a_time_and_a_meeting_point()
+    public void A_meeting_request_needs_a_time_and_a_meeting_point()
     {
         using var d = Summit(LogIn(Bob), "Deelnemers_icon");
         d.WaitFor("Carol Chen");
@@ -322,7 +322,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J34_a_taken_time_is_refused_and_a_slot_asking_for_a_note_gets_one()
+    public void A_taken_time_is_refused_and_a_slot_asking_for_a_note_gets_one()
     {
         using var d = Summit(LogIn(Bob), "Deelnemers_icon");
         d.WaitFor("Carol Chen");
@@ -350,7 +350,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J35_an_invitee_accepts_one_request_and_rejects_another_with_a_reason()
+    public void An_invitee_accepts_one_request_and_rejects_another_with_a_reason()
     {
         using var d = LogIn(Alice);
         using var bob = As(d, Bob);
@@ -371,7 +371,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J35_an_invitee_enters_a_virtual_room_and_replans_a_meeting()
+    public void An_invitee_enters_a_virtual_room_and_replans_a_meeting()
     {
         using var d = LogIn(Alice);
         using var bob = As(d, Bob);
@@ -397,7 +397,7 @@ public class NetworkingTests
     }
 
     [Fact]
-    public void J36_a_blocked_slot_refuses_meetings_until_it_is_freed()
+    public void A_blocked_slot_refuses_meetings_until_it_is_freed()
     {
         using var d = Summit(LogIn(Bob), "eventmeeting.png");
         // Toggles 14:30 in the availability, then invites Carol at 14:30 and waits for the answer.

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace rallavio.Tests;
 
-// Issue 9: the programme (J22-J25, J30).
+// The programme.
 public class ProgramTests
 {
     // Logs in, opens the summit (answering its required profile question) and its programme tab.
@@ -42,7 +42,7 @@ public class ProgramTests
     static string Nth(string screen, string text, int n) => Regex.Matches(screen, @"\[(\d+)\] " + Regex.Escape(text))[n].Groups[1].Value;
 
     [Fact]
-    public void J22_days_views_and_tag_filter_change_the_list()
+    public void Days_views_and_tag_filter_change_the_list()
     {
         using var d = Programme();
         Assert.Contains("14:00 | 14:30 | Data talk", d.Screen);
@@ -92,7 +92,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void J23_picking_a_workshop_confirms_an_overlap_and_dropping_asks_first()
+    public void Picking_a_workshop_confirms_an_overlap_and_dropping_asks_first()
     {
         using var d = Programme();
         d.Send("tap WORKSHOPS");
@@ -130,7 +130,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void J23_a_seat_taken_meanwhile_reports_full_and_a_favourite_sticks()
+    public void A_seat_taken_meanwhile_reports_full_and_a_favourite_sticks()
     {
         using var d = Programme();
         d.Send("tap WORKSHOPS");
@@ -150,7 +150,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void J24_details_rate_list_participants_and_open_content_speaker_and_map()
+    public void Details_rate_list_participants_and_open_content_speaker_and_map()
     {
         using var d = Programme();
         d.Send("tap WORKSHOPS");
@@ -183,7 +183,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void J25_speakers_are_listed_once_found_by_search_and_opened()
+    public void Speakers_are_listed_once_found_by_search_and_opened()
     {
         using var d = Programme();
         d.Send("tap speaker.png");
@@ -205,7 +205,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void J30_an_organiser_views_a_participants_programme_without_changing_it()
+    public void An_organiser_views_a_participants_programme_without_changing_it()
     {
         using var d = Programme("alice@example.org", "alice123");
         d.Send("tap Deelnemers_icon.png");
