@@ -59,7 +59,7 @@ public class EventQuestionScreen : ZALRARELContentPage
         tabSearchIcon = CreateSearchIcon();
         tabSearchIcon.BackgroundColor = Configuration.CONTENT_BACKGROUND_COLOR;
         
-        ((Microsoft.Maui.Controls.View)tabSearchIcon).GestureRecognizers.Add(new TapGestureRecognizer
+        tabSearchIcon.GestureRecognizers.Add(new TapGestureRecognizer
         {
             Command = new DebounceCommand(async () =>
             {
@@ -70,7 +70,7 @@ public class EventQuestionScreen : ZALRARELContentPage
         tabGroupsIcon = CreateGroupsIcon();
         tabGroupsIcon.BackgroundColor = Configuration.CONTENT_BACKGROUND_COLOR;
 
-        ((Microsoft.Maui.Controls.View)tabGroupsIcon).GestureRecognizers.Add(new TapGestureRecognizer
+        tabGroupsIcon.GestureRecognizers.Add(new TapGestureRecognizer
         {
             Command = new DebounceCommand(() =>
             {
@@ -331,8 +331,8 @@ public class EventQuestionScreen : ZALRARELContentPage
             }
         };
         
-        ((Microsoft.Maui.Controls.VisualElement)postQuestionButton).IsVisible = this.userCanPostQuestions;
-        ((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible = false;
+        postQuestionButton.IsVisible = this.userCanPostQuestions;
+        joinGroupButton.IsVisible = false;
         this.Content = mainLayout;
         SubscribeUploadMessages();
     }
@@ -559,8 +559,8 @@ public class EventQuestionScreen : ZALRARELContentPage
 
                     if (updated)
                     {
-                        ((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible = false;
-                        ((Microsoft.Maui.Controls.VisualElement)postQuestionButton).IsVisible = userCanPostQuestions;
+                        joinGroupButton.IsVisible = false;
+                        postQuestionButton.IsVisible = userCanPostQuestions;
                     }
                 }
             })
@@ -785,8 +785,8 @@ public class EventQuestionScreen : ZALRARELContentPage
 
         // Show post question button
         MainThread.BeginInvokeOnMainThread(() => {
-            ((Microsoft.Maui.Controls.VisualElement)postQuestionButton).IsVisible = userCanPostQuestions;
-            ((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible = false;
+            postQuestionButton.IsVisible = userCanPostQuestions;
+            joinGroupButton.IsVisible = false;
         });
         
         // Tabs are told apart by their localized text. "My" shows questions the current user asked
@@ -809,8 +809,8 @@ public class EventQuestionScreen : ZALRARELContentPage
             {
                 header = new ListHeaderViewModel(qc);
                 MainThread.BeginInvokeOnMainThread(() => {
-                    ((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible = qc.subscribable && !qc.subscribed;
-                    ((Microsoft.Maui.Controls.VisualElement)postQuestionButton).IsVisible = !((Microsoft.Maui.Controls.VisualElement)joinGroupButton).IsVisible && userCanPostQuestions;
+                    joinGroupButton.IsVisible = qc.subscribable && !qc.subscribed;
+                    postQuestionButton.IsVisible = !joinGroupButton.IsVisible && userCanPostQuestions;
                 });
             }
         }

@@ -172,7 +172,7 @@ namespace rallavio
                 {
                     // If the binding context is not a MeetingsViewModel, or there is no next
                     // meeting, no scroll happens.
-                    MeetingsViewModel viewModel = ((Microsoft.Maui.Controls.BindableObject)this).BindingContext as MeetingsViewModel;
+                    MeetingsViewModel viewModel = BindingContext as MeetingsViewModel;
                     if (viewModel != null && viewModel.NextMeeting != null)
                     {
                         ScrollTo(viewModel.NextMeeting, ScrollToPosition.Start, false);

@@ -47,7 +47,7 @@ namespace rallavio.Views.Components
             typeof(FavoriteButton),
             false,
             BindingMode.TwoWay,
-            propertyChanged: (bindable, oldValue, newValue) => ((FavoriteImage)(object)bindable).Selected = (bool)newValue);
+            propertyChanged: (bindable, oldValue, newValue) => ((FavoriteImage)bindable).Selected = (bool)newValue);
 
         public new bool Selected
         {
