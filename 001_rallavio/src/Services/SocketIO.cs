@@ -11,9 +11,9 @@ namespace rallavio.Services
     /// Maps only question.type onto answer_type. It is used to fill answer_type when the main model
     /// leaves it empty.
     /// </summary>
-    public class TmpHack
+    public class AnswerTypeMessage
     {
-        public TmpHack question { get; set; }
+        public AnswerTypeMessage question { get; set; }
 
         [JsonProperty("type")]
         public string answer_type { get; set; }
@@ -106,7 +106,7 @@ namespace rallavio.Services
             // When answer_type is missing, the raw reply is parsed again to read question.type.
             if (resEnrichment?.question != null && string.IsNullOrWhiteSpace(resEnrichment.question.answer_type))
             {
-                var tmp = JsonConvert.DeserializeObject<TmpHack>(message, jsonSerializerSettings);
+                var tmp = JsonConvert.DeserializeObject<AnswerTypeMessage>(message, jsonSerializerSettings);
                 resEnrichment.question.answer_type = tmp.question.answer_type;
             }
 
@@ -145,7 +145,7 @@ namespace rallavio.Services
                             var resEnrichment = JsonConvert.DeserializeObject<LiveVotingEnrichment>(decodedMessage, jsonSerializerSettings);
                             if (resEnrichment?.question != null && string.IsNullOrWhiteSpace(resEnrichment.question.answer_type))
                             {
-                                var tmp = JsonConvert.DeserializeObject<TmpHack>(decodedMessage, jsonSerializerSettings);
+                                var tmp = JsonConvert.DeserializeObject<AnswerTypeMessage>(decodedMessage, jsonSerializerSettings);
                                 resEnrichment.question.answer_type = tmp.question.answer_type;
                             }
 

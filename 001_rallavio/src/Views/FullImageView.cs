@@ -28,7 +28,7 @@ namespace rallavio.Views
         private StackLayout _mapImageStl;
         private Color _primaryColor;
         private ProgressBar _progressBar;
-        private MimeType _mimiType;
+        private MimeType _mimeType;
         private bool _showDelete;
         private string _status;
         private StackLayout _navigationLayout;
@@ -39,9 +39,9 @@ namespace rallavio.Views
         /// "uploading", "converting", "error" or "upload_error", and any other value, including the
         /// empty default, shows the media.
         /// </summary>
-        public FullImageView(string imagePath, Color primaryColor, MimeType mimiType = MimeType.Photo, bool showDelete = false, string status = "", bool showDownload = false)
+        public FullImageView(string imagePath, Color primaryColor, MimeType mimeType = MimeType.Photo, bool showDelete = false, string status = "", bool showDownload = false)
         {
-            this._mimiType = mimiType;
+            this._mimeType = mimeType;
             this._status = status;
             this._showDelete = showDelete;
 
@@ -198,7 +198,7 @@ namespace rallavio.Views
                 {
                     if (_status != "uploading")
                         return;
-                    if (_mimiType == MimeType.Video)
+                    if (_mimeType == MimeType.Video)
                     {
                         _status = "converting";
                     }
@@ -264,7 +264,7 @@ namespace rallavio.Views
             }
             else
             {
-                if (this._mimiType == MimeType.Video)
+                if (this._mimeType == MimeType.Video)
                 {
                     var mediaElement = new CommunityToolkit.Maui.Views.MediaElement()
                     {

@@ -230,11 +230,11 @@ namespace rallavio.Views.Components
             }
             // The timer fires on a thread-pool thread; the period of 300 is irrelevant because the
             // callback disposes the timer on its first run.
-            Doubleclick_timer = new System.Threading.Timer(DoubTCallBack, null, 300, 300);
+            Doubleclick_timer = new System.Threading.Timer(SingleTapCallBack, null, 300, 300);
             LastTapPoint = e.GetPosition(this);
         }
 
-        private void DoubTCallBack(object state)
+        private void SingleTapCallBack(object state)
         {
             Doubleclick_timer?.Dispose();
             Doubleclick_timer = null;
