@@ -240,6 +240,18 @@ public abstract class BaseEnrichmentQuestionScreen : ZALRARELContentPage
         return base.AfterAppearing();
     }
 
+    /// <summary>
+    /// Moves the title and description out of whatever holds them (such as an earlier in-between
+    /// screen) and back into the page at index, the title above the description.
+    /// </summary>
+    protected void PutBackTitleAndDescription(int index)
+    {
+        (titleLayout.Parent as Layout)?.Children.Remove(titleLayout);
+        (descriptionLayout.Parent as Layout)?.Children.Remove(descriptionLayout);
+        contentViewPage.Children.Insert(index, descriptionLayout);
+        contentViewPage.Children.Insert(index, titleLayout);
+    }
+
     protected virtual void UpdateLayout(Enrichment enrichment, bool resetValue = false)
     {
         // The previous text editor is unfocused and its keyboard hidden before the answer views
@@ -336,11 +348,7 @@ public abstract class BaseEnrichmentQuestionScreen : ZALRARELContentPage
         // above the answers.
         if (!contentViewPage.Children.Contains(titleLayout))
         {
-            (titleLayout.Parent as Layout)?.Children.Remove(titleLayout);
-            (descriptionLayout.Parent as Layout)?.Children.Remove(descriptionLayout);
-            var answerIndex = contentViewPage.Children.IndexOf(AnswerLayout);
-            contentViewPage.Children.Insert(answerIndex, descriptionLayout);
-            contentViewPage.Children.Insert(answerIndex, titleLayout);
+            PutBackTitleAndDescription(contentViewPage.Children.IndexOf(AnswerLayout));
         }
 
         if ("rating" == enrichment?.question?.answer_type)

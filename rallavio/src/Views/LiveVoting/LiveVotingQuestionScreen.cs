@@ -150,15 +150,11 @@ public class LiveVotingQuestionScreen : BaseEnrichmentQuestionScreen
                     }
                     else
                     {
-                        // The title and description are inserted back at index 1 when they are not
-                        // in the page; descriptionLayout goes in first so titleLayout ends up
-                        // above it.
+                        // The title and description are put back at index 1 when they are not in
+                        // the page.
                         if (!contentViewPage.Children.Contains(titleLayout))
                         {
-                            (titleLayout.Parent as Layout)?.Children.Remove(titleLayout);
-                            (descriptionLayout.Parent as Layout)?.Children.Remove(descriptionLayout);
-                            contentViewPage.Children.Insert(1, descriptionLayout);
-                            contentViewPage.Children.Insert(1, titleLayout);
+                            PutBackTitleAndDescription(1);
                             AnswerLayout.Padding = new Thickness(AppUtil.LEFT_MARGIN_1);
                             AnswerLayout.Spacing = 5;
                         }
@@ -261,10 +257,7 @@ public class LiveVotingQuestionScreen : BaseEnrichmentQuestionScreen
                 descriptionLayout.IsVisible = true;
                 if (!contentViewPage.Children.Contains(titleLayout))
                 {
-                    (titleLayout.Parent as Layout)?.Children.Remove(titleLayout);
-                    (descriptionLayout.Parent as Layout)?.Children.Remove(descriptionLayout);
-                    contentViewPage.Children.Insert(1, descriptionLayout);
-                    contentViewPage.Children.Insert(1, titleLayout);
+                    PutBackTitleAndDescription(1);
                     AnswerLayout.Padding = new Thickness(AppUtil.LEFT_MARGIN_1);
                     AnswerLayout.Spacing = 5;
                 }
