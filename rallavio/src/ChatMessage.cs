@@ -51,5 +51,6 @@ public class ChatMessage
 	public ChatMessagesResult() {}
 	public ChatMessagesResult(ChatMessagesResultModel DbModel) 
 		{
+            messages = Newtonsoft.Json.JsonConvert.DeserializeObject<List<ChatMessage>>(DbModel.messages);
         }
 	}

@@ -1,4 +1,5 @@
 using SQLite;
+using Newtonsoft.Json;
 namespace rallavio.data.model
 {
     public class ChatMessagesResultModel
@@ -14,6 +15,7 @@ namespace rallavio.data.model
         public ChatMessagesResultModel() : base() { }
         public ChatMessagesResultModel(int chat_id, ChatMessagesResult RestModel) {
             this.chat_id = chat_id;
+            messages = JsonConvert.SerializeObject(RestModel.messages);
         }
     }
 }
