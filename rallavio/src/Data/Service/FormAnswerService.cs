@@ -238,9 +238,9 @@ namespace rallavio.Data.Service
         public async Task<FormStatus> GetFormStatus(int formId, string formAnswerId)
         {
             // Only the status column is selected, so the other fields of the returned model are
-            // left at their defaults.
+            // left at their defaults. An answer with no stored row counts as unsubmitted.
             string str = "select status from FormAnswerModel where form_id=? and id =?";
-            return (await readOnlyDatabase.QuerySaveAsync<FormAnswerModel>(str, formId, formAnswerId).ConfigureAwait(false)).FirstOrDefault().status;
+            return (await readOnlyDatabase.QuerySaveAsync<FormAnswerModel>(str, formId, formAnswerId).ConfigureAwait(false)).FirstOrDefault()?.status ?? FormStatus.unsubmitted;
 
         }
 
