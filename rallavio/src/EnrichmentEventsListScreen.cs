@@ -85,13 +85,7 @@ namespace rallavio
             {
                 if (e.Item != null)
                 {
-                    Notification notification = (Notification)e.Item;
-                    // A Read value is set only when none exists yet, so an existing value is never
-                    // overwritten.
-                    if (!notification.Read.HasValue)
-                    {
-                        notification.Read = DateTime.MinValue;
-                    }
+                    Event selectedEvent = (Event)e.Item;
 
                     if (!isNavigating)
                     {
@@ -100,11 +94,9 @@ namespace rallavio
                         // from this navigation attempt.
                         CapturedWebException = CapturedNormalException = null;
 
-                        bool removeThis = true;
-
                         try
                         {
-                            await App.NavigateToPush(notification.Content, null, replaceCurrent: removeThis, forceFetch: true);
+                            await App.PushAsync(new EnrichmentScreen(selectedEvent, EnrichmentCategory.PROFILE, true), true);
                         }
                         catch (System.Net.WebException portalException)
                         {
