@@ -216,6 +216,7 @@ public class QuestionDetailView : ContentView
         if (question == null)
             return;
 
+        imagelayout.Children.Clear();
         if (question != null && question.attachments != null && question.attachments.Count > 0)
         {
             for (int i = 0; i < question.attachments.Count; i++)
@@ -277,9 +278,9 @@ public class QuestionDetailView : ContentView
                     }
 
                     // media_url is preferred and full_url is the fallback. Download is allowed for
-                    // Unknown types only when the event enables photo download, and for video only
-                    // when it enables video download.
-                    await App.PushAsync(new FullImageView(attachment.media_url ?? attachment.full_url, zalrarelEvent.PrimaryColor, mimeType, false, attachment.status, showDownload:(mimeType==MimeType.Unknown && zalrarelEvent.questions_enable_photo_download) ||
+                    // photos only when the event enables photo download, and for video only when
+                    // it enables video download.
+                    await App.PushAsync(new FullImageView(attachment.media_url ?? attachment.full_url, zalrarelEvent.PrimaryColor, mimeType, false, attachment.status, showDownload:(mimeType==MimeType.Photo && zalrarelEvent.questions_enable_photo_download) ||
                         (mimeType == MimeType.Video && zalrarelEvent.questions_enable_video_download)));
                 };
                 containerView.GestureRecognizers.Add(tapGestureRecognizer);
@@ -403,6 +404,8 @@ public class QuestionDetailView : ContentView
 
         };
 
+        questionOptionsLayout.Children.Clear();
+        questionOptionsLayout.ColumnDefinitions.Clear();
         // num is the next free column in the action row. Like and favourite buttons come first,
         // then share and edit, or chat.
         int num = 0;
